@@ -1,0 +1,11 @@
+namespace QAssetBundle
+{
+    /// <summary>
+    /// Bundle and asset name strings must match the built bundle.
+    /// </summary>
+    public class Weather_clear_png
+    {
+        public const string BundleName = "weather_clear_png";
+        public const string WEATHER_CLEAR = "weather_clear";
+    }
+}
