@@ -890,7 +890,7 @@ public class AIWakeWordSystem : AbstractSystem
 
     private IWakeWordEngine CreateEngine(AIWakeWordConfig config)
     {
-        if (config == null || config.Provider != AIWakeWordProvider.SherpaOnnxKws)
+        if (config == null || config.Provider != AIWakeWordProvider.SherpaOnnx)
         {
             return null;
         }

@@ -108,7 +108,7 @@ public sealed class AccountRequestChannel : IRequestChannel
                     }
                     // Only GET or explicitly opted-in requests are resent, since others may
                     // already have taken effect on the server.
-                    if (request.Method == HttpMethod.GET || request.RetryAfterRefresh)
+                    if (request.Method == AIHttpMethod.Get || request.RetryAfterRefresh)
                     {
                         send(true);
                         return;

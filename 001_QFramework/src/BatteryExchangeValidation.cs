@@ -1,3 +1,5 @@
+// The copy in PetDisplayWindowController.cs is the one built; this one stays out.
+#if DUPLICATE_COPY
 /// <summary>
 /// Numeric values are explicit so persisted or logged codes stay stable when members are added.
 /// </summary>
@@ -13,6 +15,7 @@ public enum BatteryExchangeValidationReason
     OwnedCapacityFull = 7,
     ExceedsAvailableAmount = 8,
 }
+#endif
 
 public class BatteryExchangeValidationResult
 {

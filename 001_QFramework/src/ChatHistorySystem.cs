@@ -296,7 +296,7 @@ public class ChatHistorySystem : AbstractSystem
 
         var role = Enum.IsDefined(typeof(ChatRole), record.Role)
             ? (ChatRole)record.Role
-            : ChatRole.AI;
+            : ChatRole.Assistant;
         var skillId = record.SkillId ?? string.Empty;
 
         return new ChatMessageData

@@ -508,7 +508,7 @@ public sealed class ChatVoiceInputController
             CanInteractWithVoiceButton = CanInteractWithVoiceButton,
             ShowCancelArea = showCancelAreaOverride || (mVoiceButtonGestureState == VoiceButtonGestureState.Holding && IsVoiceRecording),
             VoiceButtonVisualState = voiceButtonVisualState,
-            SendButtonVisualState = IsVoiceRecording ? ChatSendButtonVisualState.Recording : ChatSendButtonVisualState.Normal,
+            SendButtonVisualState = IsVoiceRecording ? ChatSendButtonVisualState.Voice : ChatSendButtonVisualState.Text,
             CountdownText = GetCountdownText()
         };
 

@@ -73,7 +73,7 @@ public sealed class ContentLocaleApi
         channel.Send(runner, new ChannelRequest
         {
             Path = Path,
-            Method = body == null ? AIHttpMethod.GET : AIHttpMethod.PATCH,
+            Method = body == null ? AIHttpMethod.Get : AIHttpMethod.Patch,
             Body = body,
             RequireAuth = true,
             SuppressBodyLogging = true

@@ -1,6 +1,5 @@
 #pragma warning disable CS8632
 using System;
-using Cysharp.Threading.Tasks;
 using Miss;
 using QFramework;
 using QFramework.Example;

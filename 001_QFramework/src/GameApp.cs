@@ -1,4 +1,3 @@
-using UIKit;
 using UnityEngine;
 using System.IO;
 using IngameDebugConsole;

@@ -614,6 +614,8 @@ public class HttpRequestChannel : IRequestChannel
                 return "PUT";
             case AIHttpMethod.Delete:
                 return "DELETE";
+            case AIHttpMethod.Patch:
+                return "PATCH";
             // Any method not listed, including Post, is sent as POST.
             default:
                 return "POST";

@@ -1,6 +1,8 @@
 using TMPro;
 using UnityEngine;
 
+// The copy in PetDisplayWindowController.cs is the one built; this one stays out.
+#if DUPLICATE_COPY
 /// <summary>产品支持的语言类型枚举。</summary>
 public enum LanguageType
 {
@@ -30,6 +32,7 @@ public enum LanguageFontWeight
     Medium,
     Bold
 }
+#endif
 
 /// <summary>同一语言、不同字重的字体资源。</summary>
 [System.Serializable]

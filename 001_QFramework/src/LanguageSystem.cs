@@ -516,7 +516,7 @@ public static class LanKit
         return string.Format(Culture, GetLan(id), arguments);
     }
 
-    public static string GetLan(string id)
+    public static string GetLan(this string id)
     {
         if (!Application.isPlaying) return "#" + id;
         return Architecture<GameApp>.Interface.GetSystem<LanguageSystem>()?.GetText(id) ?? "#" + id;

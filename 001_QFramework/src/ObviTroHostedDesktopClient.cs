@@ -67,7 +67,7 @@ public sealed class ObviTroHostedDesktopClient : IDisposable
             JObject response = null;
             yield return Send(mProcess, "/v2/host/open", Operation(), (data, _) => response = data);
             complete(response != null && (bool?)response["opened"] == true
-                ? ZhaozhaoDesktopOpenResult.Ok(mReady ? ZhaozhaoDesktopAuthState.Ready : ZhaozhaoDesktopAuthState.Authorizing)
+                ? ZhaozhaoDesktopOpenResult.Ok(mReady ? ZhaozhaoDesktopAuthState.SignedIn : ZhaozhaoDesktopAuthState.Authorizing)
                 : Fail("host_open_failed"));
             yield break;
         }

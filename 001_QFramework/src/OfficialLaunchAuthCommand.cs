@@ -1,5 +1,4 @@
 using System;
-using LanguageKit;
 using Newtonsoft.Json;
 using QFramework;
 using UnityEngine;
@@ -98,7 +97,7 @@ public sealed class OfficialLaunchAuthCommand : AbstractCommand
     public static bool IsSendCode(OfficialLaunchAuthAction action)
     {
         return action == OfficialLaunchAuthAction.SendRegisterCode ||
-               action == OfficialLaunchAuthAction.SendResetCode ||
+               action == OfficialLaunchAuthAction.SendResetEmailCode ||
                action == OfficialLaunchAuthAction.SendResetPhoneCode ||
                action == OfficialLaunchAuthAction.SendLoginPhoneCode;
     }

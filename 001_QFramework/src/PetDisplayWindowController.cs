@@ -23,7 +23,8 @@ public enum AIHttpMethod
     Get = 0,
     Post = 1,
     Put = 2,
-    Delete = 3
+    Delete = 3,
+    Patch = 4
 }
 /// <summary>
 /// Same members and values as AILocalVoiceReadyState. Keep the numbers in step if either changes.
@@ -457,7 +458,8 @@ public struct EnergyLowReminderEvent
 public enum FontUsage
 {
     UI = 0,
-    Chat = 1
+    Chat = 1,
+    BitmapStable = 2
 }
 public enum GameClientType
 {

@@ -1,8 +1,5 @@
 using System;
-using AudioKit;
-using Drama;
 using DG.Tweening;
-using Event;
 using IngameDebugConsole;
 using Miss;
 using Newtonsoft.Json;
@@ -10,12 +7,10 @@ using QFramework;
 using QFramework.Example;
 using Spine;
 using Spine.Unity;
-using UIKit;
 using UnityEngine;
 using UnityEngine.UI;
 using ObviTro;
 using Newtonsoft.Json.Linq;
-using ObviTro.EasySave3.Runtime;
 using Debug = UnityEngine.Debug;
 /// <summary>
 /// Owns the pet model lifecycle and the overlay UI that sits above it; mResLoader serves UI prefabs

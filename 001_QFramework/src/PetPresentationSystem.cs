@@ -484,7 +484,7 @@ public class PetPresentationSystem : AbstractSystem
 		}
 		speaking = IsSpeaking;
 		exclusiveJump.Tick(delta);
-		if (exclusiveJump.Result == PetJumpEasterEggState.ResultValue.Running) return true;
+		if (exclusiveJump.Result == PetJumpEasterEggState.Outcome.Running) return true;
 		exclusiveJump = null; state.ExclusiveState = null; CancelCurrent();
 		// On completion the row is reapplied directly, with no enter clip, so the pet lands back
 		// in its resting set.

@@ -1,6 +1,7 @@
 using System;
 using QFramework;
 using UnityEngine;
+using TDPet.Client;
 
 /// <summary>宠物态 Tooltip 宿主：Tooltip 叠在宠物 UIRoot 上，不切 UIKit。</summary>
 public sealed class PetTooltipHost : MonoBehaviour

@@ -1,5 +1,4 @@
 using System;
-using LanguageKit;
 using Newtonsoft.Json;
 using QFramework;
 using UnityEngine;

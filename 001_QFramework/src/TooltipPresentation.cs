@@ -1,6 +1,7 @@
 using QFramework;
 using QFramework.Example;
 using UnityEngine;
+using TDPet.Client;
 
 public static class TooltipPresentation
 {

@@ -2,6 +2,7 @@ using QFramework;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
+using TDPet.Client;
 
 /// <summary>
 /// Place this on a UI element to request a tooltip. The view is bound on pointer enter; the shared

@@ -1,5 +1,4 @@
 using QFramework;
-using ObviTro.Game.Runtime;
 
 /// <summary>
 /// Forwards an equipment status notification to the equipment socket system.

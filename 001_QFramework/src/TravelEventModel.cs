@@ -1,6 +1,4 @@
 using QFramework;
-using ObviTro.Game.Runtime;
-using ObviTro.Game.Runtime.Config;
 
 public class TravelMapOverviewModel : AbstractModel
 {

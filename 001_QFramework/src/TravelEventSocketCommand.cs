@@ -1,5 +1,4 @@
 using QFramework;
-using ObviTro.Game.Runtime;
 
 /// <summary>
 /// Forwards a travel phase notification to the event socket system.

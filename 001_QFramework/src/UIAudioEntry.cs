@@ -4,11 +4,14 @@ using UnityEngine;
 /// <summary>
 /// UI 音效语义类型。
 /// </summary>
+// The copy in QFramework/Example/EventNames.cs is the one built; this one stays out.
+#if DUPLICATE_COPY
 public enum UIAudioEvent
 {
     None,
     Click
 }
+#endif
 
 /// <summary>
 /// 单个 UI 语义事件对应的音频配置。

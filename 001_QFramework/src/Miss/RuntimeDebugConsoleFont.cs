@@ -51,7 +51,7 @@ namespace Miss
                     QFramework.Architecture<GameApp>.Interface.GetSystem<LanguageFontSystem>();
                 next = await fonts.Acquire(
                     LanguageType.ChineseSimplified, FontUsage.BitmapStable,
-                    LanguageFontWeight.Regular, string.Empty,
+                    LanguageFontWeight.Normal, string.Empty,
                     "DebugConsole:" + GetInstanceID());
                 // This object was destroyed, the request was superseded, or the console closed
                 // while waiting. The finally block then disposes the unused lease.

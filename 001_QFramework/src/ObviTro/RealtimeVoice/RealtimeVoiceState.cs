@@ -202,7 +202,7 @@ namespace ObviTro.RealtimeVoice {
         /// <summary>
         /// Wipes everything, then records whether the end was a failure.
         /// </summary>
-        public void Close(bool failed){Reset();Status=failed?Lifecycle.Failed:Lifecycle.Closed;}
+        public void Close(bool failed){Reset();Status=failed?Lifecycle.Failed:Lifecycle.Idle;}
         /// <summary>
         /// Invalidating before clearing bumps PlaybackVersion, so stale callbacks from the old
         /// session keep failing.

@@ -160,7 +160,7 @@ namespace QFramework.Example
             // when the shown text equals the raw text, so offsets match the copied string.
             bool allowSelection = data != null &&
                 (data.State == ChatMessageState.Completed ||
-                 (data.Role == ChatMessageRole.User &&
+                 (data.Role == ChatRole.User &&
                   data.State == ChatMessageState.Sent)) &&
                 (presentedText == null || presentedText == (data.Text ?? string.Empty));
             textSelection.SetMessageText(BuildDisplayText(data, presentedText),

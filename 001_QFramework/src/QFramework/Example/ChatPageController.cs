@@ -16,7 +16,7 @@ namespace QFramework.Example
         private ChatHintPresenter mHint;
         private IUnRegister mBillingErrorRegistration;
 
-        public void ConfigureHint(WithUi.Visibility.ObviTroVisibilityMotion motion, float spacing)
+        public void ConfigureHint(ObviTroVisibilityMotion motion, float spacing)
         {
             if (motion == null)
             {

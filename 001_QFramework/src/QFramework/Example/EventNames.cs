@@ -1013,7 +1013,8 @@ public enum RemoteImageError
     Canceled = 6,
     DiskReadError = 7,
     DiskWriteError = 8,
-    DecodeError = 9
+    DecodeError = 9,
+    DownloadFailed = 10
 }
 
 public enum TravelEquipSlotType

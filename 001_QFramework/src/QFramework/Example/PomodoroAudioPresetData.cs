@@ -73,14 +73,14 @@ namespace QFramework.Example
         public string GetSoundName(PomodoroAudioPresetTiming timing)
         {
             // Any timing other than WorkStart falls through to the end sound.
-            return timing == PomodoroAudioPresetTiming.WorkStart
+            return timing == PomodoroAudioPresetTiming.Start
                 ? StartSoundName
                 : EndSoundName;
         }
 
         public float GetVolume(PomodoroAudioPresetTiming timing)
         {
-            return timing == PomodoroAudioPresetTiming.WorkStart
+            return timing == PomodoroAudioPresetTiming.Start
                 ? StartVolume
                 : EndVolume;
         }

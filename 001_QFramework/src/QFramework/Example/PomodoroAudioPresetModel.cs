@@ -63,7 +63,7 @@ namespace QFramework.Example
             {
                 // Any mode value with no slot falls back to the Default preset instead of
                 // throwing.
-                index = (int)PomodoroAudioPresetMode.Default;
+                index = (int)PomodoroAudioPresetMode.Pomodoro;
             }
 
             return mPresets[index];

@@ -916,7 +916,7 @@ namespace QFramework.Example
         {
             // The call view is open whenever the panel is subscribed and enabled and the call is
             // not Terminated. Failed and Closing calls still show it.
-            ApplyRealtimeCallView(mCallSubscribed && isActiveAndEnabled && mRealtimeCall != null && mRealtimeCall.Status != ObviTro.RealtimeVoice.Lifecycle.Terminated);
+            ApplyRealtimeCallView(mCallSubscribed && isActiveAndEnabled && mRealtimeCall != null && mRealtimeCall.Status != ObviTro.RealtimeVoice.Lifecycle.Idle);
             SetVisible(OrdinaryHistoryRoot, !mCallViewOpen); SetVisible(ImgSkillBar, !mCallViewOpen); SetVisible(ImgChatArea, !mCallViewOpen); SetVisible(RealtimeCallRoot, mCallViewOpen);
             SetVisible(BtnSend, !mCallViewOpen); SetVisible(BtnSpeak, !mCallViewOpen);
             RefreshRealtimeCallEntry();

@@ -3,6 +3,7 @@ using DG.Tweening;
 using System.Collections;
 using UnityEngine.UI;
 using QFramework;
+using TDPet;
 
 namespace QFramework.Example
 {

@@ -121,10 +121,10 @@ namespace QFramework.Example
 								settings.Load("Account_SavedPassword", string.Empty));
 				}
 				var fallback = PasswordForm.AccountMethod == OfficialVerificationMethod.Email
-						? AccountLoginMode.EmailPassword : AccountLoginMode.PhonePassword;
+						? AccountLoginMode.MailPassword : AccountLoginMode.PhonePassword;
 				var mode = settings?.Load("Account_LoginMode", fallback) ?? fallback;
 				if (!Enum.IsDefined(typeof(AccountLoginMode), mode)) mode = fallback;
-				LoginMethodSelector.Select(mode == AccountLoginMode.EmailPassword
+				LoginMethodSelector.Select(mode == AccountLoginMode.MailPassword
 						? OfficialVerificationMethod.Email : OfficialVerificationMethod.Phone);
 				if (AccountCredentialRules.TryValidateMainlandChinaPhone(savedAccount, out _))
 					PhoneCodeForm.Fields[0].Input.SetTextWithoutNotify(savedAccount);
@@ -243,7 +243,7 @@ namespace QFramework.Example
 		{
 			if (!Application.isPlaying || mRestoringLoginMode) return;
 			var mode = CurrentLoginMode == LoginMode.VerificationCode ? AccountLoginMode.PhoneCode
-					: PasswordForm.AccountMethod == OfficialVerificationMethod.Email ? AccountLoginMode.EmailPassword : AccountLoginMode.PhonePassword;
+					: PasswordForm.AccountMethod == OfficialVerificationMethod.Email ? AccountLoginMode.MailPassword : AccountLoginMode.PhonePassword;
 			this.GetUtility<ISettingStorage>()?.Save("Account_LoginMode", mode);
 		}
 		private void OnPreferenceChanged(bool value)
@@ -267,7 +267,7 @@ namespace QFramework.Example
 			var action = form == RegisterForm ? (sendCode ? OfficialLaunchAuthAction.SendRegisterCode : OfficialLaunchAuthAction.Register)
 					: form == ResetEmailForm ? (sendCode ? OfficialLaunchAuthAction.SendResetEmailCode : OfficialLaunchAuthAction.ResetEmail)
 					: form == ResetPhoneForm ? (sendCode ? OfficialLaunchAuthAction.SendResetPhoneCode : OfficialLaunchAuthAction.ResetPhone)
-					: form == PhoneCodeForm ? (sendCode ? OfficialLaunchAuthAction.SendLoginCode : OfficialLaunchAuthAction.PhoneCodeLogin)
+					: form == PhoneCodeForm ? (sendCode ? OfficialLaunchAuthAction.SendLoginPhoneCode : OfficialLaunchAuthAction.PhoneCodeLogin)
 					: OfficialLaunchAuthAction.PasswordLogin;
 			var command = new OfficialLaunchAuthCommand
 			{

@@ -5,6 +5,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using TMPro;
 using SuperScrollView;
+using TDPet;
 
 namespace QFramework.Example
 {

@@ -3,6 +3,7 @@ using SuperScrollView;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
+using TDPet;
 
 namespace QFramework.Example
 {
@@ -375,7 +376,7 @@ namespace QFramework.Example
             WallpaperLibraryItem wallpaper = mLibraryModel.Wallpapers[index];
             WallpaperDownloadStatus status = mDownloadSystem != null
                 ? mDownloadSystem.GetDownloadStatus(wallpaper)
-                : WallpaperDownloadStatus.NotDownloaded;
+                : WallpaperDownloadStatus.None;
             bool isDownloading = status == WallpaperDownloadStatus.Queued
                                  || status == WallpaperDownloadStatus.Downloading;
             bool isBusy = mIsApplyingRequest || (mRuntimeModel != null && mRuntimeModel.IsApplying.Value);
@@ -418,7 +419,7 @@ namespace QFramework.Example
 
             WallpaperDownloadStatus status = mDownloadSystem != null
                 ? mDownloadSystem.GetDownloadStatus(wallpaper)
-                : WallpaperDownloadStatus.NotDownloaded;
+                : WallpaperDownloadStatus.None;
             // Queued and Downloading both count as "in progress" and get the downloading message
             // rather than the not-downloaded one.
             if (status == WallpaperDownloadStatus.Queued || status == WallpaperDownloadStatus.Downloading)

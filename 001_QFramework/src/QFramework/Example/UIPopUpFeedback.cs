@@ -4,10 +4,13 @@ using UnityEngine.UI;
 
 namespace QFramework.Example
 {
+// The copy in UIPopUpFeedbackData.cs is the one built; this one stays out.
+#if DUPLICATE_COPY
 	public class UIPopUpFeedbackData : UIPanelData
 	{
 		public UIPanel OwnerPanel;
 	}
+#endif
 
 	/// <summary>
 	/// Feedback pop-up. While a submit is in flight every control, Escape and the close button are

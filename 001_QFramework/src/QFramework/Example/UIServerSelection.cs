@@ -1,22 +1,19 @@
 using UnityEngine;
 using UnityEngine.UI;
 using TMPro;
-using ObviTro.SuperScrollView;
 using System;
 using System.Collections.Generic;
 using System.Net.Sockets;
 using System.Security.Cryptography;
-using Cysharp.Threading.Tasks;
 using Newtonsoft.Json;
 using QRCoder;
 using DG.Tweening;
 using I2.Loc;
 using UILocalization = global::I2.Loc.Localize;
-using ObviTro.Lanhu;
 using UnityEngine.Video;
-using Unity.VisualScripting;
 using System.Linq;
 using UnityEngine.EventSystems;
+using TDPet;
 namespace QFramework.Example
 {
 	public class UIServerSelection : UIPanel, ITopRightWidgetHost

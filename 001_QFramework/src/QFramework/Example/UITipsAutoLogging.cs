@@ -1,17 +1,12 @@
 using UnityEngine;
 using UnityEngine.UI;
 using TMPro;
-using ObviTro.SuperScrollView;
-using Cysharp.Threading.Tasks;
 using Newtonsoft.Json;
 using QRCoder;
 using DG.Tweening;
 using I2.Loc;
 using UILocalization = global::I2.Loc.Localize;
-using ObviTro.Lanhu;
 using UnityEngine.Video;
-using Unity.VisualScripting;
-using Sirenix.Utilities;
 
 namespace QFramework.Example
 {

@@ -86,7 +86,7 @@ namespace QFramework.Example
             // The command asks for the opposite of the current source; the view updates when the
             // selection-changed event comes back.
             this.SendCommand(new TravelRadioCommand(mRadio.SelectedSource == RadioSourceType.Exclusive
-                ? TravelRadioAction.SelectCountry : TravelRadioAction.SelectExclusive));
+                ? TravelRadioAction.Country : TravelRadioAction.Exclusive));
         }
         private void Play() => this.SendCommand(new TravelRadioCommand(TravelRadioAction.Play));
         private void Pause() => this.SendCommand(new TravelRadioCommand(TravelRadioAction.Pause));

@@ -1,0 +1,55 @@
+// The start: does Unity's part and no more. It sets the data folders, calls the
+// [RuntimeInitializeOnLoadMethod] methods in Unity's order, builds what the entry scene holds (the
+// GameObject with GameEntry), and runs frames until Application.Quit or the given number of seconds.
+// usage: dotnet run --project host -- [--seconds N] [--data FOLDER]
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using UnityEngine;
+
+public static class Program
+{
+    static int Main(string[] args)
+    {
+        double seconds = double.PositiveInfinity;
+        string data = Path.Combine(Directory.GetCurrentDirectory(), "data");
+        for (int i = 0; i + 1 < args.Length; i += 2)
+        {
+            if (args[i] == "--seconds") seconds = double.Parse(args[i + 1], System.Globalization.CultureInfo.InvariantCulture);
+            else if (args[i] == "--data") data = Path.GetFullPath(args[i + 1]);
+        }
+        EngineLoop.ConfigureFolders(data);
+        EngineLoop.Install();
+        Start(typeof(QFramework.Example.GameEntry).Assembly);
+        EngineLoop.RunFor(seconds);
+        if (!Application.HasQuit) Application.Quit();
+        return 0;
+    }
+
+    /// <summary>Unity's start: the load methods before the scene, the entry scene, then the ones after it.</summary>
+    public static GameObject Start(Assembly game)
+    {
+        var methods = game.GetTypes()
+            .SelectMany(t => t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
+            .Select(m => (method: m, attribute: m.GetCustomAttribute<RuntimeInitializeOnLoadMethodAttribute>()))
+            .Where(x => x.attribute != null)
+            .ToList();
+        void Call(RuntimeInitializeLoadType when)
+        {
+            foreach (var (method, _) in methods.Where(x => x.attribute.loadType == when))
+            {
+                try { method.Invoke(null, null); }
+                catch (TargetInvocationException e) { Debug.LogException(e.InnerException); }
+            }
+        }
+        Call(RuntimeInitializeLoadType.SubsystemRegistration);
+        Call(RuntimeInitializeLoadType.AfterAssembliesLoaded);
+        Call(RuntimeInitializeLoadType.BeforeSplashScreen);
+        Call(RuntimeInitializeLoadType.BeforeSceneLoad);
+        var entry = new GameObject("GameEntry");
+        entry.AddComponent<QFramework.Example.GameEntry>();
+        Call(RuntimeInitializeLoadType.AfterSceneLoad);
+        return entry;
+    }
+}

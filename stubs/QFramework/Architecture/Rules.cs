@@ -1,0 +1,81 @@
+// Stand-in for QFramework's rule interfaces (ICanGetModel, ICanSendCommand, ...) and their
+// extension classes; each extension forwards to the object's architecture.
+using System;
+using QFramework;
+
+namespace QFramework
+{
+    public interface ICanGetModel : IBelongToArchitecture
+    {
+    }
+
+    public interface ICanGetSystem : IBelongToArchitecture
+    {
+    }
+
+    public interface ICanGetUtility : IBelongToArchitecture
+    {
+    }
+
+    public interface ICanRegisterEvent : IBelongToArchitecture
+    {
+    }
+
+    public interface ICanSendCommand : IBelongToArchitecture
+    {
+    }
+
+    public interface ICanSendEvent : IBelongToArchitecture
+    {
+    }
+
+    public interface ICanSendQuery : IBelongToArchitecture
+    {
+    }
+}
+
+// The program names CanGetModelExtension with global:: so the extension classes live in the global namespace.
+public static class CanGetModelExtension
+{
+    public static T GetModel<T>(this ICanGetModel self) where T : class, IModel =>
+        self.GetArchitecture().GetModel<T>();
+}
+
+public static class CanGetSystemExtension
+{
+    public static T GetSystem<T>(this ICanGetSystem self) where T : class, ISystem =>
+        self.GetArchitecture().GetSystem<T>();
+}
+
+public static class CanGetUtilityExtension
+{
+    public static T GetUtility<T>(this ICanGetUtility self) where T : class, IUtility =>
+        self.GetArchitecture().GetUtility<T>();
+}
+
+public static class CanRegisterEventExtension
+{
+    public static IUnRegister RegisterEvent<T>(this ICanRegisterEvent self, Action<T> onEvent) =>
+        self.GetArchitecture().RegisterEvent(onEvent);
+
+    public static void UnRegisterEvent<T>(this ICanRegisterEvent self, Action<T> onEvent) =>
+        self.GetArchitecture().UnRegisterEvent(onEvent);
+}
+
+public static class CanSendCommandExtension
+{
+    public static void SendCommand<T>(this ICanSendCommand self) where T : ICommand, new() =>
+        self.GetArchitecture().SendCommand(new T());
+
+    public static void SendCommand<T>(this ICanSendCommand self, T command) where T : ICommand =>
+        self.GetArchitecture().SendCommand(command);
+}
+
+public static class CanSendEventExtension
+{
+    public static void SendEvent<T>(this ICanSendEvent self) where T : new() =>
+        self.GetArchitecture().SendEvent<T>();
+
+    public static void SendEvent<T>(this ICanSendEvent self, T e) =>
+        self.GetArchitecture().SendEvent(e);
+}
