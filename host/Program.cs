@@ -47,6 +47,22 @@ public static class Program
         Call(RuntimeInitializeLoadType.AfterAssembliesLoaded);
         Call(RuntimeInitializeLoadType.BeforeSplashScreen);
         Call(RuntimeInitializeLoadType.BeforeSceneLoad);
+        // The entry scene: the pet camera, the scene controller with its anchor nodes, then GameEntry.
+        var camera = new GameObject("Main Camera") { tag = "MainCamera" };
+        camera.AddComponent<Camera>().orthographic = true;
+        var nodes = new GameObject("SceneController");
+        var scene = nodes.AddComponent<QFramework.Example.SceneController>();
+        Transform Node(string name)
+        {
+            var node = new GameObject(name).transform;
+            node.SetParent(nodes.transform, false);
+            return node;
+        }
+        scene.NodeOrigin = Node("NodeOrigin");
+        scene.PetNode = Node("PetNode");
+        scene.PetPos_Init = Node("PetPos_Init");
+        scene.ScreenUIPos = Node("ScreenUIPos");
+        scene.UIPos_Init = Node("UIPos_Init");
         var entry = new GameObject("GameEntry");
         entry.AddComponent<QFramework.Example.GameEntry>();
         Call(RuntimeInitializeLoadType.AfterSceneLoad);

@@ -361,7 +361,7 @@ public sealed class AIRealtimeVoiceSystem : AbstractSystem
         var character = this.GetModel<PetBehaviorRuntimeModel>().CharacterCode;
         // RequestBody is built here only to validate the character code; ArgumentException means
         // no usable character is loaded yet.
-        try { RealtimeVoice.Admission.RequestBody(character, capability: false, multimodal: false); }
+        try { RealtimeVoice.Admission.RequestBody(character, proactive: false, durationMode: false); }
         catch (ArgumentException) { return Reject("尚未取得当前角色信息"); }
         // Reserve voice ownership before admission; another voice session blocks the call.
         if (!LegacyVoiceHandoff.BeginLocalAdmission())
@@ -464,7 +464,7 @@ public sealed class AIRealtimeVoiceSystem : AbstractSystem
             runner.Updated += OnTick;
             Status = RealtimeVoice.Lifecycle.Connecting;
             var queued = runner.Client.Connect(
-                ws, ticket, autoSpeak: false, muteUserInput: true);
+                ws, ticket, micEnabled: false, outputEnabled: true);
             AIRuntimeDriver.Instance.Run(WaitForReady(attempt, queued));
         }
         catch { ticket.Discard(); Finish("实时连接启动失败"); }

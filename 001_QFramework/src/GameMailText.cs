@@ -24,14 +24,16 @@ public static class GameMailText
         // With no arguments a null text is passed through as is; with arguments it becomes empty
         // before formatting.
         var text = values.Length == 0 ? result.Text : string.Format(CultureInfo.CurrentCulture, result.Text ?? string.Empty, values);
-        new LocalizedTextView(target.gameObject).Apply(new LocalizationTextResult(
-            text, result.Locale, false));
+        var view = new LocalizedTextView(target.gameObject);
+        view.Apply(new LocalizationTextResult(
+            text, result.Locale, false), true, view.AuthoredWeight);
     }
 
     public static void Frozen(TMP_Text target, string text, string locale)
     {
-        new LocalizedTextView(target.gameObject).Apply(new LocalizationTextResult(
-            text ?? string.Empty, locale ?? "zh-CN", false));
+        var view = new LocalizedTextView(target.gameObject);
+        view.Apply(new LocalizationTextResult(
+            text ?? string.Empty, locale ?? "zh-CN", false), true, view.AuthoredWeight);
     }
 
     public static string Date(string value)

@@ -9,7 +9,6 @@ public sealed class ForegroundWindowSnapshot
     public IntPtr WindowHandle { get; set; }
     public int ProcessId { get; set; }
     public string ProcessName { get; set; }
-    public string ExecutablePath { get; set; }
     public string WindowTitle { get; set; }
     public GameClientType ClientType { get; set; }
     public DateTime CapturedAtUtc { get; set; }
@@ -39,15 +38,14 @@ public sealed class GameCaptureResult
 
 /// <summary>
 /// One observation snapshot, serialized as-is onto the realtime chat socket, so it carries its own
-/// message type. request_id echoes the server's observation.capture_request when answering one.
-/// The game state and the event slices are free-form JSON built by GameObservationSystem.
+/// message type like the flat "listen" messages. request_id is the id of the server's
+/// observation.capture_request when answering one, otherwise a new id. The game state and the
+/// event slices are free-form JSON built by GameObservationSystem.
 /// </summary>
 [Serializable]
 public class GameObservationAnalyzeRequest
 {
-    public const string MessageType = "observation.snapshot";
-
-    public string type = MessageType;
+    public string type = "observation.snapshot";
     public string request_id;
     public JObject game_state;
     public JArray events;

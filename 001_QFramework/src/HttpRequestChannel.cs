@@ -139,7 +139,7 @@ public class HttpRequestChannel : IRequestChannel
 
             // Elapsed time covers only the transfer, not queuing before SendWebRequest.
             double elapsedMilliseconds = GetElapsedMilliseconds(requestSendTimestamp);
-            using (RuntimeStallDiagnostics.Measure("Runtime.HttpResponse", context: request?.Path))
+            using (RuntimeStallDiagnostics.Measure("Runtime.HttpResponse", route: request?.Path))
             {
                 if (isShopCatalogRequest)
                 {

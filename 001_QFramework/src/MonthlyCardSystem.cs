@@ -53,7 +53,7 @@ public class MonthlyCardSystem : AbstractSystem
             // The gap seq is recorded first so that later pushes in the same run are checked
             // against it while the refresh is pending.
             mModel?.MarkSeq(notification.Seq, notification.Reason, notification.ChangedAt);
-            this.GetSystem<ClientBootstrapSystem>()?.RequestBootstrap(forceRefresh: true);
+            this.GetSystem<ClientBootstrapSystem>()?.RequestBootstrap(allowRepeat: true);
             return;
         }
 
@@ -114,7 +114,7 @@ public class MonthlyCardSystem : AbstractSystem
                 // After a successful claim the popup is cleared and a forced bootstrap reloads the
                 // card state, since the response carries no new state.
                 mModel.MarkClaimPopupShown();
-                this.GetSystem<ClientBootstrapSystem>()?.RequestBootstrap(forceRefresh: true);
+                this.GetSystem<ClientBootstrapSystem>()?.RequestBootstrap(allowRepeat: true);
                 onSuccess?.Invoke();
             },
             error =>

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using QFramework;
-using WindowsDesktopDisplays;
+using static WindowsDesktopDisplays;
 
 public sealed class PetDisplayModel : AbstractModel
 {

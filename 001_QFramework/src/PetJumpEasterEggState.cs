@@ -152,7 +152,7 @@ public sealed class PetJumpEasterEggState
             {
                 Cancel();
             }
-        }, animationMinimumDuration: guard, animationEnd: animationEnd, owner: this,
+        }, mixDuration: guard, animationEnd: animationEnd, playbackOwner: this,
             playbackSpeed: playbackSpeed, animationStart: animationStart) && Result == Outcome.Running)
         {
             onClipStarted?.Invoke(clip);

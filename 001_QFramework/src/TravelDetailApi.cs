@@ -1,4 +1,4 @@
-using System; using Game.Core.Base; using Newtonsoft.Json; 
+using System; using Newtonsoft.Json; 
 /// <summary>
 /// 旅行页接口客户端。
 /// </summary>

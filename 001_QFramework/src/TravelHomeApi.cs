@@ -1,4 +1,4 @@
-using System; using Game.Core.Base; using Newtonsoft.Json; using Newtonsoft.Json.Linq; using UnityEngine; 
+using System; using Newtonsoft.Json; using Newtonsoft.Json.Linq; using UnityEngine; 
 /// <summary>
 /// 旅行首页接口客户端。
 /// </summary>

@@ -1,4 +1,4 @@
-using System; using Game.Core.Base; using Newtonsoft.Json; using Newtonsoft.Json.Linq; 
+using System; using Newtonsoft.Json; using Newtonsoft.Json.Linq; 
 /// <summary>
 /// 旅行首页聚合响应Body
 /// </summary>

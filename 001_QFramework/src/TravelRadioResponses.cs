@@ -1,4 +1,4 @@
-using System; using Game.Core.Base; using Newtonsoft.Json; using Newtonsoft.Json.Linq; 
+using System; using Newtonsoft.Json; using Newtonsoft.Json.Linq; 
 [Serializable]
 public sealed class TravelDetailResponseData
 {

@@ -83,7 +83,7 @@ public class UILanguageText : MonoBehaviour
             }
             bilingualLayout.Apply(language);
         }
-        string value = GameApp.Interface.GetSystem<LanguageSystem>()
+        LocalizationTextResult value = GameApp.Interface.GetSystem<LanguageSystem>()
             .GetLocalResult(languageId, language);
         view.Apply(value, applyLanguageFont, fontWeight);
     }

@@ -50,6 +50,7 @@ namespace UnityEngine
         }
 
         internal TextureFormat format { get; private set; }
+        internal Color32[] Pixels => mPixels;
         public bool isReadable { get; private set; } = true;
 
         /// <summary>The encoded image bytes given to LoadImage, if any.</summary>
@@ -136,6 +137,28 @@ namespace UnityEngine
         }
 
         public static bool LoadImage(this Texture2D tex, byte[] data) => LoadImage(tex, data, false);
+
+        /// <summary>A real JPEG of the texture's pixels (through StbImageWriteSharp); unset pixels are black.</summary>
+        public static byte[] EncodeToJPG(this Texture2D tex, int quality)
+        {
+            int w = tex.width, h = tex.height;
+            var rgb = new byte[w * h * 3];
+            var pixels = tex.Pixels;
+            if (pixels != null)
+            {
+                // Unity keeps the bottom row first; the image file starts with the top row.
+                for (int y = 0; y < h; y++)
+                for (int x = 0; x < w; x++)
+                {
+                    var c = pixels[(h - 1 - y) * w + x];
+                    int at = (y * w + x) * 3;
+                    rgb[at] = c.r; rgb[at + 1] = c.g; rgb[at + 2] = c.b;
+                }
+            }
+            using var stream = new System.IO.MemoryStream();
+            new StbImageWriteSharp.ImageWriter().WriteJpg(rgb, w, h, StbImageWriteSharp.ColorComponents.RedGreenBlue, stream, Mathf.Clamp(quality, 1, 100));
+            return stream.ToArray();
+        }
     }
 
     public class RenderTexture : Texture

@@ -41,7 +41,7 @@ namespace QFramework.Example
         private Action mOnChanged;
         private IUnRegister mLanguageRegistration;
 
-        public int RepeatType => mType;
+        public MemoRepeatType RepeatType => (MemoRepeatType)mType;
         public int Weekdays => mWeekdays;
 
         private void OnEnable()

@@ -114,16 +114,14 @@ namespace QFramework.Example
             mSkillChatSystem = this.GetSystem<SkillChatSystem>();
             mChatStore = this.GetModel<AITextChatStoreModel>();
             mChatToolEntrySystem = this.GetSystem<ChatToolEntrySystem>();
-            // The tool entry system and scroll are passed as null here. This panel only uses the
+            // The controller looks the tool entry system up itself. This panel only uses the
             // tool entry system to decide avoidance.
             mChatPageController = new ChatPageController(
                 this,
                 mChatSystem,
                 mChatStore,
                 InputField,
-                ChatScrollerView,
-                toolEntrySystem: null,
-                scroll: null);
+                ChatScrollerView);
             mChatPageController.BindBubbleStyle = ApplyBubbleStyle;
             mChatPageController.UseStablePresentation = true;
             mChatPageController.Initialize();

@@ -112,9 +112,8 @@ namespace QFramework.Example
                     mBilingualLayout = new BilingualLabelLayout(
                         TmpTabName,
                         TmpSmallName,
-                        autoSizeTitle: true,
-                        useContentVerticalAlignment: true,
-                        parentLayoutRoot: BtnTab != null ? BtnTab.transform as RectTransform : null);
+                        fitTitleWidth: true,
+                        widthOwner: BtnTab != null ? BtnTab.transform as RectTransform : null);
                 }
 
                 RefreshBilingualLayout();

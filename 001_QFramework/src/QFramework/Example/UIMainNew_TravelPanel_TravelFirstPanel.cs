@@ -288,8 +288,6 @@ namespace QFramework.Example
                     TmpBehavior,
                     travelCard?.StatusTextId,
                     travelCard?.StatusText,
-                    format: null,
-                    variables: null,
                     parameters: travelCard?.TextParams?["statusText"] as JObject);
             }
         }

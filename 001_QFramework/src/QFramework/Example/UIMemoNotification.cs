@@ -292,7 +292,7 @@ namespace QFramework.Example
 
             if (mVisualRoot != null)
             {
-                PetUiScreenUtility.RebuildLayoutImmediate(mVisualRoot);
+                PetUiScreenUtility.RebuildLayoutImmediate(mVisualRoot, true);
             }
         }
 

@@ -444,7 +444,7 @@ namespace QFramework.Example
 
         private void HandleDateSelected(DateTime date)
         {
-            UIMemoPanel_ListView?.ShowDate(date, mCalendarVisible, animateCalendar: true);
+            UIMemoPanel_ListView?.ShowDate(date, mCalendarVisible, animatedHeader: true);
 
             RefreshCalendarMarkers();
         }
@@ -456,7 +456,7 @@ namespace QFramework.Example
         private void ApplyTopFilter(MemoListFilter filter, bool resetPosition)
         {
             UIMemoPanel_CalendarView?.ClearSelectionSilently();
-            UIMemoPanel_ListView?.ShowFilter(filter, resetPosition, animateCalendar: true);
+            UIMemoPanel_ListView?.ShowFilter(filter, resetPosition, animatedHeader: true);
         }
 
         private void RegisterModelEvents()
@@ -921,14 +921,14 @@ namespace QFramework.Example
                 return;
             }
 
-            // Repeating memos get the repeat toggle but no clear button on the start time. A
+            // Repeating memos get a time-only selector and no clear button on the start time. A
             // repeat needs a start time, while the end time can always be cleared.
             bool supportsRepeat = UIMemoPanel_ListView?.FindShownMemoItem(memoId)?.IsRepeating == true;
             mTimeSelector.Show(
                 selectedDate,
                 selectedTime => HandleMemoTimeSelected(memoId, selectedTime),
-                showRepeatToggle: supportsRepeat,
-                showClearButton: !supportsRepeat);
+                timeOnly: supportsRepeat,
+                allowClear: !supportsRepeat);
         }
 
         private void HandleMemoEndTimeClicked(string memoId, DateTime? selectedDate)
@@ -953,8 +953,8 @@ namespace QFramework.Example
             mTimeSelector.Show(
                 selectedDate,
                 selectedTime => HandleMemoEndTimeSelected(memoId, selectedTime),
-                showRepeatToggle: supportsRepeat,
-                showClearButton: true);
+                timeOnly: supportsRepeat,
+                allowClear: true);
         }
 
         private void HandleMemoDeleteClicked(string memoId)

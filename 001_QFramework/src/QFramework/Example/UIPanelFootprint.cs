@@ -583,7 +583,7 @@ namespace QFramework.Example
                 mCityCoverBinder = targetImage.gameObject.AddComponent<RemoteImageBinder>();
 
             mCityCoverBinder.SetTargetImage(targetImage);
-            mCityCoverBinder.SetPlaceholderSprites();
+            mCityCoverBinder.SetPlaceholderSprites(null);
         }
 
         private Image FindImage(string objectName)

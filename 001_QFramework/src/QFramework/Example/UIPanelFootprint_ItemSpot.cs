@@ -50,8 +50,8 @@ namespace QFramework.Example
                 TmpDate,
                 null,
                 unlocked ? spot.FirstVisitedDate : string.Empty,
-                missingFallbackIsKey: unlocked && string.IsNullOrWhiteSpace(spot.FirstVisitedDate),
-                fallbackKey: "common.unknownDate"
+                missing: unlocked && string.IsNullOrWhiteSpace(spot.FirstVisitedDate),
+                emptyTextId: "common.unknownDate"
             );
             if (BtnItem != null)
             {

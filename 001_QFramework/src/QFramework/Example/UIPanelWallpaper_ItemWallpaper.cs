@@ -185,9 +185,9 @@ namespace QFramework.Example
                 SetActive(ImgPic, false);
                 // The binding is reset to null before hiding, so a language refresh cannot write
                 // text back into a locked cell.
-                mBusinessTexts.Bind(TmpName, null);
+                mBusinessTexts.Bind(TmpName, null, null);
                 ClearAndHideText(TmpName);
-                mBusinessTexts.Bind(TmpTime, null);
+                mBusinessTexts.Bind(TmpTime, null, null);
                 ClearAndHideText(TmpTime);
             }
             else

@@ -184,7 +184,7 @@ namespace TDPet.Client
             }
 
             var currentArrowTipScreen = GetArrowTipScreen();
-            MovePositionRootByScreenDelta(desiredArrowTipScreen - currentArrowTipScreen);
+            MovePositionRootByScreenDelta((Vector2)desiredArrowTipScreen - currentArrowTipScreen);
             // Clamping comes last and may slide the tooltip off the cursor to keep it inside the
             // padded screen.
             ClampTooltipInsideScreen(screenPadding);
