@@ -31,6 +31,10 @@ public class AIRuntimeDriver : MonoBehaviour
 
     public static bool IsShuttingDown => mIsShuttingDown;
 
+    /// <summary>A new play session clears the flag an earlier quit set, so the driver can be created again.</summary>
+    [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.SubsystemRegistration)]
+    private static void ResetForEnterPlayMode() => mIsShuttingDown = false;
+
     public AudioSource VoiceAudioSource => mVoiceAudioSource;
 
     public void Post(Action action)

@@ -63,6 +63,15 @@ namespace UnityEngine
             Coroutines.StepEndOfFrame();
         }
 
+        /// <summary>Unloads the scene: destroys every object (OnDisable, OnDestroy) and drops queued work, so a host or test can start again.</summary>
+        public static void Reset()
+        {
+            Install();
+            foreach (var root in SceneObjects.Roots()) SceneObjects.DestroyNow(root);
+            SceneObjects.FlushDestroyed();
+            while (sPosted.TryDequeue(out _)) { }
+        }
+
         /// <summary>Runs frames about every 16 ms until the time passes, Application.Quit is called or the condition holds.</summary>
         public static bool RunFor(double seconds, Func<bool> until = null)
         {
