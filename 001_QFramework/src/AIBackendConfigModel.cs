@@ -27,7 +27,6 @@ public class AIBackendConfigModel : AbstractModel, ILoadCfg
 
     public AILaunchEnvironmentConfig LaunchEnvironment => mConfig.LaunchEnvironment;
     public AIBackendHttpConfig Http => mConfig.Http;
-    public AIUserProfileConfig User => mConfig.User;
     public AIRealtimeChatConfig RealtimeChat => mConfig.RealtimeChat;
     public AIRealtimeVoiceConfig RealtimeVoice => mConfig.RealtimeVoice;
     public AILocalServiceConfig LocalService => mConfig.LocalService;

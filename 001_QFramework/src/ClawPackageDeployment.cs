@@ -241,81 +241,24 @@ namespace ObviTro.HotUpdate.Bootstrap
         }
 
         /// <summary>
-        /// Reads the checksum list the manifest names, in the layouts ZhaozhaoDesktopManager
-        /// accepts: a "files" array of objects, a "checksums" map, or the root object as the map.
+        /// Reads the checksum list the manifest names, as ZhaozhaoDesktopManager reads it.
         /// </summary>
         private static List<ZhaozhaoChecksumEntry> ReadChecksumEntries(string packageRoot)
         {
-            JObject root;
             var checksumsPath = ResolveInside(packageRoot, ReadManifest(packageRoot).Checksums);
             if (checksumsPath == null || !File.Exists(checksumsPath))
             {
                 throw new InvalidDataException("checksums_missing");
             }
-            try
+            if (!ZhaozhaoDesktopManager.TryReadChecksumEntries(checksumsPath, out var entries, out var error))
             {
-                root = JObject.Parse(File.ReadAllText(checksumsPath, Encoding.UTF8));
-            }
-            catch (JsonException exception)
-            {
-                throw new InvalidDataException("checksums_parse_failed: " + exception.Message);
-            }
-
-            var entries = new List<ZhaozhaoChecksumEntry>();
-            if (root["files"] is JArray files)
-            {
-                foreach (var item in files)
-                {
-                    if (item is JObject file)
-                    {
-                        AddEntry(entries, FirstString(file, "path", "file", "name"), FirstString(file, "sha256", "hash", "checksum"));
-                    }
-                }
-            }
-            if (root["checksums"] is JObject map)
-            {
-                AddEntries(entries, map);
-            }
-            if (entries.Count == 0)
-            {
-                AddEntries(entries, root);
+                throw new InvalidDataException(error);
             }
             if (entries.Count == 0)
             {
                 throw new InvalidDataException("checksums_empty");
             }
             return entries;
-        }
-
-        private static void AddEntries(List<ZhaozhaoChecksumEntry> entries, JObject map)
-        {
-            foreach (var property in map.Properties())
-            {
-                if (property.Value.Type == JTokenType.String)
-                {
-                    AddEntry(entries, property.Name, property.Value.Value<string>());
-                }
-            }
-        }
-
-        private static void AddEntry(List<ZhaozhaoChecksumEntry> entries, string path, string sha256)
-        {
-            if (!string.IsNullOrWhiteSpace(path) && !string.IsNullOrWhiteSpace(sha256))
-            {
-                entries.Add(new ZhaozhaoChecksumEntry { Path = path.Trim(), Sha256 = sha256.Trim() });
-            }
-        }
-
-        private static string FirstString(JObject item, params string[] names)
-        {
-            foreach (var name in names)
-            {
-                if (item[name] is JValue value && value.Type == JTokenType.String)
-                {
-                    return value.Value<string>();
-                }
-            }
-            return string.Empty;
         }
 
         /// <summary>

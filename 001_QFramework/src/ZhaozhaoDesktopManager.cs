@@ -673,7 +673,7 @@ public sealed class ZhaozhaoDesktopManager : IDisposable
         return true;
     }
 
-    private static bool TryReadChecksumEntries(string checksumsPath,
+    internal static bool TryReadChecksumEntries(string checksumsPath,
                                     out System.Collections.Generic.List<ZhaozhaoChecksumEntry> entries,
                                     out string error)
     {

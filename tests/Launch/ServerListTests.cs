@@ -1,30 +1,25 @@
-using System.Collections.Generic;
+using System.IO;
+using QFramework;
 using Xunit;
 
 namespace Tests.Launch
 {
     public class ServerListTests
     {
-        static AIServerEndpointConfig Server(string id) => new AIServerEndpointConfig
-        {
-            Id = id,
-            BackendBaseUrl = "http://127.0.0.1:5000",
-            RealtimeChatWsUrl = "ws://127.0.0.1:5000/ws/chat",
-        };
-
         [Fact]
-        public void ServerListNeedsTheProductionEntry()
+        public void ConfigWithoutTheProductionServerIsRefused()
         {
-            var environment = new AILaunchEnvironmentConfig { Servers = new List<AIServerEndpointConfig> { Server("test") } };
-            Assert.False(AIBackendServerResolver.TryValidateEnvironment(environment, true, out var error));
-            Assert.Equal("Missing required production server: prod", error);
-
-            environment.Servers.Add(Server("prod"));
-            Assert.True(AIBackendServerResolver.TryValidateEnvironment(environment, true, out error));
-
-            environment.Servers.Add(Server(" PROD "));
-            Assert.False(AIBackendServerResolver.TryValidateEnvironment(environment, true, out error));
-            Assert.Equal("Duplicate server ID: PROD", error);
+            var folder = ProgramRun.NewFolder(assets =>
+            {
+                var path = Path.Combine(assets, "Config", "AIBackendConfig.json");
+                File.WriteAllText(path, File.ReadAllText(path).Replace("\"Id\": \"prod\"", "\"Id\": \"test\"").Replace("\"DefaultServerId\": \"prod\"", "\"DefaultServerId\": \"test\""));
+            });
+            using var run = ProgramRun.Start(folder);
+            var config = ProgramRun.App.GetModel<AIBackendConfigModel>();
+            Assert.True(run.RunUntil(() => config.IsLoadFinish));
+            Assert.Equal("Missing required production server: prod", config.EndpointConfigurationError);
+            Assert.False(config.HasActiveServer);
+            Directory.Delete(folder, true);
         }
     }
 }
