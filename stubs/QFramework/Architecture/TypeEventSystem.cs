@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
+using Object = UnityEngine.Object;
 
 namespace QFramework
 {
@@ -27,7 +28,9 @@ namespace QFramework
         }
     }
 
-    // One delegate list per event type; sending calls the handlers registered at that moment.
+    // One delegate list per event type; sending calls the handlers registered at that moment. A
+    // handler of a component (a panel whose prefab references are missing here) that throws is
+    // logged, and the other handlers still get the event (DESIGN: UIKit without prefabs).
     public class TypeEventSystem
     {
         private readonly Dictionary<Type, Delegate> mEvents = new Dictionary<Type, Delegate>();
@@ -36,8 +39,13 @@ namespace QFramework
 
         public void Send<T>(T e)
         {
-            if (mEvents.TryGetValue(typeof(T), out var handlers))
-                ((Action<T>)handlers)?.Invoke(e);
+            if (!mEvents.TryGetValue(typeof(T), out var handlers) || handlers == null) return;
+            foreach (Action<T> handler in handlers.GetInvocationList())
+            {
+                if (!(handler.Target is Object)) { handler(e); continue; }
+                try { handler(e); }
+                catch (Exception exception) { Debug.LogException(exception); }
+            }
         }
 
         public IUnRegister Register<T>(Action<T> onEvent)

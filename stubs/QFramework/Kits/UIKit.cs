@@ -1,7 +1,7 @@
 // Stand-in for QFramework's UIKit: opens panels without prefabs. OpenPanel<T> puts component T on a
-// new GameObject named typeof(T).Name under the UIRoot layer of the level, then runs Init (first
-// open only), Open and Show as UIKit does. An exception thrown by the panel's own lifecycle method
-// (references a prefab would have filled stay null) is logged and the panel still counts as open.
+// new GameObject named typeof(T).Name under the UIRoot layer of the level, with the blank widgets
+// of BlankPrefab, then runs Init (first open only), Open and Show as UIKit does. An exception
+// thrown by the panel's own lifecycle method is logged and the panel still counts as open.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -39,7 +39,11 @@ namespace QFramework
                 var root = UIRoot.Instance;
                 var go = new GameObject(typeof(T).Name) { layer = root.gameObject.layer };
                 root.SetLevelOfPanel(canvasLevel, go.transform);
+                // Built inactive, as an instantiated prefab is complete before its Awake.
+                go.SetActive(false);
                 panel = go.AddComponent<T>();
+                BlankPrefab.Fill(panel);
+                go.SetActive(true);
                 Table.mPanels.Add(panel);
                 Guard(panel, () => panel.Init(uiData));
             }

@@ -1,0 +1,20 @@
+// Plain stand-in of the program's server: entry point. Usage: dotnet run --project stubs/Backend -- --urls http://127.0.0.1:5100
+using System;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.Hosting;
+
+namespace Backend
+{
+    public static class Program
+    {
+        public static void Main(string[] args)
+        {
+            string url = "http://127.0.0.1:5100";
+            for (int i = 0; i + 1 < args.Length; i++)
+                if (args[i] == "--urls") url = args[i + 1];
+            var app = BackendServer.Start(url);
+            Console.WriteLine("[backend] listening on " + url);
+            app.WaitForShutdown();
+        }
+    }
+}
