@@ -27,8 +27,12 @@ public static class Program
         return 0;
     }
 
-    /// <summary>Unity's start: the load methods before the scene, the entry scene, then the ones after it.</summary>
-    public static GameObject Start(Assembly game)
+    /// <summary>
+    /// Unity's start: the load methods before the scene, the entry scene "SceneEntry", then the ones after it. With
+    /// openEntryScene false the first scene is an empty one, as a bootstrap's, and the entry scene opens when
+    /// HotUpdateEntry loads it from its bundle; null is returned then.
+    /// </summary>
+    public static GameObject Start(Assembly game, bool openEntryScene = true)
     {
         var methods = game.GetTypes()
             .SelectMany(t => t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
@@ -47,7 +51,16 @@ public static class Program
         Call(RuntimeInitializeLoadType.AfterAssembliesLoaded);
         Call(RuntimeInitializeLoadType.BeforeSplashScreen);
         Call(RuntimeInitializeLoadType.BeforeSceneLoad);
-        // The entry scene: the pet camera, the scene controller with its anchor nodes, then GameEntry.
+        GameObject entry = null;
+        UnityEngine.SceneManagement.SceneManager.SetSceneContent("SceneEntry", () => entry = BuildEntryScene());
+        if (openEntryScene) UnityEngine.SceneManagement.SceneManager.OpenFirstScene("SceneEntry");
+        Call(RuntimeInitializeLoadType.AfterSceneLoad);
+        return entry;
+    }
+
+    /// <summary>The entry scene: the pet camera, the scene controller with its anchor nodes, then GameEntry.</summary>
+    static GameObject BuildEntryScene()
+    {
         var camera = new GameObject("Main Camera") { tag = "MainCamera" };
         camera.AddComponent<Camera>().orthographic = true;
         var nodes = new GameObject("SceneController");
@@ -61,11 +74,11 @@ public static class Program
         scene.NodeOrigin = Node("NodeOrigin");
         scene.PetNode = Node("PetNode");
         scene.PetPos_Init = Node("PetPos_Init");
+        scene.PetPos_Init.SetParent(scene.PetNode, false); // the pet model moves with the dragged pet node
         scene.ScreenUIPos = Node("ScreenUIPos");
         scene.UIPos_Init = Node("UIPos_Init");
         var entry = new GameObject("GameEntry");
         entry.AddComponent<QFramework.Example.GameEntry>();
-        Call(RuntimeInitializeLoadType.AfterSceneLoad);
         return entry;
     }
 }

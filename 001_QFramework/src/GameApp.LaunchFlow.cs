@@ -166,8 +166,8 @@ public class BootLaunchState : LaunchStateBase
     }
 
     /// <summary>
-    /// Boot, EnvCheck, ServerConnect and CodeHotUpdatePrepare only publish progress and move
-    /// straight on to the next stage.
+    /// Boot, EnvCheck and ServerConnect only publish progress and move straight on to the next
+    /// stage.
     /// </summary>
     protected override void OnEnter()
     {
@@ -282,7 +282,7 @@ public class CodeHotUpdatePrepareLaunchState : LaunchStateBase
         Enter(LaunchState.CodeHotUpdatePrepare, 0.75f, "[Launch] Code hot update completed");
         // Goes to AccountCheck, not HotUpdatePrepare; resource warmup runs only after a login
         // succeeds.
-        Next(LaunchState.AccountCheck);
+        Architecture<GameApp>.Interface.GetSystem<OfficialWebHotUpdateSystem>().Run(() => Next(LaunchState.AccountCheck), Fail);
     }
 }
 

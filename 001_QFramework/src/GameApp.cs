@@ -109,6 +109,7 @@ public class GameApp : Architecture<GameApp>
 
 
 
+        RegisterSystem<OfficialWebHotUpdateSystem>(new OfficialWebHotUpdateSystem());
         RegisterSystem<LaunchFlowSystem>(new LaunchFlowSystem());
         RegisterSystem<SteamFacadeSystem>(new SteamFacadeSystem());
         RegisterSystem<AccountSessionSystem>(new AccountSessionSystem());

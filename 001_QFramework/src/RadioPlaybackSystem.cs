@@ -625,11 +625,12 @@ public sealed class RadioPlaybackSystem : AbstractSystem
         mCountryRadioName = radio?.RadioName ?? string.Empty;
         CountryRadioRegion = radio?.RadioRegion;
         mCountryBgm.Clear();
+        if (radio?.FallbackResourceIds != null) mCountryBgm.AddRange(radio.FallbackResourceIds);
 
         // 优先保留相同资源 id；否则保留相同直播条目；两者都不存在时停止，不跳到其他背景音乐。
         var restored = oldBgm != null ? mCountryBgm.IndexOf(oldBgm) : -1;
         // A BGM's restored position is offset past the stations, keeping the combined index
-        // layout. mCountryBgm was cleared just above, so at this point IndexOf finds nothing.
+        // layout.
         if (restored >= 0) restored += mCountryStations.Count;
         else if (oldStation != null && oldBgm == null)
             restored = mCountryStations.FindIndex(s => s.StationId == oldStation.StationId && s.StreamUrl == oldStation.StreamUrl);

@@ -28,6 +28,8 @@ namespace Backend
             });
             builder.Logging.ClearProviders();
             string[] urls = url.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+            // Language packs are fetched over https only, so an https listener on a free loopback port is added when none is given.
+            if (!urls.Any(u => u.StartsWith("https:", StringComparison.OrdinalIgnoreCase))) urls = urls.Append("https://127.0.0.1:0").ToArray();
             builder.WebHost.UseUrls(urls);
             if (urls.Any(u => u.StartsWith("https:", StringComparison.OrdinalIgnoreCase)))
             {
@@ -55,8 +57,10 @@ namespace Backend
             Travel.Map(app, store);
             Credits.Map(app, store);
             Tarot.Map(app, store);
+            CloudMemory.Map(app, store);
             Voice.Map(app, store);
             Media.Map(app, store);
+            Shop.Map(app, store);
             TestEndpoints.Map(app, store);
             app.Map("/ws/chat", (HttpContext ctx) => store.Hub.RunAsync(ctx));
 

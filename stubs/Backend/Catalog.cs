@@ -1,4 +1,4 @@
-// Plain stand-in of the program's server: the fixed catalog (items, wallpapers, skills, products, travel world, weather
+// Plain stand-in of the program's server: the fixed catalog (items, wallpapers, skills, shop goods, products, travel world, weather
 // cities) and the business texts (zh-CN / en) that the language packs are built from.
 using System.Collections.Generic;
 using System.Linq;
@@ -36,7 +36,13 @@ namespace Backend
     public sealed class SkillDef
     {
         public string Id, NameId, DescriptionId;
-        public int Days;
+        public int Days, Slot;
+    }
+
+    public sealed class ShopGoodsDef
+    {
+        public string Id, GoodsType, RefId, NameId, DescriptionId, Rarity, Currency = "gold";
+        public int Amount = 1, Price, Limit;
     }
 
     public sealed class ProductDef
@@ -87,8 +93,18 @@ namespace Backend
 
         public static readonly SkillDef[] Skills =
         {
-            new SkillDef { Id = "memo", NameId = Texts.Add("skill.memo.name", "备忘录", "Memo"), DescriptionId = Texts.Add("skill.memo.desc", "用聊天记录和提醒事项。", "Keep notes and reminders by chatting."), Days = 0 },
-            new SkillDef { Id = "horoscope", NameId = Texts.Add("skill.horoscope.name", "星座运势", "Horoscope"), DescriptionId = Texts.Add("skill.horoscope.desc", "每天聊聊星座运势。", "Chat about your daily horoscope."), Days = 7 },
+            // A new account gets each skill on trial for Days days, equipped in the chat slot the client ties to it.
+            new SkillDef { Id = "stock_advice", NameId = Texts.Add("skill.stock_advice.name", "论筹", "Stock Advice"), DescriptionId = Texts.Add("skill.stock_advice.desc", "聊聊市场和投资想法。", "Talk through market and investment ideas."), Days = 7, Slot = 0 },
+            new SkillDef { Id = "horoscope", NameId = Texts.Add("skill.horoscope.name", "星座运势", "Horoscope"), DescriptionId = Texts.Add("skill.horoscope.desc", "每天聊聊星座运势。", "Chat about your daily horoscope."), Days = 7, Slot = 1 },
+        };
+
+        public const string ShopCatalogVersion = "shop-1";
+
+        public static readonly ShopGoodsDef[] ShopGoods =
+        {
+            new ShopGoodsDef { Id = "goods_matcha_cookie", GoodsType = "item", RefId = "food_matcha_cookie", NameId = "item.food_matcha_cookie.name", DescriptionId = "item.food_matcha_cookie.desc", Rarity = "common", Price = 40 },
+            new ShopGoodsDef { Id = "goods_wp_snow_cabin", GoodsType = "wallpaper", RefId = "wp_snow_cabin", NameId = "wallpaper.wp_snow_cabin.name", DescriptionId = "wallpaper.wp_snow_cabin.desc", Rarity = "epic", Price = 300, Limit = 1 },
+            new ShopGoodsDef { Id = "goods_stock_advice_30d", GoodsType = "skill", RefId = "stock_advice", NameId = Texts.Add("goods.stock_advice_30d.name", "论筹 30 天", "Stock Advice, 30 days"), DescriptionId = "skill.stock_advice.desc", Rarity = "rare", Amount = 30, Price = 200 },
         };
 
         public static readonly ProductDef[] Products =
@@ -141,6 +157,8 @@ namespace Backend
         public static ItemDef FindItem(string id) => Items.FirstOrDefault(i => i.Id == id);
         public static WallpaperDef FindWallpaper(string id) => Wallpapers.FirstOrDefault(w => w.Id == id);
         public static ProductDef FindProduct(string id) => Products.FirstOrDefault(p => p.Id == id);
+        public static SkillDef FindSkill(string id) => Skills.FirstOrDefault(k => k.Id == id);
+        public static ShopGoodsDef FindGoods(string id) => ShopGoods.FirstOrDefault(g => g.Id == id);
         public static CityDef FindCity(string id) => Cities.FirstOrDefault(c => c.Id == id);
         public static CountryDef FindCountry(string id) => Countries.FirstOrDefault(c => c.Id == id);
         public static CountryDef CountryOf(CityDef city) => FindCountry(city.CountryId);

@@ -1,6 +1,6 @@
 // Plain stand-in of the program's server: chat replies and pet bubble lines. There is no language model here, so a reply
-// is built from the user's own text: it quotes the text and answers what can be answered from it (greetings, the time
-// and date, the weather, simple arithmetic, where the pet is, a memo it prepared).
+// is built from the user's own text, in the pet's reply language: it quotes the text and answers what can be answered
+// from it (greetings, the time and date, the weather, simple arithmetic, where the pet is, a memo it prepared).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -16,7 +16,10 @@ namespace Backend
         public static string Compose(Account user, string text, string sticker, MemoConfirmation memo)
         {
             text = (text ?? string.Empty).Trim();
-            bool zh = text.Length == 0 ? user.State.ContentLocale != "en" : IsChinese(text);
+            // The pet answers in its reply language (POST /tts/voice-config: 1 Chinese, 2 English); in another one it
+            // follows the user's text.
+            bool zh = user.State.OutputLanguage == 1 || user.State.OutputLanguage != 2
+                && (text.Length == 0 ? user.State.ContentLocale != "en" : IsChinese(text));
             if (text.Length == 0)
                 return zh ? "收到你的表情啦，我也回你一个！" : "Got your sticker — here is one back!";
             string quote = text.Length > 40 ? text.Substring(0, 40) + "…" : text;

@@ -1,7 +1,7 @@
 // Plain stand-in of the program's server: credits (catalog, balance, subscription), quotes and orders. Orders are created
 // unpaid with an action URL pointing at the stand-in and stay unpaid unless a test marks them paid; they can be cancelled
 // and expire. Paid orders credit the balance or start the membership and push asset.credits_changed and
-// payment.order_changed on the chat socket.
+// payment.order_changed (a membership also asset.subscription_changed and asset.benefit_changed) on the chat socket.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -19,6 +19,14 @@ namespace Backend
 
         public static bool MembershipActive(Account user) =>
             user.State.MembershipEndsAt.HasValue && user.State.MembershipEndsAt.Value > Time.Now;
+
+        // The benefits a running membership gives (bootstrap activeBenefits, asset.benefit_changed).
+        public static JArray ActiveBenefits(Account user) => !MembershipActive(user) ? new JArray() : new JArray(new JObject
+        {
+            ["benefitType"] = "membership_" + user.State.MembershipTierId,
+            ["expiresAt"] = Time.Iso(user.State.MembershipEndsAt.Value),
+            ["sourceId"] = user.State.MembershipProductId
+        });
 
         static IResult Error(int status, string errorCode, string message, JObject extra = null)
         {
@@ -217,7 +225,15 @@ namespace Backend
             order.CreditsVersion = ++user.State.CreditsVersion;
             Store.Log("order " + order.Id + " paid; " + product.Points + " points credited to " + user.Id);
             Changed(store, user, "asset.credits_changed", user.Id, user.State.CreditsVersion);
-            if (order.SubscriptionVersion.HasValue) Changed(store, user, "asset.subscription_changed", user.Id, order.SubscriptionVersion.Value);
+            if (order.SubscriptionVersion.HasValue)
+            {
+                Changed(store, user, "asset.subscription_changed", user.Id, order.SubscriptionVersion.Value);
+                store.Hub.Push(user, "asset.benefit_changed", new JObject
+                {
+                    ["seq"] = order.SubscriptionVersion.Value, ["reason"] = "membership_purchased",
+                    ["activeBenefits"] = ActiveBenefits(user), ["changedAt"] = Time.Iso(now)
+                });
+            }
             Changed(store, user, "payment.order_changed", order.Id, order.Version);
             return null;
         }

@@ -31,7 +31,11 @@ namespace Backend
             GrantItem(store, account, "tool_camera", 1, "signup", false);
             GrantItem(store, account, "charm_clover", 1, "signup", false);
             foreach (var wp in Catalog.Wallpapers.Where(w => w.Default)) UnlockWallpaper(store, account, wp.Id, "signup", false);
-            s.CurrentWallpaperId = Catalog.Wallpapers[0].Id;
+            foreach (var skill in Catalog.Skills)
+            {
+                GrantSkill(account, skill.Id, skill.Days);
+                s.SkillSlots[skill.Slot] = skill.Id;
+            }
             s.Credits.Add(new CreditsGroup { GroupId = "grp_signup", SourceType = "signup", Label = "注册赠送", Remaining = 100 });
             Mails.Deliver(store, account, "欢迎来到这里", "你好呀！这是小宠物为你准备的见面礼，记得领取附件哦。", "小宠物",
                 new List<MailAttachment>
@@ -87,6 +91,20 @@ namespace Backend
                 });
         }
 
+        // Grants a skill for some days, or extends it from its current expiry while it is still running.
+        public static JObject GrantSkill(Account account, string skillId, int days)
+        {
+            var now = Time.Now;
+            bool extension = account.State.Skills.TryGetValue(skillId, out var expires) && expires > now;
+            expires = (extension ? expires : now).AddDays(days);
+            account.State.Skills[skillId] = expires;
+            return new JObject
+            {
+                ["skillId"] = skillId, ["grantStatus"] = extension ? "extended" : "granted", ["durationDays"] = days,
+                ["expiresAt"] = Time.Iso(expires), ["remainingSeconds"] = (long)(expires - now).TotalSeconds, ["isExtension"] = extension
+            };
+        }
+
         public static void AddAffinity(Store store, Account account, int exp)
         {
             var s = account.State;
@@ -125,7 +143,6 @@ namespace Backend
                 var s = user.State;
                 var now = Time.Now;
                 var travel = Travel.Evaluate(store, user);
-                bool member = Credits.MembershipActive(user);
                 return Reply.Ok(new JObject
                 {
                     ["configVersion"] = "standin-1",
@@ -151,12 +168,7 @@ namespace Backend
                         ["planId"] = string.Empty, ["displayName"] = string.Empty, ["dailyStamina"] = 0, ["dailyGold"] = 0,
                         ["icon"] = null
                     },
-                    ["activeBenefits"] = !member ? new JArray() : new JArray(new JObject
-                    {
-                        ["benefitType"] = "membership_" + s.MembershipTierId,
-                        ["expiresAt"] = Time.Iso(s.MembershipEndsAt.Value),
-                        ["sourceId"] = s.MembershipProductId
-                    }),
+                    ["activeBenefits"] = Credits.ActiveBenefits(user),
                     ["travelRewardNotices"] = new JObject { ["hasUnshownRewards"] = s.UnshownRewards.Count > 0 },
                     ["travelPendingEvents"] = new JObject
                     {
@@ -324,21 +336,22 @@ namespace Backend
             app.MapGet("/game/skills", (HttpContext ctx) => Auth.WithUser(store, ctx, user =>
             {
                 var now = Time.Now;
+                var owned = user.State.Skills;
                 var skills = new JArray();
-                foreach (var def in Catalog.Skills)
+                foreach (var pair in owned)
                 {
-                    DateTimeOffset? expires = def.Days > 0 ? user.CreatedAt.AddDays(def.Days) : (DateTimeOffset?)null;
-                    bool expired = expires.HasValue && expires.Value <= now;
+                    var def = Catalog.FindSkill(pair.Key);
+                    int slot = Array.IndexOf(user.State.SkillSlots, pair.Key);
                     skills.Add(new JObject
                     {
                         ["skillId"] = def.Id,
                         ["name"] = L(user, def.NameId),
                         ["description"] = L(user, def.DescriptionId),
                         ["image"] = Media.Image(Req.BaseUrl(ctx), "skill_" + def.Id),
-                        ["expiresAt"] = expires.HasValue ? Time.Iso(expires.Value) : string.Empty,
+                        ["expiresAt"] = Time.Iso(pair.Value),
                         ["activatedAt"] = Time.Iso(user.CreatedAt),
-                        ["remainingSeconds"] = expires.HasValue ? Math.Max(0, (long)(expires.Value - now).TotalSeconds) : 0,
-                        ["equippedSlot"] = def.Id == "memo" ? 0 : (int?)null
+                        ["remainingSeconds"] = Math.Max(0, (long)(pair.Value - now).TotalSeconds),
+                        ["equippedSlot"] = slot >= 0 ? slot : (int?)null
                     });
                 }
                 return Reply.Ok(new JObject
@@ -346,9 +359,10 @@ namespace Backend
                     ["serverTime"] = Time.Ms(now),
                     ["version"] = 1,
                     ["skills"] = skills,
-                    ["slots"] = new JArray(
-                        new JObject { ["slotIndex"] = 0, ["skillId"] = "memo", ["expired"] = false },
-                        new JObject { ["slotIndex"] = 1, ["skillId"] = null, ["expired"] = false })
+                    ["slots"] = new JArray(user.State.SkillSlots.Select((id, i) => new JObject
+                    {
+                        ["slotIndex"] = i, ["skillId"] = id, ["expired"] = id != null && owned.TryGetValue(id, out var until) && until <= now
+                    }))
                 });
             }));
 
@@ -406,7 +420,7 @@ namespace Backend
                     return Reply.Ok(ContentLocale(user));
                 });
             }
-            app.MapMethods("/game/user/contentLocale", new[] { "PATCH", "POST" }, (Delegate)SetLocale);
+            app.MapMethods("/game/user/contentLocale", new[] { "PATCH" }, (Delegate)SetLocale);
 
             app.MapGet("/game/localization/manifest", (HttpContext ctx) => Reply.Ok(Manifest(ctx)));
             app.MapGet("/game/localization/packs/{locale}.json", (string locale) =>
@@ -552,7 +566,7 @@ namespace Backend
         static JObject Manifest(HttpContext ctx)
         {
             // Packs are listed with https URLs, as the client accepts no other scheme: the stand-in's own https address
-            // when it listens on one, else https on the host the request came to.
+            // (BackendServer adds one), else https on the host the request came to.
             var addresses = ctx.RequestServices.GetService<IServer>()?.Features.Get<IServerAddressesFeature>()?.Addresses;
             string https = addresses?.FirstOrDefault(a => a.StartsWith("https://", StringComparison.OrdinalIgnoreCase));
             string host = https != null ? new Uri(https).Authority : ctx.Request.Host.Value;

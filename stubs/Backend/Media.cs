@@ -4,6 +4,7 @@ using System;
 using System.Collections.Concurrent;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
 using System.Text;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
@@ -20,6 +21,8 @@ namespace Backend
         {
             app.MapGet("/media/img/{name}.png", (string name, int? size) =>
             {
+                lock (store.Gate)
+                    if (store.MissingMedia.Any(prefix => name.StartsWith(prefix, StringComparison.Ordinal))) return Results.NotFound();
                 int side = Math.Clamp(size ?? 96, 8, 512);
                 return Results.Bytes(Png(name, side, side), "image/png");
             });

@@ -102,12 +102,15 @@ namespace Backend
         readonly Store mStore;
         readonly Dictionary<string, List<SocketConnection>> mByAccount = new Dictionary<string, List<SocketConnection>>();
         static readonly string[] Modes = { "daily", "play", "dnd" };
+        // Observation snapshots received per account, oldest first (what the analysis would get).
+        readonly Dictionary<string, List<JObject>> mSnapshots = new Dictionary<string, List<JObject>>();
 
         public ChatHub(Store store) { mStore = store; }
 
         // Call under store.Gate.
         public bool IsConnected(Account user) => mByAccount.TryGetValue(user.Id, out var list) && list.Count > 0;
         public int Count(Account user) => mByAccount.TryGetValue(user.Id, out var list) ? list.Count : 0;
+        public JArray Snapshots(Account user) => new JArray(mSnapshots.TryGetValue(user.Id, out var list) ? list : new List<JObject>());
 
         public static string Envelope(string type, JObject data) =>
             new JObject { ["type"] = type, ["msgid"] = "srv_" + Guid.NewGuid().ToString("N"), ["data"] = data ?? new JObject() }.ToString(Formatting.None);
@@ -226,11 +229,21 @@ namespace Backend
                     Store.Log("chat socket " + conn.Id + " handoff acknowledged " + (string)msg["request_id"]);
                     break;
                 case "observation.snapshot":
-                    Send(conn, "observation.snapshot.accepted", new JObject
+                    var state = msg["game_state"] as JObject ?? new JObject();
+                    var shot = state["screenshot"] as JObject;
+                    var seen = new JObject
                     {
                         ["request_id"] = (string)msg["request_id"],
-                        ["accepted"] = true,
-                        ["event_count"] = (msg["events"] as JArray)?.Count ?? 0
+                        ["detected"] = state["detected"]?.Type == JTokenType.Boolean && (bool)state["detected"],
+                        ["client_type"] = (string)state["client_type"],
+                        ["event_count"] = (msg["events"] as JArray)?.Count ?? 0,
+                        ["screenshot_bytes"] = shot == null ? 0 : ((string)shot["data"] ?? "").Length / 4 * 3
+                    };
+                    if (!mSnapshots.TryGetValue(user.Id, out var snapshots)) mSnapshots[user.Id] = snapshots = new List<JObject>();
+                    snapshots.Add(seen);
+                    Send(conn, "observation.snapshot.accepted", new JObject
+                    {
+                        ["request_id"] = seen["request_id"], ["accepted"] = true, ["event_count"] = seen["event_count"]
                     });
                     break;
                 default:
@@ -277,19 +290,38 @@ namespace Backend
             }
         }
 
-        // The reply to a chat text: chat.llm_partial segments, then chat.llm_response with the whole reply.
+        // The reply to a chat text: chat.llm_partial segments, then chat.llm_response with the whole reply. While the user's
+        // spoken replies are on (PUT /auth/preferences/voice) each segment is also voiced: chat.tts start, then per segment
+        // its sentence_start and its PCM16 as a binary frame, and stop before the final response.
         void Answer(SocketConnection conn, string text, string sticker, string requestId, string skillId)
         {
             var user = conn.Account;
             var memo = Memos.FromChat(mStore, user, text, requestId, skillId);
             string reply = Chat.Compose(user, text, sticker, memo);
             var segments = Chat.Split(reply);
+            bool voiced = user.State.TtsEnabled;
+            const int rate = 16000;
+            var tts = new Func<string, JObject>(state => new JObject
+            {
+                ["type"] = "chat.tts", ["state"] = state, ["session_id"] = conn.Id, ["request_id"] = requestId, ["skill_id"] = skillId,
+                ["scene"] = "chat", ["audio_format"] = "pcm16", ["sample_rate"] = rate, ["channels"] = 1
+            });
+            if (voiced) Send(conn, "chat.tts", tts("start"));
             for (int i = 0; i < segments.Count; i++)
+            {
                 Send(conn, "chat.llm_partial", new JObject
                 {
                     ["type"] = "chat.llm_partial", ["content"] = segments[i], ["request_id"] = requestId,
                     ["skill_id"] = skillId, ["segment_index"] = i
                 });
+                if (!voiced) continue;
+                var sentence = tts("sentence_start");
+                sentence["text"] = segments[i];
+                sentence["segment_index"] = i;
+                Send(conn, "chat.tts", sentence);
+                conn.SendBinary(Media.Pcm(segments[i], rate, Math.Clamp(segments[i].Length * 0.08, 0.3, 2.0)));
+            }
+            if (voiced) Send(conn, "chat.tts", tts("stop"));
             Send(conn, "chat.llm_response", new JObject
             {
                 ["type"] = "chat.llm_response", ["content"] = reply, ["request_id"] = requestId,

@@ -253,7 +253,15 @@ namespace Backend
         public readonly List<JObject> UnshownRewards = new List<JObject>();
         public readonly List<TravelEvent> TravelEvents = new List<TravelEvent>();
         public readonly Dictionary<string, string> Equipment = new Dictionary<string, string>();
+        public string TravelPhaseKey;
+        public readonly HashSet<string> PinnedSpots = new HashSet<string>();
+        public readonly List<MemoryEntry> CloudMemories = new List<MemoryEntry>();
         public readonly List<string> Feedback = new List<string>();
+        // Owned skills (id -> expiry) and the two chat skill slots; shop purchases per goods and replies per requestId.
+        public readonly Dictionary<string, DateTimeOffset> Skills = new Dictionary<string, DateTimeOffset>();
+        public readonly string[] SkillSlots = new string[2];
+        public readonly Dictionary<string, int> ShopPurchases = new Dictionary<string, int>();
+        public readonly Dictionary<string, JObject> ShopRequests = new Dictionary<string, JObject>();
     }
 
     public sealed class Store
@@ -268,6 +276,8 @@ namespace Backend
         public readonly Dictionary<string, Quote> Quotes = new Dictionary<string, Quote>();
         public readonly Dictionary<string, TarotLaunch> Tarot = new Dictionary<string, TarotLaunch>();
         public readonly Dictionary<string, VoiceSession> Voice = new Dictionary<string, VoiceSession>();
+        // Name prefixes of generated images that the media host answers 404 for (a test's missing CDN files).
+        public readonly HashSet<string> MissingMedia = new HashSet<string>();
         public readonly ChatHub Hub;
 
         public Store(BackendOptions options)

@@ -1,5 +1,6 @@
 // Plain stand-in of the program's server: test-only endpoints under /__test (read verification codes, expire access
-// tokens, mark orders paid, deliver mail, push socket messages, drop sockets, trigger travel events, finish tarot logins).
+// tokens, mark orders paid, deliver mail, grant items, push socket messages, drop sockets, trigger travel events, finish tarot logins,
+// take generated images off the media host).
 // An account is named by ?account= with its uuid, e-mail or phone.
 using System;
 using System.Collections.Generic;
@@ -93,6 +94,22 @@ namespace Backend
                 });
             });
 
+            app.MapGet("/__test/observation", (HttpContext ctx) => WithAccount(store, ctx, user =>
+                Reply.Ok(new JObject { ["snapshots"] = store.Hub.Snapshots(user) })));
+
+            app.MapPost("/__test/grant", async (HttpContext ctx) =>
+            {
+                var body = await Req.Body(ctx);
+                return WithAccount(store, ctx, user =>
+                {
+                    string itemId = Req.Str(body, "itemId");
+                    int quantity = body["quantity"]?.Type == JTokenType.Integer ? (int)body["quantity"] : 1;
+                    if (Catalog.FindItem(itemId) == null || quantity <= 0) return Reply.BadRequest("unknown item " + itemId);
+                    Game.GrantItem(store, user, itemId, quantity, Req.Str(body, "source") ?? "test");
+                    return Reply.Ok(new JObject { ["itemId"] = itemId, ["quantity"] = user.State.Inventory[itemId].Quantity });
+                });
+            });
+
             app.MapPost("/__test/affinity", async (HttpContext ctx) =>
             {
                 var body = await Req.Body(ctx);
@@ -106,6 +123,14 @@ namespace Backend
 
             app.MapPost("/__test/sockets/drop", (HttpContext ctx) => WithAccount(store, ctx, user =>
                 Reply.Ok(new JObject { ["dropped"] = store.Hub.Drop(user) })));
+
+            app.MapPost("/__test/media/missing", async (HttpContext ctx) =>
+            {
+                string prefix = Req.Str(await Req.Body(ctx), "prefix") ?? string.Empty;
+                lock (store.Gate) store.MissingMedia.Add(prefix);
+                Store.Log("test: images named " + prefix + "* are missing from the media host");
+                return Reply.Ok(new JObject { ["prefix"] = prefix });
+            });
 
             app.MapGet("/__test/sockets", (HttpContext ctx) => WithAccount(store, ctx, user =>
                 Reply.Ok(new JObject { ["count"] = store.Hub.Count(user) })));

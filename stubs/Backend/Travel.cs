@@ -1,6 +1,6 @@
 // Plain stand-in of the program's server: the pet's journeys. A journey is worked out from the account's age (three days
 // away, one day home, the city picked from the user id and the journey number); from that come the travel pages,
-// letters, footprints, tips, radio, journey rewards, travel events and travel equipment.
+// letters, footprints, tips, the map and the archive, radio, journey rewards, travel phases and events, and travel equipment.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -76,6 +76,20 @@ namespace Backend
             int completed = d >= TravelDays ? (d - TravelDays) / CycleDays + 1 : 0;
             while (user.State.RewardedRuns < completed) Complete(store, user, user.State.RewardedRuns++);
             if (!snap.Traveling) user.State.TravelEvents.Clear();
+            else if (user.State.TravelPhaseKey != snap.RunId + "|" + snap.Day)
+            {
+                // The pet moved on to today's spot since the last look.
+                user.State.TravelPhaseKey = snap.RunId + "|" + snap.Day;
+                var spots = snap.City.Spots;
+                store.Hub.Push(user, "travel.phase", new JObject
+                {
+                    ["runId"] = snap.RunId, ["phase"] = "at_spot",
+                    ["previousSpotId"] = day > 0 ? spots[(day - 1) % spots.Length].Id : string.Empty,
+                    ["currentSpotId"] = snap.Spot.Id,
+                    ["nextSpotId"] = day + 1 < TravelDays ? spots[(day + 1) % spots.Length].Id : string.Empty,
+                    ["timestamp"] = Time.Iso(now)
+                });
+            }
             return snap;
         }
 
@@ -343,21 +357,12 @@ namespace Backend
 
             app.MapGet("/game/travel/tips", (HttpContext ctx) => Auth.WithUser(store, ctx, user =>
             {
-                var q = ctx.Request.Query;
-                int? month = null;
-                if (q.ContainsKey("month"))
-                {
-                    if (!int.TryParse(q["month"], out int m) || m < 1 || m > 12) return Reply.BadRequest("month 必须在 1 到 12 之间");
-                    month = m;
-                }
-                string countryId = q.ContainsKey("countryId") ? q["countryId"].ToString() : null;
-                string cityId = q.ContainsKey("cityId") ? q["cityId"].ToString() : null;
-                if (cityId != null && countryId == null) return Reply.BadRequest("cityId 需要同时提供 countryId");
+                var bad = CityFilter(ctx, out var filter);
+                if (bad != null) return bad;
                 var visited = new HashSet<string>(History(user, Evaluate(store, user)).Select(v => v.City.Id));
                 string b = Req.BaseUrl(ctx);
                 var items = Catalog.Cities
-                    .Where(c => (countryId == null || c.CountryId == countryId) && (cityId == null || c.Id == cityId)
-                        && (!month.HasValue || c.Months.Contains(month.Value)))
+                    .Where(filter)
                     .OrderByDescending(c => user.State.PinnedCities.Contains(c.Id))
                     .Select(c => new JObject
                     {
@@ -376,21 +381,7 @@ namespace Backend
                         ["isUnlocked"] = visited.Contains(c.Id),
                         ["isPinned"] = user.State.PinnedCities.Contains(c.Id)
                     });
-                return Reply.Ok(new JObject
-                {
-                    ["countries"] = new JArray(Catalog.Countries.Select(country => new JObject
-                    {
-                        ["countryNameId"] = country.NameId,
-                        ["countryId"] = country.Id,
-                        ["countryName"] = Game.L(user, country.NameId),
-                        ["cities"] = new JArray(country.Cities.Select(c => new JObject
-                        {
-                            ["cityNameId"] = c.NameId, ["provinceNameId"] = c.ProvinceNameId, ["cityId"] = c.Id,
-                            ["cityName"] = Game.L(user, c.NameId), ["provinceName"] = Game.L(user, c.ProvinceNameId)
-                        }))
-                    })),
-                    ["items"] = new JArray(items)
-                });
+                return Reply.Ok(new JObject { ["countries"] = Countries(user), ["items"] = new JArray(items) });
             }));
 
             IResult Pin(HttpContext ctx, string cityId, bool pinned) => Auth.WithUser(store, ctx, user =>
@@ -401,6 +392,96 @@ namespace Backend
             });
             app.MapPut("/game/travel/tips/cities/{cityId}/favorite", (HttpContext ctx, string cityId) => Pin(ctx, cityId, true));
             app.MapDelete("/game/travel/tips/cities/{cityId}/favorite", (HttpContext ctx, string cityId) => Pin(ctx, cityId, false));
+
+            // The map of the current journey's city (the last journey's while the pet is home): its spots, those
+            // visited or opened up by an equipped map, the items the pet carries, and the journey's log.
+            app.MapGet("/game/travel/map/overview", (HttpContext ctx) => Auth.WithUser(store, ctx, user =>
+            {
+                var snap = Evaluate(store, user);
+                var history = History(user, snap);
+                var city = snap.City ?? RunCity(user, snap.RunIndex);
+                bool en = user.State.ContentLocale == "en";
+                string b = Req.BaseUrl(ctx);
+                bool mapOpen = snap.Traveling && user.State.Equipment.ContainsValue("tool_map");
+                var carried = new JArray(user.State.Equipment.Values.Select(Catalog.FindItem).Where(i => i != null)
+                    .Select(i => new JObject { ["itemName"] = Game.L(user, i.NameId), ["itemImage"] = Media.Image(b, "item_" + i.Id) }));
+                var attractions = new JArray(city.Spots.Select((spot, i) =>
+                {
+                    var first = history.FirstOrDefault(v => v.Spot == spot);
+                    return new JObject
+                    {
+                        ["attractionId"] = spot.Id,
+                        ["isUnlocked"] = first != null || mapOpen && i == city.Spots.Length - 1,
+                        ["attractionName"] = Game.L(user, spot.NameId),
+                        ["attractionDescription"] = first != null ? LetterText(user, first).Split('\n')[0] : en ? "Not visited yet" : "还没有去过",
+                        ["attractionThumbnail"] = Media.Image(b, "travel_spot_" + spot.Id),
+                        ["attractionImage"] = new JArray(Media.Image(b, "travel_spot_" + spot.Id, "detail", 192)),
+                        ["spotCoordinates"] = new JObject { ["x"] = Ids.Hash(spot.Id + "|x") % 100 / 100f, ["y"] = Ids.Hash(spot.Id + "|y") % 100 / 100f },
+                        ["availableItems"] = carried.DeepClone()
+                    };
+                }));
+                var country = Catalog.CountryOf(city);
+                return Reply.Ok(new JObject
+                {
+                    ["cityList"] = new JArray(history.Select(v => Game.L(user, v.City.NameId)).Distinct()),
+                    ["currentCity"] = new JObject
+                    {
+                        ["cityName"] = Game.L(user, city.NameId),
+                        ["cityDescription"] = Game.L(user, country.NameId) + " · " + Game.L(user, city.ProvinceNameId),
+                        ["attractionGroup"] = new JArray(new JObject
+                        {
+                            ["groupId"] = city.Id, ["groupName"] = Game.L(user, city.NameId),
+                            ["groupMapImage"] = Media.Image(b, "travel_map_" + city.Id, "map", 192), ["attractions"] = attractions
+                        }),
+                        ["travelLogs"] = new JArray(history.Where(v => v.Run == snap.RunIndex)
+                            .Select(v => new JObject { ["time"] = Date(v.Date), ["content"] = LetterText(user, v).Split('\n')[0] }))
+                    }
+                });
+            }));
+
+            // The archive: every spot of the cities that match the filters, pinned ones first.
+            app.MapGet("/game/travel/archive", (HttpContext ctx) => Auth.WithUser(store, ctx, user =>
+            {
+                var bad = CityFilter(ctx, out var filter);
+                if (bad != null) return bad;
+                var history = History(user, Evaluate(store, user));
+                bool en = user.State.ContentLocale == "en";
+                string b = Req.BaseUrl(ctx);
+                var items = Catalog.Cities.Where(filter).SelectMany(c => c.Spots.Select(spot => (c, spot)))
+                    .OrderByDescending(x => user.State.PinnedSpots.Contains(x.spot.Id))
+                    .Select(x =>
+                    {
+                        var (c, spot) = x;
+                        var country = Catalog.CountryOf(c);
+                        var first = history.FirstOrDefault(v => v.Spot == spot);
+                        string spotName = Game.L(user, spot.NameId), cityName = Game.L(user, c.NameId);
+                        return new JObject
+                        {
+                            ["spotId"] = spot.Id, ["spotNameId"] = spot.NameId, ["spotName"] = spotName,
+                            ["cityId"] = c.Id, ["cityNameId"] = c.NameId, ["cityName"] = cityName,
+                            ["provinceNameId"] = c.ProvinceNameId, ["provinceName"] = Game.L(user, c.ProvinceNameId),
+                            ["countryId"] = country.Id, ["countryNameId"] = country.NameId, ["countryName"] = Game.L(user, country.NameId),
+                            ["image"] = Media.Image(b, "travel_spot_" + spot.Id),
+                            ["title"] = spotName + " · " + cityName,
+                            ["feeling"] = first != null ? LetterText(user, first).Split('\n')[0] : en ? "The pet has not been here yet." : "小宠物还没有来过这里。",
+                            ["detailDescription"] = first != null ? LetterText(user, first) : string.Empty,
+                            ["detailImages"] = new JArray(Media.Image(b, "travel_spot_" + spot.Id, "detail", 192)),
+                            ["recommendedMonths"] = new JArray(c.Months),
+                            ["isUnlocked"] = first != null,
+                            ["isPinned"] = user.State.PinnedSpots.Contains(spot.Id)
+                        };
+                    });
+                return Reply.Ok(new JObject { ["countries"] = Countries(user), ["items"] = new JArray(items) });
+            }));
+
+            IResult PinSpot(HttpContext ctx, string spotId, bool pinned) => Auth.WithUser(store, ctx, user =>
+            {
+                if (!Catalog.Cities.Any(c => c.Spots.Any(s => s.Id == spotId))) return Reply.NotFound("景点不存在");
+                if (pinned) user.State.PinnedSpots.Add(spotId); else user.State.PinnedSpots.Remove(spotId);
+                return Reply.Ok(new JObject { ["spotId"] = spotId, ["isPinned"] = pinned });
+            });
+            app.MapPut("/game/travel/archive/spots/{spotId}/favorite", (HttpContext ctx, string spotId) => PinSpot(ctx, spotId, true));
+            app.MapDelete("/game/travel/archive/spots/{spotId}/favorite", (HttpContext ctx, string spotId) => PinSpot(ctx, spotId, false));
 
             app.MapGet("/game/travel/reward/content", (HttpContext ctx) => Auth.WithUser(store, ctx, user =>
             {
@@ -415,6 +496,37 @@ namespace Backend
                 return Reply.Ok(new JObject { ["serverTime"] = Time.Ms(Time.Now), ["rewards"] = rewards });
             }));
         }
+
+        // The month / countryId / cityId filters of the tips and the archive; an IResult when they are malformed.
+        static IResult CityFilter(HttpContext ctx, out Func<CityDef, bool> filter)
+        {
+            var q = ctx.Request.Query;
+            filter = null;
+            int? month = null;
+            if (q.ContainsKey("month"))
+            {
+                if (!int.TryParse(q["month"], out int m) || m < 1 || m > 12) return Reply.BadRequest("month 必须在 1 到 12 之间");
+                month = m;
+            }
+            string countryId = q.ContainsKey("countryId") ? q["countryId"].ToString() : null;
+            string cityId = q.ContainsKey("cityId") ? q["cityId"].ToString() : null;
+            if (cityId != null && countryId == null) return Reply.BadRequest("cityId 需要同时提供 countryId");
+            filter = c => (countryId == null || c.CountryId == countryId) && (cityId == null || c.Id == cityId)
+                && (!month.HasValue || c.Months.Contains(month.Value));
+            return null;
+        }
+
+        static JArray Countries(Account user) => new JArray(Catalog.Countries.Select(country => new JObject
+        {
+            ["countryNameId"] = country.NameId,
+            ["countryId"] = country.Id,
+            ["countryName"] = Game.L(user, country.NameId),
+            ["cities"] = new JArray(country.Cities.Select(c => new JObject
+            {
+                ["cityNameId"] = c.NameId, ["provinceNameId"] = c.ProvinceNameId, ["cityId"] = c.Id,
+                ["cityName"] = Game.L(user, c.NameId), ["provinceName"] = Game.L(user, c.ProvinceNameId)
+            }))
+        }));
 
         static IResult NotTraveling() =>
             Reply.Fail(409, 409, "小宠物现在没有在旅行", new JObject { ["errorCode"] = "TRAVEL_NOT_ACTIVE" });
@@ -538,16 +650,30 @@ namespace Backend
             }
             user.State.TravelEvents.Remove(ev);
             var effects = (JArray)option["result"]["effects"];
+            var granted = new JArray();
             foreach (JObject effect in effects)
             {
                 string type = (string)effect["effectType"], value = (string)effect["effectValue"];
                 if (type == "item")
                 {
                     var parts = value.Split(':');
-                    Game.GrantItem(store, user, parts[0], int.Parse(parts[1], CultureInfo.InvariantCulture), "travel_event");
+                    int quantity = int.Parse(parts[1], CultureInfo.InvariantCulture);
+                    Game.GrantItem(store, user, parts[0], quantity, "travel_event");
+                    var def = Catalog.FindItem(parts[0]);
+                    if (def != null)
+                        granted.Add(new JObject
+                        {
+                            ["itemId"] = def.Id, ["itemType"] = def.ItemType, ["nameId"] = def.NameId, ["displayName"] = Game.L(user, def.NameId),
+                            ["quantity"] = quantity
+                        });
                 }
                 else if (type == "affinity") Game.AddAffinity(store, user, int.Parse(value, CultureInfo.InvariantCulture));
             }
+            if (granted.Count > 0)
+                store.Hub.Push(user, "asset.items_granted", new JObject
+                {
+                    ["items"] = granted, ["reason"] = "travel_event", ["source"] = "travel_event", ["sourceId"] = eventId
+                });
             store.Hub.Push(user, "travel.notice", new JObject
             {
                 ["noticeType"] = "event_resolved", ["runId"] = ev.RunId, ["message"] = option["result"]["resultText"],

@@ -1,10 +1,18 @@
 // Part of the ResKit stand-in: turns a data file into the asset type asked for. Text, textures,
 // sprites and ScriptableObjects go through the engine stand-in's AssetFiles (as Resources does);
 // audio clips get their real length from the WAV header or the MP3 frames (nothing is decoded
-// or played); a ".prefab" file gives an empty GameObject asset (no prefabs are written); a
-// ".shader" file the shader of that name; other engine object types an instance named after the file.
+// or played); a ".prefab" file gives an empty GameObject asset (no prefabs are written), or, where
+// the file holds JSON, a blank placeholder built from it: {"components": [{"type": full type name,
+// serialized field: value}], "children": [{"name", "components", "children"}], "blankWidgets": true
+// to give the components' null widget references blank children as UIKit's placeholders have}, a
+// field that refers to an asset giving the asset's name (found by the index; an ".asset"
+// ScriptableObject holding JSON is filled the same way); a ".shader" file the shader of that name; other engine object types an
+// instance named after the file.
 using System;
 using System.IO;
+using System.Linq;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using UnityEngine;
 using Object = UnityEngine.Object;
 
@@ -16,20 +24,69 @@ namespace QFramework
         {
             var name = Path.GetFileNameWithoutExtension(file);
             if (typeof(AudioClip).IsAssignableFrom(type)) return ReadAudio(file, name) ?? AssetFiles.Load(file, type);
+            if (type == typeof(AssetBundle)) return AssetBundle.Load(file);
             if (type == typeof(GameObject))
             {
                 var prefab = new GameObject(name);
                 SceneObjects.RemoveRoot(prefab); // an asset, not an object of the scene
+                var text = File.ReadAllText(file);
+                if (text.Trim().Length == 0) return prefab;
+                prefab.mActiveSelf = false; // an asset's components get no messages
+                Build(prefab, JObject.Parse(text));
+                prefab.mActiveSelf = true;
                 return prefab;
             }
             if (typeof(Component).IsAssignableFrom(type)) return null;
             if (type == typeof(Shader)) return Shader.Find(name);
             var asset = AssetFiles.Load(file, type);
+            if (asset is ScriptableObject && file.EndsWith(".asset", StringComparison.OrdinalIgnoreCase) && File.ReadAllText(file).Trim().Length > 0)
+                sFields.Populate(new JsonTextReader(new StringReader(File.ReadAllText(file))), asset);
             if (asset != null || type.IsAbstract || type == typeof(Object)) return asset;
             try { asset = (Object)Activator.CreateInstance(type, true); }
             catch (MissingMethodException) { return null; }
             asset.name = name;
             return asset;
+        }
+
+        static readonly JsonSerializer sFields = JsonSerializer.Create(new JsonSerializerSettings
+        {
+            ContractResolver = SerializedFieldsResolver.Instance, Converters = { new AssetByName() }
+        });
+
+        static void Build(GameObject go, JObject json)
+        {
+            foreach (var item in json["components"] ?? new JArray())
+            {
+                var typeName = (string)item["type"];
+                var type = AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(typeName)).FirstOrDefault(t => t != null)
+                           ?? throw new FormatException("Unknown component type " + typeName);
+                var component = go.AddComponent(type);
+                sFields.Populate(item.CreateReader(), component);
+                if ((bool?)json["blankWidgets"] == true) BlankPrefab.Fill(component);
+            }
+            foreach (var item in json["children"] ?? new JArray())
+            {
+                var child = new GameObject((string)item["name"] ?? "GameObject");
+                child.transform.SetParent(go.transform, false);
+                Build(child, (JObject)item);
+            }
+        }
+
+        // An asset reference written as the asset's name.
+        sealed class AssetByName : JsonConverter
+        {
+            public override bool CanConvert(Type objectType) => typeof(Object).IsAssignableFrom(objectType);
+
+            public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
+            {
+                var assetName = reader.Value as string;
+                if (string.IsNullOrEmpty(assetName)) return null;
+                var data = AssetBundleSettings.AssetBundleConfigFile.Find(assetName, null, objectType)
+                           ?? throw new FormatException("Missing asset " + assetName);
+                return Read(data.FilePath, objectType);
+            }
+
+            public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer) => throw new NotSupportedException();
         }
 
         static AudioClip ReadAudio(string file, string name)

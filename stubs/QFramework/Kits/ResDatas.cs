@@ -4,7 +4,8 @@
 // hold it are its file name with the extension folded in, lower case ("AIBackendConfig.json" ->
 // "aibackendconfig_json", as the program's QAssetBundle names are made), and the folders it lies in.
 // LoadFromFile reads an index written as JSON: {"AssetDataGroups":[{"Key":..,"AssetDatas":
-// [{"AssetName":..,"OwnerBundleName":..,"Path":..}]}]}, paths relative to the index file's folder.
+// [{"AssetName":..,"OwnerBundleName":..,"Path":..}]}]}, paths relative to the index file's folder; a group
+// {"Key":..,"Folder":..} instead holds every file of that folder as the data folder's own index does.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -60,6 +61,7 @@ namespace QFramework
             foreach (var groupJson in json["AssetDataGroups"] ?? new JArray())
             {
                 var group = new AssetDataGroup((string)groupJson["Key"]);
+                if (groupJson["Folder"] != null) AddFolder(group, Path.GetFullPath(Path.Combine(folder, (string)groupJson["Folder"])));
                 foreach (var assetJson in groupJson["AssetDatas"] ?? new JArray())
                 {
                     var file = Path.Combine(folder, (string)assetJson["Path"] ?? string.Empty);
@@ -100,8 +102,13 @@ namespace QFramework
             var datas = new ResDatas { IsAssetsRootIndex = true };
             var group = new AssetDataGroup("local");
             datas.AllAssetDataGroups.Add(group);
-            var root = EngineLoop.AssetsRoot;
-            if (!Directory.Exists(root)) return datas;
+            AddFolder(group, EngineLoop.AssetsRoot);
+            return datas;
+        }
+
+        static void AddFolder(AssetDataGroup group, string root)
+        {
+            if (!Directory.Exists(root)) return;
             foreach (var file in Directory.EnumerateFiles(root, "*", SearchOption.AllDirectories).OrderBy(f => f, StringComparer.Ordinal))
             {
                 if (file.EndsWith(".meta", StringComparison.OrdinalIgnoreCase)) continue;
@@ -110,7 +117,6 @@ namespace QFramework
                 if (folders.Any(f => AssetData.Same(f, "StreamingAssets"))) continue; // plain files, not assets
                 group.AssetDatas.Add(new AssetData(Path.GetFileNameWithoutExtension(file), BundleNameOf(file), file, folders.Take(folders.Length - 1).ToArray()));
             }
-            return datas;
         }
 
         static string BundleNameOf(string file)

@@ -1,6 +1,7 @@
 // Stand-in for UnityEngine's asset types and Resources: TextAsset, ScriptableObject and
 // Resources.Load, reading real files from the program's data folder (EngineLoop.AssetsRoot).
-// AssetFiles turns a file into the asset type asked for; ResKit's stand-in uses it too.
+// AssetFiles turns a file into the asset type asked for; ResKit's stand-in uses it too, and builds
+// the prefab placeholders that Resources.Load gives.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -61,7 +62,15 @@ namespace UnityEngine
         public static Object Load(string path, Type systemTypeInstance)
         {
             var file = AssetFiles.FindInResources(path);
-            return file == null ? null : AssetFiles.Load(file, systemTypeInstance);
+            if (file == null) return null;
+            // A prefab placeholder (or a component on it) is built as the ResKit stand-in builds it.
+            if (file.EndsWith(".prefab", StringComparison.OrdinalIgnoreCase) &&
+                (systemTypeInstance == typeof(GameObject) || typeof(Component).IsAssignableFrom(systemTypeInstance)))
+            {
+                var prefab = (GameObject)QFramework.AssetFileReader.Read(file, typeof(GameObject));
+                return systemTypeInstance == typeof(GameObject) ? prefab : prefab.GetComponent(systemTypeInstance);
+            }
+            return AssetFiles.Load(file, systemTypeInstance);
         }
 
         public static ResourceRequest LoadAsync<T>(string path) where T : Object => new ResourceRequest(Load<T>(path));
@@ -159,9 +168,28 @@ namespace UnityEngine
 
 namespace UnityEngine
 {
-    /// <summary>Stand-in for UnityEngine.AssetBundle: assets are read from plain files here, so no bundle is ever loaded.</summary>
+    /// <summary>
+    /// Stand-in for UnityEngine.AssetBundle: assets are read from plain files here, so a bundle only carries scenes. A bundle
+    /// file (loaded through ResKit by its name) lists the scene paths it holds, one a line; SceneManager opens those.
+    /// </summary>
     public sealed class AssetBundle : Object
     {
-        public static AssetBundle[] GetAllLoadedAssetBundles() => Array.Empty<AssetBundle>();
+        static readonly List<AssetBundle> sLoaded = new List<AssetBundle>();
+        string[] mScenePaths = Array.Empty<string>();
+
+        public static AssetBundle[] GetAllLoadedAssetBundles() => sLoaded.ToArray();
+
+        internal static AssetBundle Load(string file)
+        {
+            var bundle = new AssetBundle { name = Path.GetFileName(file) };
+            bundle.mScenePaths = File.ReadAllLines(file).Select(l => l.Trim()).Where(l => l.Length > 0).ToArray();
+            sLoaded.Add(bundle);
+            return bundle;
+        }
+
+        internal static bool HoldsScene(string sceneName) =>
+            sLoaded.Any(b => b.mScenePaths.Any(p => p == sceneName || Path.GetFileNameWithoutExtension(p) == sceneName));
+
+        internal static void UnloadAll() => sLoaded.Clear();
     }
 }

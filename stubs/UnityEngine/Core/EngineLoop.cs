@@ -70,6 +70,8 @@ namespace UnityEngine
             foreach (var root in SceneObjects.Roots()) SceneObjects.DestroyNow(root);
             SceneObjects.FlushDestroyed();
             while (sPosted.TryDequeue(out _)) { }
+            SceneManagement.SceneManager.Reset();
+            AssetBundle.UnloadAll();
         }
 
         /// <summary>Runs frames about every 16 ms until the time passes, Application.Quit is called or the condition holds.</summary>

@@ -1,0 +1,99 @@
+using System.Linq;
+using QFramework;
+using Xunit;
+using static Tests.Chat.ChatRun;
+
+namespace Tests.Chat
+{
+    public class ChatTests
+    {
+        const string Phone = "13800138001";
+
+        [Fact]
+        public void ChatSocketReconnectsAfterTheServerDropsIt()
+        {
+            using var run = SignedIn(Phone);
+            Assert.Equal(1, (int)run.Server("POST", "/__test/sockets/drop?account=" + Phone)["data"]["dropped"]);
+            Assert.True(run.RunUntil(() => !ChatSystem.IsTextChatConnected, 10), run.Log);
+            Assert.True(run.RunUntil(() => ChatSystem.IsTextChatConnected, 10), run.Log);
+            Assert.Equal(1, (int)run.Server("GET", "/__test/sockets?account=" + Phone)["data"]["count"]);
+        }
+
+        [Fact]
+        public void TextGetsAStreamedReplyAndAnEmptyOneIsNotSent()
+        {
+            using var run = SignedIn(Phone);
+            int partials = 0;
+            ProgramRun.App.RegisterEvent<AITextChatLLMPartialEvent>(_ => partials++);
+            Assert.False(ChatSystem.SendTextChat("", ""));
+            Assert.Empty(Store.GetMessages());
+            var reply = Say(run, "你好");
+            Assert.StartsWith("你说「你好」。", reply.Text);
+            Assert.True(partials > 1, "reply not streamed in parts");
+            Assert.Equal(2, Store.GetMessages().Count);
+        }
+
+        [Fact]
+        public void ChatModeSwitchSendsTheNextTextUnderItsSkill()
+        {
+            using var run = SignedIn(Phone);
+            var skills = ProgramRun.App.GetSystem<SkillChatSystem>();
+            string error = null;
+            ChatMessageData reply = null;
+            foreach (var mode in new[] { SkillChatMode.Skill1, SkillChatMode.Skill2, SkillChatMode.Memo, SkillChatMode.Normal })
+            {
+                Assert.True(run.RunUntil(() => !skills.IsChatModeSwitchCoolingDown, 3));
+                skills.TryApplyChatMode(mode, null, e => error = e);
+                reply = Say(run, "明天上午九点开会");
+                Assert.Equal(ChatSkillDefine.GetSkillId(mode), reply.SkillId);
+                if (mode == SkillChatMode.Memo) Assert.Contains("备忘录", reply.Text);
+            }
+            Assert.DoesNotContain("备忘录", reply.Text);
+            skills.TryApplyChatMode(SkillChatMode.Memo, null, e => error = e);
+            Assert.Equal("技能切换冷却中，请稍后再试", error);
+        }
+
+        [Fact]
+        public void SpokenRepliesAreTurnedOffOnTheServerAndHere()
+        {
+            using var run = SignedIn(Phone);
+            var settings = ProgramRun.App.GetModel<SettingModel>();
+            var context = ProgramRun.App.GetModel<AIContextModel>();
+            Assert.True(settings.EnableVoiceOutput.Value);
+            Assert.Contains(Say(run, "你好").Segments, s => s.HasAudio);
+            Assert.True(run.RunUntil(() => context.IsPetSpeaking, 5), run.Log);
+            bool? confirmed = null;
+            ProgramRun.App.GetSystem<AIVoicePreferenceSystem>().SetVoiceOutputEnabled(false, v => confirmed = v, e => Assert.Fail(e));
+            Assert.True(run.RunUntil(() => confirmed.HasValue, 10));
+            Assert.False(settings.EnableVoiceOutput.Value);
+            Assert.False(context.IsPetSpeaking);
+            Assert.DoesNotContain(Say(run, "再见").Segments, s => s.HasAudio);
+        }
+
+        [Fact]
+        public void PetReplyLanguageSwitchesToEnglish()
+        {
+            using var run = SignedIn(Phone);
+            var settings = ProgramRun.App.GetModel<SettingModel>();
+            string error = null;
+            ProgramRun.App.GetSystem<AIVoiceLanguageSystem>().SwitchVoiceLanguage(LanguageType.English,
+                _ => ProgramRun.App.SendCommand(new SettingCommandSetPetLanguage { Value = LanguageType.English }), e => error = e);
+            Assert.True(run.RunUntil(() => settings.PetLanguage.Value == LanguageType.English || error != null, 10));
+            Assert.Null(error);
+            Assert.StartsWith("You said \"你好\".", Say(run, "你好").Text);
+        }
+
+        [Fact]
+        public void ChatHistoryIsKeptInTheSqliteFileAndCleared()
+        {
+            using var run = SignedIn(Phone);
+            var reply = Say(run, "你好");
+            var history = ProgramRun.App.GetSystem<ChatHistorySystem>();
+            using (var file = new SQLite.SQLiteConnection(history.DatabasePath))
+                Assert.Equal(new[] { "你好", reply.Text }, file.QueryScalars<string>("SELECT text FROM chatMessages ORDER BY createdAtTicks"));
+            Assert.True(history.ClearAllHistory(), history.LastClearHistoryError);
+            Assert.Empty(Store.GetMessages());
+            Assert.Empty(ProgramRun.App.GetUtility<IChatHistoryRepository>().LoadMessages(history.ActiveAccountKey));
+        }
+    }
+}

@@ -1,0 +1,189 @@
+using System.Collections.Generic;
+using System.Linq;
+using QFramework;
+using QFramework.Example;
+using Xunit;
+
+namespace Tests.Travel
+{
+    public class TravelTests
+    {
+        static IArchitecture App => ProgramRun.App;
+
+        [Fact] // job 65
+        public void HomePageTellsWhereThePetTravels()
+        {
+            using var run = TravelRun.SignedIn();
+            var home = run.Call<TravelHomeResponseData>((ok, fail) => App.GetSystem<TravelPageSystem>().LoadHome(ok, fail));
+            Assert.True(home.TravelCard.IsTraveling == true && home.TravelCard.CurrentDay == 1, run.Log);
+            Assert.Contains(home.TravelCard.CityName, home.HeroTitle);
+            Assert.Equal(new[] { "radio_song_1", "radio_song_2", "radio_song_3" }, home.ExclusiveRadio.ResourceIds);
+        }
+
+        [Fact] // job 66
+        public void DetailPageSetsUpTheCountryRadioAndTheTripChatAnswers()
+        {
+            using var run = TravelRun.SignedIn();
+            var detail = run.Call<TravelDetailResponseData>((ok, fail) => App.GetSystem<TravelPageSystem>().LoadCurrentDetail(ok, fail));
+            Assert.Equal(1, detail.TravelDetail.CurrentDay);
+            // The country's two stations and its three fallback songs.
+            Assert.Equal(5, App.GetSystem<RadioPlaybackSystem>().CountryStationCount);
+            // The second page's chat: normal mode, the normal conversation, then the text over the chat socket.
+            bool ready = false;
+            App.GetSystem<SkillChatSystem>().TryApplyChatMode(SkillChatMode.Normal, () => ready = true, null);
+            Assert.True(run.RunUntil(() => ready), run.Log);
+            App.GetModel<AITextChatStoreModel>().SetCurrentConversationKey("normal", ChatScope.Normal);
+            var question = detail.TravelDetail.CityName + "好玩吗";
+            Assert.True(App.GetSystem<AIChatSystem>().SendTextChat(question, null));
+            Assert.True(run.RunUntil(() => App.GetModel<AITextChatStoreModel>().GetMessages("normal").Any(m =>
+                m.Role == ChatRole.Assistant && m.State == ChatMessageState.Completed && m.Text.Contains(question))), run.Log);
+        }
+
+        [Fact] // jobs 65-67 on a home day: the detail answers TRAVEL_NOT_ACTIVE and the country radio stays closed
+        public void OnAHomeDayTheDetailAndTheCountryRadioAreClosed()
+        {
+            using var run = TravelRun.SignedIn();
+            var page = App.GetSystem<TravelPageSystem>();
+            var radio = App.GetSystem<RadioPlaybackSystem>();
+            run.Call<TravelDetailResponseData>((ok, fail) => page.LoadCurrentDetail(ok, fail));
+            run.Advance(3);
+            // The journey's end reaches the client first as a travel.notice; the country radio list goes with it.
+            Assert.True(run.RunUntil(() => !App.GetSystem<TravelPetLocationSystem>().IsTraveling), run.Log);
+            Assert.Equal(0, radio.CountryStationCount);
+            Assert.Equal("当前没有进行中的旅行", run.Failure<TravelDetailResponseData>((ok, fail) => page.LoadCurrentDetail(ok, fail)));
+            Assert.False(run.Call<TravelHomeResponseData>((ok, fail) => page.LoadHome(ok, fail)).TravelCard.IsTraveling);
+            App.SendCommand(new TravelRadioCommand(TravelRadioAction.Country));
+            Assert.Equal(RadioSourceType.Exclusive, radio.SelectedSource);
+        }
+
+        [Fact] // job 67 (the exclusive station's fixed host is never selected here)
+        public void CountryRadioFallsFromTheWindowsOnlyStreamsToTheTripMusic()
+        {
+            using var run = TravelRun.SignedIn();
+            var radio = App.GetSystem<RadioPlaybackSystem>();
+            App.SendCommand(new TravelRadioCommand(TravelRadioAction.CountryAndPlay));
+            Assert.Equal(RadioSourceType.Country, radio.SelectedSource);
+            Assert.True(run.RunUntil(() => radio.CurrentState.Status == RadioPlaybackStatus.Playing), run.Log);
+            // Both stations of the radio API failed first: their streams decode through ffmpeg on Windows only.
+            Assert.Contains("unsupported_platform", run.Log);
+            Assert.True(radio.IsCountryBgm && radio.CurrentState.ItemId == "radio_song_1", run.Log);
+            App.SendCommand(new TravelRadioCommand(TravelRadioAction.Pause));
+            Assert.Equal(RadioPlaybackStatus.Paused, radio.CurrentState.Status);
+            Assert.False(App.GetModel<SettingModel>().RadioEnabled.Value);
+        }
+
+        [Fact] // job 68
+        public void LettersListTheDaysAwayAndReadingOneMarksIt()
+        {
+            using var run = TravelRun.SignedIn();
+            run.Advance(1);
+            var letters = App.GetSystem<TravelLetterSystem>();
+            var list = run.Call<IReadOnlyList<TravelLetterSummaryDto>>((ok, fail) => letters.LoadList(ok, fail));
+            Assert.Equal(2, list.Count);
+            var detail = run.Call<TravelLetterDetailResponseData>((ok, fail) => letters.LoadDetail(list[0].LetterId, ok, fail));
+            Assert.True(detail.ReadChanged);
+            Assert.Contains(detail.Letter.SpotName, detail.Letter.Content);
+            list = run.Call<IReadOnlyList<TravelLetterSummaryDto>>((ok, fail) => letters.LoadList(ok, fail));
+            Assert.Equal(new[] { true, false }, list.Select(l => l.IsRead));
+        }
+
+        [Fact] // job 69
+        public void FootprintsShowTheVisitedRegionAndItsCity()
+        {
+            using var run = TravelRun.SignedIn();
+            var footprints = App.GetSystem<TravelFootprintSystem>();
+            var regions = run.Call<IReadOnlyList<TravelFootprintRegionSummaryDto>>((ok, fail) => footprints.LoadRegions(ok, fail));
+            var visited = Assert.Single(regions, r => r.IsVisited);
+            var region = run.Call<TravelFootprintRegionResponseData>((ok, fail) => footprints.LoadRegion(visited.RegionId, ok, fail));
+            var city = Assert.Single(region.Cities, c => c.IsVisited);
+            Assert.Equal(1, city.VisitedSpotCount);
+            Assert.True(city.Spots[0].IsVisited && !city.Spots[1].IsVisited);
+        }
+
+        [Fact] // job 70
+        public void HandbookFiltersTipsByMonthAndPinsACity()
+        {
+            using var run = TravelRun.SignedIn();
+            var handbook = App.GetSystem<TravelArchiveSystem>();
+            var tips = run.Call<TravelTipsDto>((ok, fail) => handbook.LoadTips(4, null, null, ok, fail));
+            Assert.All(tips.Items, item => Assert.Contains(4, item.RecommendedMonths));
+            var city = tips.Items[^1].CityId;
+            Assert.True(run.Call<TravelTipsPinDto>((ok, fail) => handbook.SetCityPinned(city, true, ok, fail)).IsPinned);
+            tips = run.Call<TravelTipsDto>((ok, fail) => handbook.LoadTips(4, null, null, ok, fail));
+            Assert.True(tips.Items[0].CityId == city && tips.Items[0].IsPinned);
+            Assert.False(run.Call<TravelTipsPinDto>((ok, fail) => handbook.SetCityPinned(city, false, ok, fail)).IsPinned);
+        }
+
+        [Fact] // job 71
+        public void AFinishedJourneyPullsItsRewardIntoThePopup()
+        {
+            using var run = TravelRun.SignedIn();
+            // A new account first sees the guide; the reward waits for it to be closed.
+            Assert.True(run.RunUntil(() => UIKit.GetPanel<UIPopUpGuide>() != null), run.Log);
+            UIKit.GetPanel<UIPopUpGuide>().BtnClose.onClick.Invoke();
+            run.Advance(3);
+            Assert.True(run.RunUntil(() => UIKit.GetPanel<UIPopUpObtainItem>() != null), run.Log);
+            var reward = Assert.Single(UIKit.GetPanel<UIPopUpObtainItem>().Data.Rewards);
+            Assert.True(reward.rewardType == "item" && reward.amount == 1 && reward.title.Length > 0, run.Log);
+        }
+
+        [Fact] // job 72, with the chosen option's item reaching the reward popup (job 71's asset.items_granted)
+        public void TravelPhaseEventAndNoticeArriveOverTheSocketAndAnOptionIsChosen()
+        {
+            using var run = TravelRun.SignedIn();
+            var location = App.GetModel<TravelPetLocationModel>();
+            run.Advance(1);
+            // The pet moved on to its second spot.
+            Assert.True(run.RunUntil(() => location.Phase == "at_spot" && location.PreviousSpotId != ""), run.Log);
+            Assert.True(location.DisplaySpotId == location.CurrentSpotId && location.CurrentSpotId != location.PreviousSpotId);
+            var eventId = (string)run.Server("POST", "/__test/travel/event?account=" + TravelRun.Phone)["data"]["eventId"];
+            var events = App.GetSystem<TravelEventSocketSystem>();
+            Assert.True(run.RunUntil(() => events.HasPendingEvents), run.Log);
+            App.SendCommand(new TravelEventCommand_SubmitChooseOption { EventId = eventId, OptionId = "explore" });
+            Assert.False(events.HasPendingEvents);
+            Assert.True(run.RunUntil(() => events.LatestNotice?.NoticeType == "event_resolved"), run.Log);
+            Assert.True(run.RunUntil(() => UIKit.GetPanel<UIPopUpObtainItem>() != null), run.Log);
+            Assert.Equal("food_rice_ball", Assert.Single(UIKit.GetPanel<UIPopUpObtainItem>().Data.Rewards).rewardId);
+        }
+
+        [Fact] // job 73
+        public void EquipAndUnequipATravelItemOverTheSocket()
+        {
+            using var run = TravelRun.SignedIn();
+            var equipment = App.GetSystem<TravelEquipmentSystem>();
+            var slots = App.GetSystem<TravelEquipmentSocketSystem>();
+            // What the (missing) collection page hands over: the owned items.
+            var inventory = run.Call<InventoryListResponse>((ok, fail) => App.GetSystem<InventorySystem>().GetInventoryList(ok, fail));
+            equipment.SetOwnedInventoryItems(inventory.data.items.ToArray());
+            var food = equipment.GetSelectableItemsForSlot(TravelEquipSlotType.Food).Single();
+            Assert.True(equipment.EquipItem(TravelEquipSlotType.Food, food));
+            Assert.True(run.RunUntil(() => slots.TryGetEquippedItemId("food_1", out var id) && id == food.itemId), run.Log);
+            Assert.Equal(food.itemId, equipment.GetEquippedItem(TravelEquipSlotType.Food)?.itemId);
+            // A charm in a tool slot shows at once and is rolled back when the server refuses it.
+            var charm = equipment.GetSelectableItemsForSlot(TravelEquipSlotType.Charm).Single();
+            Assert.True(equipment.EquipItem(TravelEquipSlotType.Item1, charm));
+            Assert.Equal(charm, equipment.GetEquippedItem(TravelEquipSlotType.Item1));
+            Assert.True(run.RunUntil(() => equipment.GetEquippedItem(TravelEquipSlotType.Item1) == null), run.Log);
+            Assert.True(equipment.UnequipItem(TravelEquipSlotType.Food));
+            Assert.True(run.RunUntil(() => !slots.TryGetEquippedItemId("food_1", out _)), run.Log);
+        }
+
+        [Fact] // job 74
+        public void MapOverviewAndArchiveFollowTheJourney()
+        {
+            using var run = TravelRun.SignedIn();
+            var map = App.GetSystem<TravelMapOverviewSystem>();
+            map.ApplyOverviewData(run.Call<TravelMapOverviewResponse>((ok, fail) => map.LoadOverview(ok, fail)).data);
+            Assert.True(map.TryGetCurrentSpotGroup(out var city, out _, out var spots, out _));
+            Assert.Equal(new[] { true, false, false }, spots.Select(s => s.isUnlocked));
+            Assert.Single(city.travelLogs);
+            var archive = App.GetSystem<TravelArchiveSystem>();
+            var row = run.Call<TravelArchiveDto>((ok, fail) => archive.LoadArchive(null, null, null, ok, fail)).Items.Single(i => i.SpotId == spots[2].attractionId);
+            Assert.True(run.Call<TravelArchivePinDto>((ok, fail) => archive.SetPinned(row.SpotId, true, ok, fail)).IsPinned);
+            var items = run.Call<TravelArchiveDto>((ok, fail) => archive.LoadArchive(row.RecommendedMonths[0], row.CountryId, row.CityId, ok, fail)).Items;
+            Assert.Equal(new[] { spots[2].attractionId, spots[0].attractionId, spots[1].attractionId }, items.Select(i => i.SpotId));
+            Assert.Equal(new bool?[] { false, true, false }, items.Select(i => i.IsUnlocked));
+            Assert.True(items[0].IsPinned);
+        }
+    }
+}
