@@ -58,11 +58,12 @@ public static class Program
         return entry;
     }
 
-    /// <summary>The entry scene: the pet camera, the scene controller with its anchor nodes, then GameEntry.</summary>
+    /// <summary>The entry scene: the pet camera, the window controller, the scene controller with its anchor nodes, then GameEntry.</summary>
     static GameObject BuildEntryScene()
     {
         var camera = new GameObject("Main Camera") { tag = "MainCamera" };
         camera.AddComponent<Camera>().orthographic = true;
+        new GameObject("UniWindowController").AddComponent<Kirurobo.UniWindowController>(); // the desktop window's controller
         var nodes = new GameObject("SceneController");
         var scene = nodes.AddComponent<QFramework.Example.SceneController>();
         Transform Node(string name)

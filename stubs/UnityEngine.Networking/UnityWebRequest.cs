@@ -257,13 +257,29 @@ namespace UnityEngine.Networking
                         AllowAutoRedirect = limit > 0,
                         MaxAutomaticRedirections = Math.Max(1, limit),
                         AutomaticDecompression = DecompressionMethods.All,
-                        UseCookies = false
+                        UseCookies = false,
+                        SslOptions = { RemoteCertificateValidationCallback = ValidateCertificate }
                     };
                     client = new HttpClient(handler) { Timeout = Timeout.InfiniteTimeSpan };
                     sClients[limit] = client;
                 }
                 return client;
             }
+        }
+
+        // The system's certificate checks; the host may add one trusted root for a server on this machine
+        // (OBVI_TRUSTED_CERTIFICATE: the path of its certificate file).
+        static bool ValidateCertificate(object sender, System.Security.Cryptography.X509Certificates.X509Certificate certificate,
+            System.Security.Cryptography.X509Certificates.X509Chain chain, System.Net.Security.SslPolicyErrors errors)
+        {
+            if (errors == System.Net.Security.SslPolicyErrors.None) return true;
+            var trusted = Environment.GetEnvironmentVariable("OBVI_TRUSTED_CERTIFICATE");
+            if (certificate == null || string.IsNullOrEmpty(trusted) || !System.IO.File.Exists(trusted)) return false;
+            using var custom = new System.Security.Cryptography.X509Certificates.X509Chain();
+            custom.ChainPolicy.TrustMode = System.Security.Cryptography.X509Certificates.X509ChainTrustMode.CustomRootTrust;
+            custom.ChainPolicy.RevocationMode = System.Security.Cryptography.X509Certificates.X509RevocationMode.NoCheck;
+            custom.ChainPolicy.CustomTrustStore.Add(System.Security.Cryptography.X509Certificates.X509CertificateLoader.LoadCertificateFromFile(trusted));
+            return custom.Build(new System.Security.Cryptography.X509Certificates.X509Certificate2(certificate));
         }
 
         sealed class HandlerException : Exception

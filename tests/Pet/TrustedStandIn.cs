@@ -1,16 +1,16 @@
-// Test helper: trusts the server stand-in's https certificate for this machine's .NET clients while a test runs
-// (the .NET user root store, as `dotnet dev-certs https --trust` does for a developer's own server), so the
-// program's default certificate checks accept the language packs it serves. The trust is removed on Dispose.
+// Test helper: points the program's web requests at the server stand-in's https certificate as a trusted
+// root (the networking stand-in's OBVI_TRUSTED_CERTIFICATE setting), so its default certificate checks accept
+// the language packs the stand-in serves. The setting is removed on Dispose.
 using System;
+using System.IO;
 using System.Net.Security;
 using System.Net.Sockets;
-using System.Security.Cryptography.X509Certificates;
 
 namespace Tests.Pet
 {
     sealed class TrustedStandIn : IDisposable
     {
-        readonly X509Certificate2 mCertificate;
+        readonly string mFile = Path.GetTempFileName();
 
         public TrustedStandIn(ProgramRun run)
         {
@@ -19,17 +19,14 @@ namespace Tests.Pet
             // Only reads the certificate the stand-in presents; the program's own checks are untouched.
             using var tls = new SslStream(tcp.GetStream(), false, (sender, certificate, chain, errors) => true);
             tls.AuthenticateAsClient(https.Host);
-            mCertificate = X509CertificateLoader.LoadCertificate(tls.RemoteCertificate.GetRawCertData());
-            using var store = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
-            store.Open(OpenFlags.ReadWrite);
-            store.Add(mCertificate);
+            File.WriteAllBytes(mFile, tls.RemoteCertificate.GetRawCertData());
+            Environment.SetEnvironmentVariable("OBVI_TRUSTED_CERTIFICATE", mFile);
         }
 
         public void Dispose()
         {
-            using var store = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
-            store.Open(OpenFlags.ReadWrite);
-            store.Remove(mCertificate);
+            Environment.SetEnvironmentVariable("OBVI_TRUSTED_CERTIFICATE", null);
+            File.Delete(mFile);
         }
     }
 }

@@ -1,8 +1,8 @@
 // Part of the UIKit stand-in: a panel's prefab, like all art, is missing here, so a panel opened
 // without it gets what a blank prefab gives it. Each null reference it serializes to a widget (a
-// GameObject, a Transform, a uGUI/TMP/list component, a UIElement of the program, its show/hide
-// motions, window controls or tooltip view) becomes a blank child object of that type, whose own
-// widget references are filled the same way. Other references stay null.
+// GameObject, a Transform, a uGUI/TMP/list component, or a component of the program other than a
+// panel or scene controller) becomes a blank child object of that type, whose own widget
+// references are filled the same way. Other references stay null.
 using System;
 using System.Reflection;
 using TMPro;
@@ -50,14 +50,10 @@ namespace QFramework
             if (type == typeof(Graphic) || type == typeof(MaskableGraphic)) return typeof(Image);
             if (!typeof(Component).IsSubclassOf(typeof(Object)) || !typeof(Component).IsAssignableFrom(type) || type.IsAbstract) return null;
             if (type.Assembly == typeof(BlankPrefab).Assembly) return type == typeof(Camera) || typeof(Canvas).IsAssignableFrom(type) ? null : type;
-            // The program's show/hide and interaction motions (ObviTro*Motion) are components the panels' prefabs
-            // carry; the panels close and resolve their popups through their fades. Window panels carry their window
-            // controls, the main window its pages, the tooltip panel its view, the pet menu its slide-fade effect.
-            if (type.Namespace == "QFramework.Example" && type.Name.StartsWith("ObviTro", StringComparison.Ordinal) &&
-                type.Name.EndsWith("Motion", StringComparison.Ordinal) || type.FullName == "TDPet.TopRightWidget" ||
-                type.FullName == "QFramework.Example.MiniGameLibraryPage" || type.FullName == "QFramework.Example.UIMainNew_RechargePanel" ||
-                type.FullName == "TDPet.Client.TooltipView" || type.FullName == "QFramework.Example.UISlideFadeEffect") return type;
-            return typeof(UIElement).IsAssignableFrom(type) ? type : null;
+            // The program's own widgets (pages, window controls, motions, views); a panel or a scene controller
+            // is never part of another prefab.
+            return typeof(MonoBehaviour).IsAssignableFrom(type) && !typeof(UIPanel).IsAssignableFrom(type)
+                && !typeof(ViewController).IsAssignableFrom(type) ? type : null;
         }
 
         static object Blank(Transform parent, string name, Type type, int depth)

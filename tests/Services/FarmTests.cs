@@ -1,0 +1,49 @@
+using System.IO;
+using System.Runtime.InteropServices;
+using QFramework;
+using QFramework.Example;
+using Xunit;
+
+namespace Tests.Services
+{
+    public class FarmTests
+    {
+        // Job 64: the farm needs a login and its program at <data>/../Games/ObviTroFarm/ObviTroFarm.exe. The launch permit is
+        // a kernel32 event (CreateEventW), so the launcher starts the farm only on Windows; elsewhere the launch fails at
+        // the permit and leaves nothing running.
+        [Fact]
+        public void FarmLaunchNeedsALoginAndItsProgramAndStops()
+        {
+            using var run = ProgramRun.Start();
+            var games = ProgramRun.App.GetSystem<MiniGameSystem>();
+            string Send(bool launch)
+            {
+                string message = null;
+                if (launch) ProgramRun.App.SendCommand(new LaunchMiniGameCommand("farm", m => message = m));
+                else ProgramRun.App.SendCommand(new StopMiniGameCommand("farm", m => message = m));
+                return message;
+            }
+
+            Assert.True(run.RunUntil(() => ProgramRun.App.GetModel<LaunchModel>().CurrentState.Value == LaunchState.AccountCheck), run.Log);
+            Assert.Equal(LanKit.GetLan("games.loginFirst", "请先登录，再启动农场。"), Send(true));
+            run.SignInByPhone("13800640001");
+            Assert.Equal(LanKit.GetLan("games.farmMissing", "农场程序缺失，请修复或重新安装主游戏。"), Send(true));
+
+            StandIn.Place("ObviTroFarm", Path.Combine(run.Folder, "Games", "ObviTroFarm"), "ObviTroFarm.exe");
+            if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
+            {
+                Assert.Equal(LanKit.GetLan("games.started", "农场已启动。"), Send(true));
+                Assert.True(games.IsRunning("farm"));
+                Assert.Equal(LanKit.GetLan("games.stopRequested", "已请求停止农场。"), Send(false));
+                Assert.True(run.RunUntil(() => !games.IsRunning("farm"), 5));
+            }
+            else
+            {
+                Assert.Equal(LanKit.GetLan("games.startFailed", "农场启动失败，请稍后重试。"), Send(true));
+                Assert.Contains("stage=create-permit", run.Log);
+                Assert.False(games.IsRunning("farm"));
+            }
+            Assert.Equal(LanKit.GetLan("games.farmNotRunning", "农场尚未运行。"), Send(false));
+        }
+    }
+}
