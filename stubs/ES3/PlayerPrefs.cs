@@ -33,7 +33,6 @@ namespace UnityEngine
 
         public static void SetInt(string key, int value) => Set(key, value);
         public static void SetFloat(string key, float value) => Set(key, value);
-        public static void SetString(string key, string value) => Set(key, value ?? string.Empty);
 
         public static bool HasKey(string key)
         {
@@ -45,15 +44,6 @@ namespace UnityEngine
             lock (sLock)
             {
                 if (key != null && Values().Remove(key)) Write();
-            }
-        }
-
-        public static void DeleteAll()
-        {
-            lock (sLock)
-            {
-                Values().Clear();
-                Write();
             }
         }
 

@@ -28,7 +28,6 @@ namespace UnityEngine.Events
         // A copy, so listeners added or removed during Invoke take effect on the next Invoke.
         protected Delegate[] Calls() => mCalls.ToArray();
 
-        public void RemoveAllListeners() => mCalls.Clear();
     }
 
     [Serializable]

@@ -25,7 +25,6 @@ namespace UnityEngine
 
         public byte[] bytes => mBytes;
 
-        public long dataSize => mBytes.Length;
 
         public override string ToString() => text;
     }

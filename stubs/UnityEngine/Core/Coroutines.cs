@@ -71,9 +71,7 @@ namespace UnityEngine
 
         public virtual float progress => isDone ? 1f : 0f;
 
-        public bool allowSceneActivation { get; set; } = true;
 
-        public int priority { get; set; }
 
         public event Action<AsyncOperation> completed
         {

@@ -6,7 +6,6 @@ namespace UnityEngine
     public static class Mathf
     {
         public const float PI = (float)Math.PI;
-        public const float Deg2Rad = PI / 180f;
         public const float Infinity = float.PositiveInfinity;
         public static readonly float Epsilon = float.Epsilon;
 
