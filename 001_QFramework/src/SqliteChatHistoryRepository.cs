@@ -9,6 +9,7 @@ using SQLite;
 public class SqliteChatHistoryRepository : IChatHistoryRepository
 {
     private const string ChatMessagesTableName = "chatMessages";
+    private const long RetentionWindowMilliseconds = 7L * 24 * 60 * 60 * 1000;
 
     private SQLiteConnection mConnection;
     private ChatHistoryDatabaseOptions mOptions;
@@ -199,13 +200,14 @@ public class SqliteChatHistoryRepository : IChatHistoryRepository
     }
 
     /// <summary>
-    /// 执行过期聊天记录清理。
+    /// 执行过期聊天记录清理：删除最后更新早于七日窗口（ChatHistorySystem 所说的窗口）的消息。
     /// </summary>
     /// <param name="nowUnixMilliseconds">当前 Unix 毫秒时间。</param>
-    /// <remarks>当前版本的保留策略由上层在写入层级控制，仓储层保留为后续扩展入口。</remarks>
     public void CleanupExpired(long nowUnixMilliseconds)
     {
         EnsureInitialized();
+        mConnection.Execute("DELETE FROM " + ChatMessagesTableName + " WHERE updatedAtMs < ?;",
+            nowUnixMilliseconds - RetentionWindowMilliseconds);
     }
 
     /// <summary>

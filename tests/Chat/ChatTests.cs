@@ -90,7 +90,14 @@ namespace Tests.Chat
             var reply = Say(run, "你好");
             var history = ProgramRun.App.GetSystem<ChatHistorySystem>();
             using (var file = new SQLite.SQLiteConnection(history.DatabasePath))
+            {
                 Assert.Equal(new[] { "你好", reply.Text }, file.QueryScalars<string>("SELECT text FROM chatMessages ORDER BY createdAtTicks"));
+                // A message last updated eight days ago is past the seven-day window.
+                file.Execute("UPDATE chatMessages SET updatedAtMs = updatedAtMs - ? WHERE text = ?", 8L * 24 * 3600 * 1000, "你好");
+            }
+            history.CleanupExpired();
+            using (var file = new SQLite.SQLiteConnection(history.DatabasePath))
+                Assert.Equal(new[] { reply.Text }, file.QueryScalars<string>("SELECT text FROM chatMessages"));
             Assert.True(history.ClearAllHistory(), history.LastClearHistoryError);
             Assert.Empty(Store.GetMessages());
             Assert.Empty(ProgramRun.App.GetUtility<IChatHistoryRepository>().LoadMessages(history.ActiveAccountKey));
