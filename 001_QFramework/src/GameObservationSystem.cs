@@ -110,7 +110,8 @@ public class GameObservationSystem : AbstractSystem
         var request = new GameObservationAnalyzeRequest
         {
             request_id = string.IsNullOrEmpty(requestId) ? Guid.NewGuid().ToString("N") : requestId,
-            game_state = BuildGameState(game),
+            // A snapshot the server asked for always carries a capture, of the game or else of the screen.
+            game_state = BuildGameState(game, !string.IsNullOrEmpty(requestId)),
             // The events travel with this snapshot only; a failed send drops them.
             events = mPendingEvents
         };
@@ -127,22 +128,24 @@ public class GameObservationSystem : AbstractSystem
         return snapshot != null && snapshot.ClientType != GameClientType.Unknown ? snapshot : null;
     }
 
-    private JObject BuildGameState(ForegroundWindowSnapshot game)
+    private JObject BuildGameState(ForegroundWindowSnapshot game, bool captureScreen)
     {
         var state = new JObject { ["detected"] = game != null };
-        if (game == null)
+        if (game != null)
+        {
+            state["client_type"] = game.ClientType.ToString();
+            state["process_name"] = game.ProcessName ?? string.Empty;
+            state["window_title"] = game.WindowTitle ?? string.Empty;
+            state["captured_at"] = game.CapturedAtUtc.ToString("o");
+        }
+        else if (!captureScreen)
         {
             return state;
         }
 
-        state["client_type"] = game.ClientType.ToString();
-        state["process_name"] = game.ProcessName ?? string.Empty;
-        state["window_title"] = game.WindowTitle ?? string.Empty;
-        state["captured_at"] = game.CapturedAtUtc.ToString("o");
-
         var captureRequest = new GameCaptureRequest
         {
-            WindowHandle = game.WindowHandle,
+            WindowHandle = game != null ? game.WindowHandle : IntPtr.Zero,
             MaxSize = mConfig.Observation.CaptureMaxSize,
             JpegQuality = mConfig.Observation.CaptureJpegQuality
         };

@@ -53,8 +53,9 @@ namespace Tests.Chat
                 JToken seen = null;
                 Assert.True(run.RunUntil(() => (seen = run.Server("GET", "/__test/observation?account=" + Phone)["data"]["snapshots"]
                     .FirstOrDefault(s => (string)s["request_id"] == id)) != null, 10), run.Log);
-                // No game window can be in front here: detection is Windows-only, so nothing is captured.
+                // No game window can be in front here (detection is Windows-only), so the screen's plain frame is sent.
                 Assert.False((bool)seen["detected"]);
+                Assert.True((int)seen["screenshot_bytes"] > 0);
                 Assert.Null(tickError);
             }
             finally
