@@ -114,33 +114,67 @@ namespace Tests
             return string.IsNullOrEmpty(text) ? new JObject() : JObject.Parse(text);
         }
 
-        /// <summary>Sends an OfficialLaunchAuthCommand as the login panel does and runs frames until its result.</summary>
-        public OfficialLaunchAuthResult Auth(OfficialLaunchAuthCommand command)
-        {
-            command.RequestId = Guid.NewGuid().ToString("N");
-            OfficialLaunchAuthResult? result = null;
-            var registration = App.RegisterEvent<OfficialLaunchAuthResult>(e => { if (e.RequestId == command.RequestId) result = e; });
-            App.SendCommand(command);
-            RunUntil(() => result != null, 15);
-            registration.UnRegister();
-            Assert.True(result.HasValue, "no result for " + command.Action + "\n" + Log);
-            return result.Value;
-        }
-
         /// <summary>The latest verification code the server stand-in sent to the target.</summary>
         public string Code(string target) => (string)Server("GET", "/__test/codes?target=" + Uri.EscapeDataString(target))["data"]?["latest"] ?? (string)Server("GET", "/__test/codes?target=" + Uri.EscapeDataString(target))["latest"];
 
-        /// <summary>Signs in with a phone and an SMS code through the login commands, and waits for EnterGame.</summary>
-        public void SignInByPhone(string phone)
+        /// <summary>A left click on a button or toggle, as the event system gives it.</summary>
+        public static void Click(UnityEngine.UI.Selectable control)
+            => ((UnityEngine.EventSystems.IPointerClickHandler)control).OnPointerClick(new UnityEngine.EventSystems.PointerEventData(null));
+
+        /// <summary>The login panel that AccountCheck opens.</summary>
+        public QFramework.Example.UIPanelLaunchOfficial LoginPanel
         {
-            Assert.True(RunUntil(() => App.GetModel<LaunchModel>().CurrentState.Value == LaunchState.AccountCheck));
-            Assert.True(Auth(new OfficialLaunchAuthCommand { Action = OfficialLaunchAuthAction.SendLoginPhoneCode, Account = phone }).Success);
-            var login = Auth(new OfficialLaunchAuthCommand
+            get
             {
-                Action = OfficialLaunchAuthAction.PhoneCodeLogin, Account = phone, VerificationCode = Code(phone), ProtocolAccepted = true
-            });
-            Assert.True(login.SignedIn, login.Message);
-            Assert.True(RunUntil(() => App.GetModel<LaunchModel>().CurrentState.Value == LaunchState.EnterGame, 20), Log);
+                Assert.True(RunUntil(() => UIKit.GetPanel<QFramework.Example.UIPanelLaunchOfficial>() is var panel && panel != null
+                    && panel.gameObject.activeInHierarchy && App.GetModel<LaunchModel>().CurrentState.Value == LaunchState.AccountCheck), Log);
+                EngineLoop.RunFrame(); // shown: its parts have started
+                return UIKit.GetPanel<QFramework.Example.UIPanelLaunchOfficial>();
+            }
+        }
+
+        /// <summary>Clicks a login form's button and runs frames until the result of the request it sends.</summary>
+        public OfficialLaunchAuthResult Press(UnityEngine.UI.Button button)
+        {
+            OfficialLaunchAuthResult? result = null;
+            var registration = App.RegisterEvent<OfficialLaunchAuthResult>(e => result = e);
+            Click(button);
+            RunUntil(() => result != null, 15);
+            registration.UnRegister();
+            Assert.True(result.HasValue, "no request from " + button.name + "\n" + Log);
+            return result.Value;
+        }
+
+        /// <summary>Types the values into a login form's rows in order, ticks its agreement and clicks its submit button.</summary>
+        public OfficialLaunchAuthResult Submit(QFramework.Example.SteamLaunchForm form, params string[] values)
+        {
+            for (int i = 0; i < values.Length; i++) form.Fields[i].Input.text = values[i];
+            if (form.Protocol != null && !form.Protocol.isOn) Click(form.Protocol);
+            return Press(form.BtnSubmit);
+        }
+
+        /// <summary>Signs in on the login panel's password form with an e-mail account: the result of the request.</summary>
+        public OfficialLaunchAuthResult SignInByEmail(string email, string password)
+        {
+            var login = LoginPanel;
+            if (login.PasswordForm.AccountMethod != QFramework.Example.OfficialVerificationMethod.Email)
+            {
+                Click(login.LoginMethodSelector.BtnToggle);
+                Click(login.LoginMethodSelector.BtnEmail);
+            }
+            return Submit(login.PasswordForm, email, password);
+        }
+
+        /// <summary>Signs in on the login panel's code tab with a phone and the SMS code, and waits for EnterGame.</summary>
+        public void SignInByPhone(string phone, bool waitForGame = true)
+        {
+            var login = LoginPanel;
+            Click(login.BtnCodeTab);
+            login.PhoneCodeForm.Fields[0].Input.text = phone;
+            Assert.True(Press(login.PhoneCodeForm.BtnSendCode).Success);
+            var result = Submit(login.PhoneCodeForm, phone, Code(phone));
+            Assert.True(result.SignedIn, result.Message);
+            if (waitForGame) Assert.True(RunUntil(() => App.GetModel<LaunchModel>().CurrentState.Value == LaunchState.EnterGame, 20), Log);
         }
 
         public void Dispose()

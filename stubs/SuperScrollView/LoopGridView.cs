@@ -7,6 +7,7 @@ using UnityEngine.UI;
 
 namespace SuperScrollView
 {
+    [RequireComponent(typeof(ScrollRect))] // a list view is its ScrollRect's list
     public class LoopGridView : MonoBehaviour
     {
         [SerializeField] List<GridViewItemPrefabConfData> mItemPrefabDataList = new List<GridViewItemPrefabConfData>();

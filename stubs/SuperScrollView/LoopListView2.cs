@@ -8,6 +8,7 @@ using UnityEngine.UI;
 
 namespace SuperScrollView
 {
+    [RequireComponent(typeof(ScrollRect))] // a list view is its ScrollRect's list
     public class LoopListView2 : MonoBehaviour, IBeginDragHandler, IEndDragHandler
     {
         [SerializeField] List<ItemPrefabConfData> mItemPrefabDataList = new List<ItemPrefabConfData>();

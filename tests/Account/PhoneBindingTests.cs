@@ -10,11 +10,7 @@ namespace Tests.Account
         {
             using var run = ProgramRun.Start();
             Stand.EmailAccount(run.Server, "eve@example.com", "secret123");
-            Assert.True(run.RunUntil(() => ProgramRun.App.GetModel<LaunchModel>().CurrentState.Value == LaunchState.AccountCheck));
-            Assert.True(run.Auth(new OfficialLaunchAuthCommand
-            {
-                Action = OfficialLaunchAuthAction.PasswordLogin, Account = "eve@example.com", Password = "secret123", ProtocolAccepted = true
-            }).SignedIn);
+            Assert.True(run.SignInByEmail("eve@example.com", "secret123").SignedIn);
             var auth = ProgramRun.App.GetSystem<AccountAuthSystem>();
             var session = ProgramRun.App.GetModel<AccountSessionModel>();
             string heard = null;

@@ -18,14 +18,11 @@ namespace Tests.Account
             string deviceId;
             using (var run = ProgramRun.Start(server.Folder, withServer: false))
             {
-                Assert.True(run.RunUntil(() => AtState(LaunchState.AccountCheck)));
-                // What the login panel's remember-password, auto-login and terms toggles do.
-                ProgramRun.App.SendCommand(new LaunchLoginPreferenceCommand { AutoLogin = true, RememberPassword = true });
-                Settings.Save("Account_LoginProtocolAccepted", true);
-                var login = run.Auth(new OfficialLaunchAuthCommand
-                {
-                    Action = OfficialLaunchAuthAction.PasswordLogin, Account = "dee@example.com", Password = "secret123", ProtocolAccepted = true, RememberPassword = true
-                });
+                // The login panel's remember-password, auto-login and terms toggles.
+                ProgramRun.Click(run.LoginPanel.PasswordForm.RememberPassword);
+                ProgramRun.Click(run.LoginPanel.PasswordForm.AutoLogin);
+                ProgramRun.Click(run.LoginPanel.PasswordForm.Protocol);
+                var login = run.SignInByEmail("dee@example.com", "secret123");
                 Assert.True(login.SignedIn, login.Message);
                 Assert.True(run.RunUntil(() => AtState(LaunchState.EnterGame), 20), run.Log);
                 deviceId = DeviceIdentityUtility.GetStableDeviceId(Settings);
@@ -45,12 +42,12 @@ namespace Tests.Account
             {
                 Assert.True(run.RunUntil(() => AtState(LaunchState.AccountCheck) && LaunchLoginEntry.ActivePanel != null, 20), run.Log);
                 Assert.False(ProgramRun.App.GetModel<AccountSessionModel>().HasAccessToken);
-                // The values the login panel puts back into its toggles and fields when it opens.
-                Assert.True(Settings.Load("Account_AutoLoginEnabled", false) && Settings.Load("Account_RememberPasswordEnabled", false)
-                            && Settings.Load("Account_LoginProtocolAccepted", false));
-                Assert.Equal(("dee@example.com", "secret123"), (Settings.Load("Account_SavedUserName", ""), Settings.Load("Account_SavedPassword", "")));
+                // The login panel puts the saved toggles and fields back when it opens.
+                var form = run.LoginPanel.PasswordForm;
+                Assert.True(form.AutoLogin.isOn && form.RememberPassword.isOn && form.Protocol.isOn);
+                Assert.Equal(("dee@example.com", "secret123"), (form.Fields[0].Input.text, form.Fields[1].Input.text));
 
-                ProgramRun.App.SendCommand(new LaunchLoginPreferenceCommand { AutoLogin = true, RememberPassword = false });
+                ProgramRun.Click(form.RememberPassword);
                 Assert.False(Settings.HasKey("Account_SavedPassword"));
             }
         }

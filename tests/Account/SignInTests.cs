@@ -1,31 +1,37 @@
 using QFramework;
+using QFramework.Example;
 using Xunit;
 
 namespace Tests.Account
 {
+    // The login panel's forms, typed into and clicked.
     public class SignInTests
     {
         static bool AtState(LaunchState state) => ProgramRun.App.GetModel<LaunchModel>().CurrentState.Value == state;
 
-        static OfficialLaunchAuthResult Send(ProgramRun run, OfficialLaunchAuthAction action, string account, string password = null, string code = null) =>
-            run.Auth(new OfficialLaunchAuthCommand
-            {
-                Action = action, Account = account, Password = password, ConfirmPassword = password, VerificationCode = code, ProtocolAccepted = true
-            });
+        static void ChooseEmail(OfficialLaunchMethodSelector selector)
+        {
+            ProgramRun.Click(selector.BtnToggle);
+            ProgramRun.Click(selector.BtnEmail);
+        }
 
         [Fact]
         public void EmailAndPasswordSignInRefusingAWrongPasswordAndAnInvalidEmail()
         {
             using var run = ProgramRun.Start();
             Stand.EmailAccount(run.Server, "amy@example.com", "secret123");
-            Assert.True(run.RunUntil(() => AtState(LaunchState.AccountCheck)));
+            var login = run.LoginPanel;
+            ChooseEmail(login.LoginMethodSelector);
 
-            var wrong = Send(run, OfficialLaunchAuthAction.PasswordLogin, "amy@example.com", "secret999");
+            var wrong = run.Submit(login.PasswordForm, "amy@example.com", "secret999");
             Assert.Equal((false, "账号或密码错误"), (wrong.Success, wrong.Message));
-            var invalid = Send(run, OfficialLaunchAuthAction.PasswordLogin, "amy@example", "secret123");
-            Assert.Equal((false, "请输入有效的邮箱地址"), (invalid.Success, invalid.Message));
+            Assert.Equal("账号或密码错误", UIKit.GetPanel<UIPopUpSingleBtn>().TmpTips.text);
+            ProgramRun.Click(UIKit.GetPanel<UIPopUpSingleBtn>().BtnConfirm);
+            login.PasswordForm.Fields[0].Input.text = "amy@example";
+            ProgramRun.Click(login.PasswordForm.BtnSubmit);
+            Assert.Equal("请输入有效的邮箱地址", UIKit.GetPanel<UIPopUpSingleBtn>().TmpTips.text);
 
-            Assert.True(Send(run, OfficialLaunchAuthAction.PasswordLogin, " amy@example.com ", "secret123").SignedIn, run.Log);
+            Assert.True(run.Submit(login.PasswordForm, " amy@example.com ", "secret123").SignedIn, run.Log);
             Assert.True(run.RunUntil(() => AtState(LaunchState.EnterGame), 20), run.Log);
         }
 
@@ -33,14 +39,17 @@ namespace Tests.Account
         public void PhoneCodeSignInWithTheResendRefusedDuringTheCooldown()
         {
             using var run = ProgramRun.Start();
-            Assert.True(run.RunUntil(() => AtState(LaunchState.AccountCheck)));
-            var sent = Send(run, OfficialLaunchAuthAction.SendLoginPhoneCode, "138 0013 8001");
+            var form = run.LoginPanel.PhoneCodeForm;
+            ProgramRun.Click(run.LoginPanel.BtnCodeTab);
+            form.Fields[0].Input.text = "138 0013 8001";
+            var sent = run.Press(form.BtnSendCode);
             Assert.Equal((true, 60), (sent.Success, sent.CooldownSeconds));
-            var resent = Send(run, OfficialLaunchAuthAction.SendLoginPhoneCode, "13800138001");
-            Assert.False(resent.Success);
-            Assert.StartsWith("发送过于频繁", resent.Message);
+            Assert.True(form.IsCoolingDown);
+            Assert.False(form.BtnSendCode.interactable);
 
-            Assert.True(Send(run, OfficialLaunchAuthAction.PhoneCodeLogin, "13800138001", code: run.Code("13800138001")).SignedIn, run.Log);
+            var wrong = run.Submit(form, "13800138001", "000000");
+            Assert.Equal((false, "验证码错误或已过期"), (wrong.Success, wrong.Message));
+            Assert.True(run.Submit(form, "13800138001", run.Code("13800138001")).SignedIn, run.Log);
             Assert.True(run.RunUntil(() => AtState(LaunchState.EnterGame), 20), run.Log);
         }
 
@@ -48,9 +57,11 @@ namespace Tests.Account
         public void RegisterWithAnEmailCodeSignsIn()
         {
             using var run = ProgramRun.Start();
-            Assert.True(run.RunUntil(() => AtState(LaunchState.AccountCheck)));
-            Assert.True(Send(run, OfficialLaunchAuthAction.SendRegisterCode, "bo@example.com").Success, run.Log);
-            var registered = Send(run, OfficialLaunchAuthAction.Register, "bo@example.com", "secret123", run.Code("bo@example.com"));
+            var login = run.LoginPanel;
+            ProgramRun.Click(login.BtnRegister);
+            login.RegisterForm.Fields[0].Input.text = "bo@example.com";
+            Assert.True(run.Press(login.RegisterForm.BtnSendCode).Success, run.Log);
+            var registered = run.Submit(login.RegisterForm, "bo@example.com", run.Code("bo@example.com"), "secret123", "secret123");
             Assert.True(registered.SignedIn, registered.Message);
             Assert.True(run.RunUntil(() => AtState(LaunchState.EnterGame), 20), run.Log);
         }
@@ -60,13 +71,19 @@ namespace Tests.Account
         {
             using var run = ProgramRun.Start();
             Stand.EmailAccount(run.Server, "cy@example.com", "secret123");
-            Assert.True(run.RunUntil(() => AtState(LaunchState.AccountCheck)));
-            Assert.True(Send(run, OfficialLaunchAuthAction.SendResetEmailCode, "cy@example.com").Success, run.Log);
-            var reset = Send(run, OfficialLaunchAuthAction.ResetEmail, "cy@example.com", "newpass456", run.Code("cy@example.com"));
+            var login = run.LoginPanel;
+            ProgramRun.Click(login.BtnReset);
+            ChooseEmail(login.ResetMethodSelector);
+            login.ResetEmailForm.Fields[0].Input.text = "cy@example.com";
+            Assert.True(run.Press(login.ResetEmailForm.BtnSendCode).Success, run.Log);
+            var reset = run.Submit(login.ResetEmailForm, "cy@example.com", run.Code("cy@example.com"), "newpass456", "newpass456");
             Assert.True(reset.Success && !reset.SignedIn, reset.Message);
 
-            Assert.False(Send(run, OfficialLaunchAuthAction.PasswordLogin, "cy@example.com", "secret123").Success);
-            Assert.True(Send(run, OfficialLaunchAuthAction.PasswordLogin, "cy@example.com", "newpass456").SignedIn, run.Log);
+            // Back on the password form, with the account filled in.
+            Assert.Equal(UIPanelLaunchOfficial.Overlay.None, login.CurrentOverlay);
+            Assert.Equal("cy@example.com", login.PasswordForm.Fields[0].Input.text);
+            Assert.False(run.Submit(login.PasswordForm, "cy@example.com", "secret123").Success);
+            Assert.True(run.Submit(login.PasswordForm, "cy@example.com", "newpass456").SignedIn, run.Log);
         }
 
         [Fact]
@@ -74,12 +91,14 @@ namespace Tests.Account
         {
             using var run = ProgramRun.Start();
             Stand.PhoneAccount(run.Server, "13900139000");
-            Assert.True(run.RunUntil(() => AtState(LaunchState.AccountCheck)));
-            Assert.True(Send(run, OfficialLaunchAuthAction.SendResetPhoneCode, "13900139000").Success, run.Log);
-            var reset = Send(run, OfficialLaunchAuthAction.ResetPhone, "13900139000", "newpass456", run.Code("13900139000"));
+            var login = run.LoginPanel;
+            ProgramRun.Click(login.BtnReset);
+            login.ResetPhoneForm.Fields[0].Input.text = "13900139000";
+            Assert.True(run.Press(login.ResetPhoneForm.BtnSendCode).Success, run.Log);
+            var reset = run.Submit(login.ResetPhoneForm, "13900139000", run.Code("13900139000"), "newpass456", "newpass456");
             Assert.True(reset.Success, reset.Message);
 
-            Assert.True(Send(run, OfficialLaunchAuthAction.PasswordLogin, "+86 139-0013-9000", "newpass456").SignedIn, run.Log);
+            Assert.True(run.Submit(login.PasswordForm, "+86 139-0013-9000", "newpass456").SignedIn, run.Log);
             Assert.True(run.RunUntil(() => AtState(LaunchState.EnterGame), 20), run.Log);
         }
     }

@@ -1,4 +1,4 @@
-// Helpers of the chat tests: a signed-in run with its chat socket up, and a text sent the way the chat page sends it.
+// Helpers of the chat tests: a signed-in run with its chat socket up, and a text typed into the main window's chat page and sent.
 using System.Linq;
 using QFramework;
 using Xunit;
@@ -18,10 +18,14 @@ namespace Tests.Chat
             return run;
         }
 
-        /// <summary>Sends the text and waits for the finished assistant reply to it.</summary>
+        public static QFramework.Example.UIMainNew_ChatPanel_ChatWidget Page => UIKit.GetPanel<QFramework.Example.UIMainNew>().ChatPanel.ChatWidget;
+
+        /// <summary>Types the text on the chat page, clicks send and waits for the finished assistant reply to it.</summary>
         public static ChatMessageData Say(ProgramRun run, string text)
         {
-            Assert.True(ChatSystem.SendTextChat(text, ""));
+            Page.InputChat.text = text;
+            ProgramRun.Click(Page.BtnSend);
+            Assert.Equal("", Page.InputChat.text);
             string requestId = Store.GetMessages().Last(m => m.Role == ChatRole.User).RequestId;
             ChatMessageData reply = null;
             Assert.True(run.RunUntil(() => (reply = Store.GetMessages().FirstOrDefault(m => m.Role == ChatRole.Assistant

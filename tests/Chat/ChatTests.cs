@@ -25,10 +25,13 @@ namespace Tests.Chat
             using var run = SignedIn(Phone);
             int partials = 0;
             ProgramRun.App.RegisterEvent<AITextChatLLMPartialEvent>(_ => partials++);
-            Assert.False(ChatSystem.SendTextChat("", ""));
+            Page.InputChat.text = " ";
+            ProgramRun.Click(Page.BtnSend);
             Assert.Empty(Store.GetMessages());
             var reply = Say(run, "你好");
             Assert.StartsWith("你说「你好」。", reply.Text);
+            // The list shows its newest bubble: the reply's.
+            Assert.Equal("ChatBubbleLeft", Page.ChatScrollerView.GetShownItemByIndex(Page.ChatScrollerView.ShownItemCount - 1).ItemPrefabName);
             Assert.True(partials > 1, "reply not streamed in parts");
             Assert.Equal(2, Store.GetMessages().Count);
         }
@@ -38,19 +41,22 @@ namespace Tests.Chat
         {
             using var run = SignedIn(Phone);
             var skills = ProgramRun.App.GetSystem<SkillChatSystem>();
-            string error = null;
             ChatMessageData reply = null;
-            foreach (var mode in new[] { SkillChatMode.Skill1, SkillChatMode.Skill2, SkillChatMode.Memo, SkillChatMode.Normal })
+            foreach (var (mode, tab) in new[] { (SkillChatMode.Skill1, Page.BtnPlanning), (SkillChatMode.Skill2, Page.BtnFortune),
+                         (SkillChatMode.Memo, Page.BtnMemo), (SkillChatMode.Normal, Page.BtnChat) })
             {
-                Assert.True(run.RunUntil(() => !skills.IsChatModeSwitchCoolingDown, 3));
-                skills.TryApplyChatMode(mode, null, e => error = e);
+                Assert.True(run.RunUntil(() => !skills.IsChatModeSwitchCoolingDown && tab.interactable, 3));
+                ProgramRun.Click(tab);
+                Assert.True(run.RunUntil(() => skills.GetCurrentMode() == mode, 5), run.Log);
                 reply = Say(run, "明天上午九点开会");
                 Assert.Equal(ChatSkillDefine.GetSkillId(mode), reply.SkillId);
                 if (mode == SkillChatMode.Memo) Assert.Contains("备忘录", reply.Text);
             }
             Assert.DoesNotContain("备忘录", reply.Text);
-            skills.TryApplyChatMode(SkillChatMode.Memo, null, e => error = e);
-            Assert.Equal("技能切换冷却中，请稍后再试", error);
+            // A tab clicked during the switch cooldown changes nothing.
+            ProgramRun.Click(Page.BtnMemo);
+            run.RunUntil(() => skills.GetCurrentMode() != SkillChatMode.Normal, 0.5);
+            Assert.Equal(SkillChatMode.Normal, skills.GetCurrentMode());
         }
 
         [Fact]

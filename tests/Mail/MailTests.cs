@@ -40,10 +40,11 @@ namespace Tests.Mail
             using var run = ProgramRun.Start();
             var launch = ProgramRun.App.GetModel<LaunchModel>();
             const string email = "journal@example.com", password = "Secret123";
-            Assert.True(run.RunUntil(() => launch.CurrentState.Value == LaunchState.AccountCheck));
-            Assert.True(run.Auth(new OfficialLaunchAuthCommand { Action = OfficialLaunchAuthAction.SendRegisterCode, Account = email }).Success);
-            Assert.True(run.Auth(new OfficialLaunchAuthCommand { Action = OfficialLaunchAuthAction.Register, Account = email, Password = password,
-                ConfirmPassword = password, VerificationCode = run.Code(email), ProtocolAccepted = true }).SignedIn, run.Log);
+            var register = run.LoginPanel.RegisterForm;
+            ProgramRun.Click(run.LoginPanel.BtnRegister);
+            register.Fields[0].Input.text = email;
+            Assert.True(run.Press(register.BtnSendCode).Success);
+            Assert.True(run.Submit(register, email, run.Code(email), password, password).SignedIn, run.Log);
             var mail = ProgramRun.App.GetModel<GameMailModel>();
             Assert.True(run.RunUntil(() => launch.CurrentState.Value == LaunchState.EnterGame && mail.HasSnapshot && !mail.Loading, 20), run.Log);
             string id = mail.Items.Single(m => m.canClaim).mailId;
@@ -54,7 +55,7 @@ namespace Tests.Mail
             ProgramRun.App.GetSystem<AccountAuthSystem>().LogoutWithRemoteWait(null);
             Assert.Null(mail.Pending);
             Assert.True(run.RunUntil(() => launch.CurrentState.Value == LaunchState.AccountCheck && LaunchLoginEntry.ActivePanel != null), run.Log);
-            var login = run.Auth(new OfficialLaunchAuthCommand { Action = OfficialLaunchAuthAction.PasswordLogin, Account = email, Password = password, ProtocolAccepted = true });
+            var login = run.SignInByEmail(email, password);
             Assert.True(login.SignedIn, login.Message + "\n" + run.Log);
             Assert.True(run.RunUntil(() => mail.LastResult != null), run.Log);
             Assert.Equal(requestId, mail.LastResult.requestId);

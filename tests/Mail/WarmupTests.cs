@@ -37,9 +37,7 @@ namespace Tests.Mail
             {
                 var launch = ProgramRun.App.GetModel<LaunchModel>();
                 run.Server("POST", "/__test/media/missing", new { prefix = "" });
-                Assert.True(run.RunUntil(() => launch.CurrentState.Value == LaunchState.AccountCheck));
-                run.Auth(new OfficialLaunchAuthCommand { Action = OfficialLaunchAuthAction.SendLoginPhoneCode, Account = "13800000096" });
-                run.Auth(new OfficialLaunchAuthCommand { Action = OfficialLaunchAuthAction.PhoneCodeLogin, Account = "13800000096", VerificationCode = run.Code("13800000096"), ProtocolAccepted = true });
+                run.SignInByPhone("13800000096", waitForGame: false);
                 Assert.True(run.RunUntil(() => UIKit.GetPanel<UIPopUpConfirmCancel>() != null, 20), run.Log);
                 Assert.Equal(LaunchRemoteWarmupStage.Failed, ProgramRun.App.GetModel<LaunchRemoteWarmupModel>().Stage);
                 Assert.Equal(LaunchState.HotUpdatePrepare, launch.CurrentState.Value);

@@ -4,10 +4,11 @@
 // or played); a ".prefab" file gives an empty GameObject asset (no prefabs are written), or, where
 // the file holds JSON, a blank placeholder built from it: {"components": [{"type": full type name,
 // serialized field: value}], "children": [{"name", "components", "children"}], "blankWidgets": true
-// to give the components' null widget references blank children as UIKit's placeholders have}, a
-// field that refers to an asset giving the asset's name (found by the index; an ".asset"
-// ScriptableObject holding JSON is filled the same way); a ".shader" file the shader of that name; other engine object types an
-// instance named after the file.
+// to fill the rest as BlankPrefab fills UIKit's placeholders}, a field (or an array element) that
+// refers to an object giving its name: an object of the placeholder, nearest first, else an asset
+// found by the index, else a new blank child of that name (an ".asset" ScriptableObject holding
+// JSON is filled the same way, with assets only); a ".shader" file the shader of that name; other
+// engine object types an instance named after the file.
 using System;
 using System.IO;
 using System.Linq;
@@ -32,7 +33,13 @@ namespace QFramework
                 var text = File.ReadAllText(file);
                 if (text.Trim().Length == 0) return prefab;
                 prefab.mActiveSelf = false; // an asset's components get no messages
-                Build(prefab, JObject.Parse(text));
+                var built = new System.Collections.Generic.List<(Component, JToken)>();
+                var json = JObject.Parse(text);
+                Build(prefab, json, built);
+                foreach (var (component, item) in built) Fields(prefab.transform, component).Populate(item.CreateReader(), component);
+                if ((bool?)json["blankWidgets"] == true)
+                    foreach (var component in prefab.GetComponentsInChildren<Component>(true))
+                        if (!(component is Transform)) BlankPrefab.Fill(component, prefab.transform);
                 prefab.mActiveSelf = true;
                 return prefab;
             }
@@ -40,7 +47,7 @@ namespace QFramework
             if (type == typeof(Shader)) return Shader.Find(name);
             var asset = AssetFiles.Load(file, type);
             if (asset is ScriptableObject && file.EndsWith(".asset", StringComparison.OrdinalIgnoreCase) && File.ReadAllText(file).Trim().Length > 0)
-                sFields.Populate(new JsonTextReader(new StringReader(File.ReadAllText(file))), asset);
+                Fields(null, null).Populate(new JsonTextReader(new StringReader(File.ReadAllText(file))), asset);
             if (asset != null || type.IsAbstract || type == typeof(Object)) return asset;
             try { asset = (Object)Activator.CreateInstance(type, true); }
             catch (MissingMethodException) { return null; }
@@ -48,42 +55,68 @@ namespace QFramework
             return asset;
         }
 
-        static readonly JsonSerializer sFields = JsonSerializer.Create(new JsonSerializerSettings
-        {
-            ContractResolver = SerializedFieldsResolver.Instance, Converters = { new AssetByName() }
-        });
-
-        static void Build(GameObject go, JObject json)
+        // Makes the objects and components first, so that fields may name any object of the placeholder.
+        static void Build(GameObject go, JObject json, System.Collections.Generic.List<(Component, JToken)> built)
         {
             foreach (var item in json["components"] ?? new JArray())
             {
                 var typeName = (string)item["type"];
                 var type = AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(typeName)).FirstOrDefault(t => t != null)
                            ?? throw new FormatException("Unknown component type " + typeName);
-                var component = go.AddComponent(type);
-                sFields.Populate(item.CreateReader(), component);
-                if ((bool?)json["blankWidgets"] == true) BlankPrefab.Fill(component);
+                built.Add((go.GetComponent(type) ?? go.AddComponent(type), item));
             }
             foreach (var item in json["children"] ?? new JArray())
             {
                 var child = new GameObject((string)item["name"] ?? "GameObject");
                 child.transform.SetParent(go.transform, false);
-                Build(child, (JObject)item);
+                Build(child, (JObject)item, built);
             }
         }
 
-        // An asset reference written as the asset's name.
+        static JsonSerializer Fields(Transform root, Component owner) => JsonSerializer.Create(new JsonSerializerSettings
+        {
+            ContractResolver = SerializedFieldsResolver.Instance, Converters = { new AssetByName { Root = root, Owner = owner } }
+        });
+
+        // A reference written as a name: an object of the placeholder (the owner's own object and what is under
+        // it first) with its component of that type, added where it lacks it; else the asset of that name; else a
+        // new blank child of that name under the owner.
         sealed class AssetByName : JsonConverter
         {
+            internal Transform Root;
+            internal Component Owner;
+
             public override bool CanConvert(Type objectType) => typeof(Object).IsAssignableFrom(objectType);
 
             public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
             {
-                var assetName = reader.Value as string;
-                if (string.IsNullOrEmpty(assetName)) return null;
-                var data = AssetBundleSettings.AssetBundleConfigFile.Find(assetName, null, objectType)
-                           ?? throw new FormatException("Missing asset " + assetName);
-                return Read(data.FilePath, objectType);
+                var name = reader.Value as string;
+                if (string.IsNullOrEmpty(name)) return null;
+                var node = Root == null ? null : Named(Owner.transform, name) ?? Named(Root, name);
+                var data = node == null ? AssetBundleSettings.AssetBundleConfigFile.Find(name, null, objectType) : null;
+                if (data != null) return Read(data.FilePath, objectType);
+                if (node == null && (Root == null || !typeof(Component).IsAssignableFrom(objectType) && objectType != typeof(GameObject)))
+                    throw new FormatException("Missing asset " + name);
+                if (node == null)
+                {
+                    node = new GameObject(name).transform;
+                    node.SetParent(Owner.transform, false);
+                }
+                if (objectType == typeof(GameObject)) return node.gameObject;
+                return node.GetComponent(objectType) ?? node.gameObject.AddComponent(objectType == typeof(TMPro.TMP_Text) ? typeof(TMPro.TextMeshProUGUI) : objectType);
+            }
+
+            static Transform Named(Transform top, string name)
+            {
+                var queue = new System.Collections.Generic.Queue<Transform>();
+                queue.Enqueue(top);
+                while (queue.Count > 0)
+                {
+                    var node = queue.Dequeue();
+                    if (node.name == name) return node;
+                    for (int i = 0; i < node.childCount; i++) queue.Enqueue(node.GetChild(i));
+                }
+                return null;
             }
 
             public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer) => throw new NotSupportedException();

@@ -1,6 +1,7 @@
-// Stand-in for QFramework's UIKit: opens panels without prefabs. OpenPanel<T> puts component T on a
-// new GameObject named typeof(T).Name under the UIRoot layer of the level, with the blank widgets
-// of BlankPrefab, then runs Init (first open only), Open and Show as UIKit does. An exception
+// Stand-in for QFramework's UIKit: opens panels from their placeholders. OpenPanel<T> instantiates
+// the panel's placeholder file (a JSON ".prefab" named after the panel, see AssetFileReader) where
+// the view ships one, else puts component T on a new GameObject with the blank widgets of
+// BlankPrefab; named typeof(T).Name under the UIRoot layer of the level, then runs Init (first open only), Open and Show as UIKit does. An exception
 // thrown by the panel's own lifecycle method is logged and the panel still counts as open.
 using System;
 using System.Collections;
@@ -37,12 +38,22 @@ namespace QFramework
             if (panel == null)
             {
                 var root = UIRoot.Instance;
-                var go = new GameObject(typeof(T).Name) { layer = root.gameObject.layer };
+                // The panel's placeholder file where the view ships one, else a blank prefab; built inactive, as an
+                // instantiated prefab is complete before its Awake.
+                var placeholder = AssetBundleSettings.AssetBundleConfigFile.Find(prefabName ?? typeof(T).Name, null, typeof(GameObject));
+                var asset = placeholder == null ? null : (GameObject)AssetFileReader.Read(placeholder.FilePath, typeof(GameObject));
+                if (asset != null) asset.mActiveSelf = false;
+                var go = asset != null ? UnityEngine.Object.Instantiate(asset) : new GameObject();
+                go.name = typeof(T).Name;
+                go.layer = root.gameObject.layer;
                 root.SetLevelOfPanel(canvasLevel, go.transform);
-                // Built inactive, as an instantiated prefab is complete before its Awake.
                 go.SetActive(false);
-                panel = go.AddComponent<T>();
-                BlankPrefab.Fill(panel);
+                panel = go.GetComponent<T>();
+                if (panel == null)
+                {
+                    panel = go.AddComponent<T>();
+                    BlankPrefab.Fill(panel);
+                }
                 go.SetActive(true);
                 Table.mPanels.Add(panel);
                 Guard(panel, () => panel.Init(uiData));

@@ -70,6 +70,9 @@ namespace UnityEngine
         public Component AddComponent(Type componentType)
         {
             if (typeof(Transform).IsAssignableFrom(componentType)) return transform;
+            // Components a [RequireComponent] names are added first, as Unity does.
+            foreach (RequireComponent required in componentType.GetCustomAttributes(typeof(RequireComponent), true))
+                if (!required.m_Type0.IsAbstract && GetComponent(required.m_Type0) == null) AddComponent(required.m_Type0);
             var component = (Component)Activator.CreateInstance(componentType, true);
             component.mGameObject = this;
             if (string.IsNullOrEmpty(component.name)) { }

@@ -77,6 +77,7 @@ namespace QFramework.Example
 			RegisterForm.BtnSubmit.onClick.AddListener(OnSubmit);
 			ResetEmailForm.BtnSubmit.onClick.AddListener(OnSubmit);
 			ResetPhoneForm.BtnSubmit.onClick.AddListener(OnSubmit);
+			PhoneCodeForm.BtnSubmit.onClick.AddListener(OnSubmit);
 			PhoneCodeForm.BtnSendCode.onClick.AddListener(OnSendCode);
 			RegisterForm.BtnSendCode.onClick.AddListener(OnSendCode);
 			ResetEmailForm.BtnSendCode.onClick.AddListener(OnSendCode);
@@ -143,7 +144,7 @@ namespace QFramework.Example
 			{
 				LoginMethodSelector.Changed -= OnLoginMethodChanged; ResetMethodSelector.Changed -= OnResetMethodChanged;
 				BtnAccountTab.onClick.RemoveListener(OnAccountTab); BtnCodeTab.onClick.RemoveListener(OnCodeTab); BtnRegister.onClick.RemoveListener(OnRegister); BtnReset.onClick.RemoveListener(OnReset); BtnReturnLogin.onClick.RemoveListener(OnReturnLogin); BtnModalBack.onClick.RemoveListener(OnReturnLogin);
-				PasswordForm.BtnSubmit.onClick.RemoveListener(OnSubmit); RegisterForm.BtnSubmit.onClick.RemoveListener(OnSubmit); ResetEmailForm.BtnSubmit.onClick.RemoveListener(OnSubmit); ResetPhoneForm.BtnSubmit.onClick.RemoveListener(OnSubmit);
+				PasswordForm.BtnSubmit.onClick.RemoveListener(OnSubmit); RegisterForm.BtnSubmit.onClick.RemoveListener(OnSubmit); ResetEmailForm.BtnSubmit.onClick.RemoveListener(OnSubmit); ResetPhoneForm.BtnSubmit.onClick.RemoveListener(OnSubmit); PhoneCodeForm.BtnSubmit.onClick.RemoveListener(OnSubmit);
 				PhoneCodeForm.BtnSendCode.onClick.RemoveListener(OnSendCode); RegisterForm.BtnSendCode.onClick.RemoveListener(OnSendCode); ResetEmailForm.BtnSendCode.onClick.RemoveListener(OnSendCode); ResetPhoneForm.BtnSendCode.onClick.RemoveListener(OnSendCode);
 				PasswordForm.RememberPassword.onValueChanged.RemoveListener(OnPreferenceChanged);
 				PasswordForm.AutoLogin.onValueChanged.RemoveListener(OnPreferenceChanged);
