@@ -1,6 +1,7 @@
 // Plain stand-in of the program's server: builds and starts the web app (HTTP endpoints, the chat and voice sockets, the
 // once-a-second work for memo reminders, order expiry and journeys). Tests start it in-process with Start(url).
 using System;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Security.Cryptography;
@@ -34,6 +35,11 @@ namespace Backend
             if (urls.Any(u => u.StartsWith("https:", StringComparison.OrdinalIgnoreCase)))
             {
                 var certificate = SelfSignedCertificate();
+                if (!string.IsNullOrEmpty(options?.CertificateFile))
+                {
+                    Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(options.CertificateFile)));
+                    File.WriteAllText(options.CertificateFile, certificate.ExportCertificatePem());
+                }
                 builder.WebHost.ConfigureKestrel(k => k.ConfigureHttpsDefaults(h => h.ServerCertificate = certificate));
             }
             var store = new Store(options);

@@ -17,6 +17,8 @@ namespace Backend
         public int CodeLifetimeSeconds = 600;
         public int OrderLifetimeSeconds = 15 * 60;
         public bool LogRequests = true;
+        // Where the https certificate's public part is written (PEM), so a program started beside the stand-in can trust it.
+        public string CertificateFile;
     }
 
     public sealed class Account
