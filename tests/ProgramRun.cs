@@ -117,9 +117,17 @@ namespace Tests
         /// <summary>The latest verification code the server stand-in sent to the target.</summary>
         public string Code(string target) => (string)Server("GET", "/__test/codes?target=" + Uri.EscapeDataString(target))["data"]?["latest"] ?? (string)Server("GET", "/__test/codes?target=" + Uri.EscapeDataString(target))["latest"];
 
-        /// <summary>A left click on a button or toggle, as the event system gives it.</summary>
-        public static void Click(UnityEngine.UI.Selectable control)
+        /// <summary>A left click on a button, toggle or other clickable view, as the event system gives it.</summary>
+        public static void Click(Component control)
             => ((UnityEngine.EventSystems.IPointerClickHandler)control).OnPointerClick(new UnityEngine.EventSystems.PointerEventData(null));
+
+        /// <summary>Clicks the main window's left tab of that page.</summary>
+        public void OpenTab(QFramework.Example.UIMainNewPanelType page)
+        {
+            var main = UIKit.GetPanel<QFramework.Example.UIMainNew>();
+            Click(main.GetComponentsInChildren<QFramework.Example.UIMainNew_ItemLeftTab>().Single(t => t.name == "ItemLeftTab_" + page).BtnTab);
+            Assert.True(RunUntil(() => main.CurrentPanel == page), Log);
+        }
 
         /// <summary>The login panel that AccountCheck opens.</summary>
         public QFramework.Example.UIPanelLaunchOfficial LoginPanel
@@ -175,6 +183,19 @@ namespace Tests
             var result = Submit(login.PhoneCodeForm, phone, Code(phone));
             Assert.True(result.SignedIn, result.Message);
             if (waitForGame) Assert.True(RunUntil(() => App.GetModel<LaunchModel>().CurrentState.Value == LaunchState.EnterGame, 20), Log);
+        }
+
+        /// <summary>Moves the pointer onto the pet so that its quick buttons show, opens the expand area where the
+        /// button sits in it, and clicks the button.</summary>
+        public void ClickPetEntry(Func<QFramework.Example.PetUIController, GameObject> entry)
+        {
+            EngineLoop.RunFrame(); // the buttons are bound once the view has started
+            var pet = QFramework.Example.PetUIController.Default;
+            Input.SetMousePosition(Camera.main.WorldToScreenPoint(App.GetModel<PetAssetModel>().CurrentPetInstance.transform.position));
+            Assert.True(RunUntil(() => pet.BtnExpand.activeInHierarchy, 2), Log);
+            if (!entry(pet).activeInHierarchy) Click(pet.BtnExpand.GetComponent<UnityEngine.UI.Button>());
+            Assert.True(RunUntil(() => entry(pet).activeInHierarchy, 2), Log);
+            Click(entry(pet).GetComponent<UnityEngine.UI.Button>());
         }
 
         public void Dispose()

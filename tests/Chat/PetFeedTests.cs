@@ -57,6 +57,9 @@ namespace Tests.Chat
             ProgramRun.App.GetSystem<PetInteractionSystem>().HandleClick();
             Assert.True(run.RunUntil(() => bubble.IsVisible, 5), run.Log);
             Assert.False(string.IsNullOrWhiteSpace(bubble.CurrentText));
+            // Shown above the pet.
+            var view = UnityEngine.Object.FindObjectOfType<QFramework.Example.PetUIFloatingBubbleController>();
+            Assert.True(run.RunUntil(() => view.TmpText.text == bubble.CurrentText && view.TmpText.gameObject.activeInHierarchy, 5), run.Log);
         }
 
         [Fact]
@@ -93,6 +96,8 @@ namespace Tests.Chat
             Assert.True(run.RunUntil(() => sticker.IsVisible, 5), run.Log);
             Assert.False(pet.IsActionActive);
             Assert.Equal(run.ServerUrl + "/media/img/happy.png", sticker.CurrentEmojiAsset.url);
+            var view = UnityEngine.Object.FindObjectOfType<QFramework.Example.PetUIEmotionController>();
+            Assert.True(run.RunUntil(() => view.ImgEmoji.gameObject.activeInHierarchy, 5), run.Log);
         }
     }
 }

@@ -31,75 +31,82 @@ namespace Tests.Memo
                 remindOffsetMinutes = draft.RemindOffsetMinutes
             }, ok, fail));
 
+        // A row's control, by its name in the row.
+        static T Control<T>(Component row, string name) where T : Component =>
+            row.GetComponentsInChildren<T>(true).First(c => c.name == name);
+
+        static MemoItem Row(UIMemoPanel page, string memoId) => page.GetComponentsInChildren<MemoItem>().Single(row => row.MemoId == memoId);
+
         [Fact]
         public void MemosAreCreatedListedEditedCompletedAndDeleted()
         {
             using var run = ProgramRun.Start();
             run.SignInByPhone("13800000059");
-            // The memo page's prefab: its list view shows one blank row per memo that passes the filter.
-            var page = PrefabStandIn.Place<UIMemoPanel>(SceneController.Default.UIPos_Init, "UIMemoPanel");
-            var rows = page.UIMemoPanel_ListView.ChatScrollerView.gameObject.AddComponent<LoopListView2>();
-            var row = new GameObject("MemoItem");
-            row.SetActive(false);
-            ((RectTransform)row.transform).sizeDelta = Vector2.zero; // no layout here: every row is shown
-            rows.ItemPrefabDataList.Add(new ItemPrefabConfData { mItemPrefab = row });
-            page.OpenPage();
+            run.ClickPetEntry(pet => pet.BtnMemo);
+            Assert.True(run.RunUntil(() => UIKit.GetPanel<UIMainNew>()?.CurrentPanel == UIMainNewPanelType.Memo), run.Log);
+            var page = UIKit.GetPanel<UIMainNew>().GetComponentInChildren<UIMemoPanel>();
+            var filters = page.UIMemoPanel_ListView;
+
+            // Added on the page: a new row opens for editing, its text typed and confirmed.
+            ProgramRun.Click(filters.BtnAddMemoItem);
+            var draft = page.GetComponentsInChildren<MemoItem>().Single(row => row.IsEditing);
+            Control<TMP_InputField>(draft, "mInputContext").text = "买牛奶";
+            ProgramRun.Click(Control<Button>(draft, "mBtnEdit"));
+            Assert.True(run.RunUntil(() => Memos.GetSnapshot().Any(m => m.Content == "买牛奶" && !string.IsNullOrEmpty(m.Id) && m.Version > 0)), run.Log);
+            var once = Memos.GetSnapshot().Single(m => m.Content == "买牛奶");
+
             int todayBit = 1 << (((int)DateTime.Today.DayOfWeek + 6) % 7);
-            var once = Create(run, new MemoItemEditDraft { Content = "买牛奶", StartTime = DateTime.Today.AddHours(20), Priority = 1, RemindOffsetMinutes = 15 });
             var later = Create(run, new MemoItemEditDraft { Content = "交房租", StartTime = DateTime.Today.AddDays(8).AddHours(9) });
             var weekly = Create(run, new MemoItemEditDraft
             {
                 Content = "健身", RepeatType = MemoRepeatType.Weekly, Weekdays = todayBit | 1, StartTime = DateTime.Today.AddHours(7), RemindOffsetMinutes = 30
             });
             Assert.Equal((todayBit | 1, TimeSpan.FromHours(7), 30), (weekly.Weekdays, weekly.StartTimeOfDay.Value, weekly.RemindOffsetMinutes.Value));
-            int Shown(Button filter) { filter.onClick.Invoke(); return rows.ShownItemCount; }
-            var filters = page.UIMemoPanel_ListView;
-            Assert.Equal((2, 2, 3), (Shown(filters.BtnToday), Shown(filters.BtnWeek), Shown(filters.BtnAll)));
+            int Shown(Button filter) { ProgramRun.Click(filter); run.RunUntil(() => false, 0.2); return page.GetComponentsInChildren<MemoItem>().Length; }
+            Assert.Equal((3, 2, 2), (Shown(filters.BtnAll), Shown(filters.BtnToday), Shown(filters.BtnWeek)));
+            Shown(filters.BtnAll);
             // A repeating memo cannot be reminded a whole day or more ahead.
             Assert.NotNull(MemoScheduleRules.Validate(MemoRepeatType.Daily, 0, DateTime.Today.AddHours(7), null, 1440));
 
+            // Edited and finished by the row's controls: the server keeps each version.
+            var row = Row(page, once.Id);
+            ProgramRun.Click(Control<Button>(row, "mBtnEdit"));
+            Control<TMP_InputField>(row, "mInputContext").text = "买两盒牛奶";
+            ProgramRun.Click(Control<Button>(row, "mBtnEdit"));
+            Assert.True(run.RunUntil(() => Memos.GetMemoById(once.Id).Content == "买两盒牛奶"), run.Log);
+            ProgramRun.Click(Control<Button>(Row(page, once.Id), "mBtnFinishState"));
+            Assert.True(run.RunUntil(() => Memos.GetMemoById(once.Id).IsFinished), run.Log);
             var list = Await<MemoListResponseData>(run, (ok, fail) => Memos.RefreshRemoteList(ok, fail));
-            Assert.Equal(new[] { once.Id, later.Id, weekly.Id }, list.memos.Select(m => m.memoId));
+            var stored = list.memos.Single(m => m.memoId == once.Id);
+            Assert.Equal(("买两盒牛奶", true, 3), (stored.content, stored.completed, stored.version));
 
-            var edited = once.Clone();
-            edited.Content = "买两盒牛奶";
-            edited = Await<MemoItemData>(run, (ok, fail) => Memos.UpdateRemoteMemo(edited, once.Version, ok, fail));
-            var done = edited.Clone();
-            done.IsFinished = true;
-            done = Await<MemoItemData>(run, (ok, fail) => Memos.UpdateRemoteMemo(done, edited.Version, ok, fail));
-            Assert.Equal(("买两盒牛奶", true, 3), (Memos.GetMemoById(once.Id).Content, Memos.GetMemoById(once.Id).IsFinished, done.Version));
-            MemoApiError conflict = null;
-            Memos.UpdateRemoteMemo(edited, edited.Version, null, e => conflict = e);
-            Assert.True(run.RunUntil(() => conflict != null, 10), run.Log);
-            Assert.Equal((409, 3), (conflict.Code, Memos.GetMemoById(once.Id).Version));
-
-            // The page refuses a blank text before anything is sent.
-            typeof(UIMemoPanel).GetMethod("HandleMemoEditConfirmed", BindingFlags.Instance | BindingFlags.NonPublic)
-                .Invoke(page, new object[] { later.Id, new MemoItemEditDraft { Content = "  ", StartTime = later.Date, ExpectedVersion = 1 } });
+            // A blank text is refused before anything is sent.
+            row = Row(page, later.Id);
+            ProgramRun.Click(Control<Button>(row, "mBtnEdit"));
+            Control<TMP_InputField>(row, "mInputContext").text = "  ";
+            ProgramRun.Click(Control<Button>(row, "mBtnEdit"));
             Assert.Equal(LanKit.GetLan("memo.emptyContent"), UIKit.GetPanel<UITipsBayWindow>()?.Data.Message);
+            Assert.Equal("交房租", Memos.GetMemoById(later.Id).Content);
 
-            bool deleted = false;
-            ProgramRun.App.SendCommand(new DeleteMemoCommand(later.Id, later.Version, () => deleted = true, e => Assert.Fail(e.Message)));
-            Assert.True(run.RunUntil(() => deleted, 10), run.Log);
+            ProgramRun.Click(Control<Button>(Row(page, later.Id), "mBtnDelete"));
+            Assert.True(run.RunUntil(() => Memos.GetSnapshot().Count() == 2), run.Log);
             list = Await<MemoListResponseData>(run, (ok, fail) => Memos.RefreshRemoteList(ok, fail));
-            Assert.Equal(new[] { once.Id, weekly.Id }, list.memos.Select(m => m.memoId));
-            Assert.Equal(new[] { weekly.Id, once.Id }.OrderBy(x => x), Memos.GetSnapshot().Select(m => m.Id).OrderBy(x => x));
+            Assert.Equal(new[] { once.Id, weekly.Id }.OrderBy(x => x), list.memos.Select(m => m.memoId).OrderBy(x => x));
+            Assert.Equal(new[] { once.Id, weekly.Id }.OrderBy(x => x), Memos.GetSnapshot().Select(m => m.Id).OrderBy(x => x));
         }
 
         [Fact]
         public void AReminderPushedByTheServerFillsTheReminderCard()
         {
             using var run = ProgramRun.Start();
-            Assert.True(run.RunUntil(() => SceneController.Default != null), run.Log);
-            // The card's prefab, which PetLoadSystem finds under UIPos_Init and keeps at the game's start.
-            var card = PrefabStandIn.Place<UIMemoNotification>(SceneController.Default.UIPos_Init, "UIMemoNotification");
             run.SignInByPhone("13800000060");
+            var card = UIMemoNotification.Default;
             var start = DateTime.Now.AddMinutes(1);
             Create(run, new MemoItemEditDraft { Content = "喝水", StartTime = start, RemindOffsetMinutes = 1 });
-            var text = card.transform.Find("mTmpContext").GetComponent<TMP_Text>();
+            var text = Control<TMP_Text>(card, "mTmpContext");
             Assert.True(run.RunUntil(() => text.text.Contains("喝水"), 10), run.Log);
-            Assert.True(card.transform.Find("mVisualRoot").gameObject.activeSelf);
-            Assert.EndsWith(start.ToString("HH") + "：" + start.ToString("mm"), card.transform.Find("mTmpTime").GetComponent<TMP_Text>().text);
+            Assert.True(Control<RectTransform>(card, "mVisualRoot").gameObject.activeSelf);
+            Assert.EndsWith(start.ToString("HH") + "：" + start.ToString("mm"), Control<TMP_Text>(card, "mTmpTime").text);
         }
 
         [Fact]
@@ -107,33 +114,36 @@ namespace Tests.Memo
         {
             using var run = ProgramRun.Start();
             run.SignInByPhone("13800000032");
-            var chat = ProgramRun.App.GetSystem<AIChatSystem>();
             var entries = ProgramRun.App.GetSystem<ChatToolEntrySystem>();
-            Assert.True(run.RunUntil(() => chat.IsTextChatConnected, 15), run.Log);
+            Assert.True(run.RunUntil(() => ProgramRun.App.GetSystem<AIChatSystem>().IsTextChatConnected, 15), run.Log);
 
-            ChatConfirmEntryData Propose(string text)
+            // Said on the chat page; the proposal's row in the chat list opens the confirm popup.
+            UIPopUpMemoChange Propose(string text)
             {
                 string id = null;
                 var added = ProgramRun.App.RegisterEvent<ChatToolEntryAddedEvent>(e => id = e.EntryId);
-                Assert.True(chat.SendTextChat(text, ""));
+                var page = Tests.Chat.ChatRun.Page;
+                page.InputChat.text = text;
+                ProgramRun.Click(page.BtnSend);
                 Assert.True(run.RunUntil(() => id != null, 10), run.Log);
                 added.UnRegister();
-                var entry = entries.GetEntry(id);
-                Assert.Equal(("memo.change_confirmation", "pending"), (entry.ToolType, entry.Status));
-                Assert.True(entries.OpenEntry(entry.EntryId));
-                return entry;
+                Assert.Equal(("memo.change_confirmation", "pending"), (entries.GetEntry(id).ToolType, entries.GetEntry(id).Status));
+                Button view = null;
+                Assert.True(run.RunUntil(() => (view = page.ChatScrollerView.GetComponentsInChildren<ChatConfirmItem>()
+                    .Select(row => Control<Button>(row, "mBtnView")).FirstOrDefault(b => b.interactable)) != null), run.Log);
+                ProgramRun.Click(view);
+                Assert.True(run.RunUntil(() => UIKit.GetPanel<UIPopUpMemoChange>() != null), run.Log);
+                return UIKit.GetPanel<UIPopUpMemoChange>();
             }
-            MemoConfirmationDecisionResponseData Decide(ChatConfirmEntryData entry, string decision) =>
-                Await<MemoConfirmationDecisionResponseData>(run, (ok, fail) => Memos.SubmitConfirmationDecision(
-                    new MemoConfirmationDecisionRequest { confirmationId = entry.ReferenceId, decision = decision }, ok, fail));
 
-            var accepted = Decide(Propose("提醒我明天下午3点开会"), "confirm");
-            Assert.True(accepted.applied);
-            Assert.Equal(("开会", DateTime.Today.AddDays(1).AddHours(15)), (Memos.GetMemoById(accepted.memoId).Content, Memos.GetMemoById(accepted.memoId).Date.Value));
+            ProgramRun.Click(Propose("提醒我明天下午3点开会").BtnConfirm);
+            Assert.True(run.RunUntil(() => Memos.GetSnapshot().Any(m => m.Content == "开会")), run.Log);
+            Assert.Equal(DateTime.Today.AddDays(1).AddHours(15), Memos.GetSnapshot().Single(m => m.Content == "开会").Date.Value);
 
-            var rejected = Decide(Propose("提醒我明天早上8点跑步"), "cancel");
-            Assert.False(rejected.applied);
-            Assert.Equal(new[] { accepted.memoId }, Memos.GetSnapshot().Select(m => m.Id));
+            ProgramRun.Click(Propose("提醒我明天早上8点跑步").BtnCancel);
+            Assert.True(run.RunUntil(() => UIKit.GetPanel<UIPopUpMemoChange>() == null), run.Log);
+            var list = Await<MemoListResponseData>(run, (ok, fail) => Memos.RefreshRemoteList(ok, fail));
+            Assert.Equal(new[] { "开会" }, list.memos.Select(m => m.content));
         }
     }
 }

@@ -23,8 +23,10 @@ namespace Tests.Memo
             var modes = new List<string>();
             ProgramRun.App.RegisterEvent<CompanionModeStateChangedEvent>(e => { if (e.Changed) modes.Add(e.CurrentMode); });
             void Switched(params string[] expected) => Assert.True(run.RunUntil(() => modes.SequenceEqual(expected), 10), string.Join(",", modes));
-            // The panel's prefab, as PetUIController loads it under UIPos_Init.
-            var panel = PrefabStandIn.Place<UIPomodoroPanel>(SceneController.Default.UIPos_Init, "UIPomodoroPanel");
+            // The pet's pomodoro button opens the panel.
+            run.ClickPetEntry(pet => pet.BtnPomodoro);
+            var panel = UIPomodoroPanel.Default;
+            Assert.True(panel != null && panel.IsPanelVisible, run.Log);
             Assert.True(run.RunUntil(() => !panel.TimingPart.gameObject.activeSelf), run.Log);
             string Clock() => panel.TmpTimer.text;
 
@@ -68,7 +70,7 @@ namespace Tests.Memo
             Click(panel.UIPomodoroPanel_StopwatchPart.GetComponentInChildren<ButtonClickGuard>());
             Assert.True(run.RunUntil(() => Clock() == "00 : 00 : 01", 5), run.Log);
             Switched("dnd", "daily", "dnd", "daily", "dnd");
-            Click(panel.transform.Find("mBtnStopGuard").GetComponent<ButtonClickGuard>());
+            ProgramRun.Click(panel.BtnStop);
             Assert.False(panel.TimingPart.gameObject.activeSelf);
             Switched("dnd", "daily", "dnd", "daily", "dnd", "daily");
         }
@@ -82,9 +84,10 @@ namespace Tests.Memo
             {
                 run.SignInByPhone(phone);
                 var guides = ProgramRun.App.GetSystem<LocalGuideSystem>();
-                Assert.False(guides.HasSeen(GuideTopic.Main));
-                Assert.NotNull(UIKit.GetPanel<UIMainNew>()); // unseen: the main panel opens on entering the game
-                guides.MarkSeen(GuideTopic.Main);
+                Assert.NotNull(UIKit.GetPanel<UIMainNew>()); // unseen: the main panel opens on entering the game, with its guide
+                Assert.True(run.RunUntil(() => UIKit.GetPanel<UIPopUpGuide>() != null), run.Log);
+                ProgramRun.Click(UIKit.GetPanel<UIPopUpGuide>().BtnClose);
+                Assert.True(guides.HasSeen(GuideTopic.Main));
                 PlayerPrefs.SetInt(travelKey, 1); // as an older build wrote it
                 PlayerPrefs.Save();
                 Assert.True(guides.HasSeen(GuideTopic.Travel));

@@ -1,5 +1,8 @@
 using System;
+using System.Linq;
 using System.Web;
+using QFramework;
+using QFramework.Example;
 using UnityEngine;
 using Xunit;
 
@@ -22,7 +25,11 @@ namespace Tests.Services
             run.SignInByPhone("13800630001");
             var tarot = ProgramRun.App.GetModel<DesktopTarotLoginModel>();
 
-            ProgramRun.App.SendCommand(new StartDesktopTarotLoginCommand());
+            // The games page shows the farm and the tarot; the tarot card starts the sign-in.
+            run.OpenTab(UIMainNewPanelType.Games);
+            var cards = UIKit.GetPanel<UIMainNew>().GetComponentsInChildren<MiniGameCard>();
+            Assert.Equal(new[] { "farm", "tarot" }, cards.Select(c => c.GameId));
+            ProgramRun.Click(cards[1]);
             string first = OpenedLaunchId(run, tarot, Application.LastOpenedUrl);
             Assert.StartsWith("https://tarot.service-host.example/auth/desktop?", Application.LastOpenedUrl);
             run.Server("POST", "/__test/tarot/" + first + "?status=complete");

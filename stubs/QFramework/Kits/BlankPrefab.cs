@@ -10,10 +10,10 @@
 // - a reference to a uGUI component that the owner's own object carries is that component;
 // - serialized arrays and lists are never null (empty);
 // - a blank widget sits under a container of its own, so hiding `widget.transform.parent` hides that
-//   container, not the owner;
+//   container, not the owner; there is no layout, so neither has a size;
 // - an Image or other sprite holder, and a sprite reference, carries a blank sprite (missing art);
 // - a click guard sits on the button it guards: on the owner's button of the same name (BtnX for
-//   BtnXGuard), else on a blank button of its own.
+//   BtnXGuard or mXGuard), or the owner's only button, else on a blank button of its own.
 // Other references stay null.
 using System;
 using System.Collections;
@@ -176,19 +176,23 @@ namespace QFramework
             container.transform.SetParent(owner.transform, false);
             var child = new GameObject(name);
             child.transform.SetParent(container.transform, false);
+            // No layout: a blank widget has no size.
+            ((RectTransform)container.transform).sizeDelta = ((RectTransform)child.transform).sizeDelta = Vector2.zero;
             if (type == typeof(GameObject)) return child;
             if (typeof(Transform).IsAssignableFrom(type)) return child.transform;
             if (type.Name == "ButtonClickGuard" && !stub) child.AddComponent<Button>();
             return child.AddComponent(type);
         }
 
-        // The owner's button that a guard field names (BtnX or mBtnX for mBtnXGuard), made first where it is still null.
+        // The owner's button that a guard field names (X, or without its m, or BtnX, for mXGuard), else the owner's only
+        // button; made first where it is still null.
         static Button PairedButton(Component owner, string guardName, Queue<(Component, int)> queue, int depth)
         {
-            if (!guardName.EndsWith("Guard", StringComparison.Ordinal)) return null;
-            var name = guardName.Substring(0, guardName.Length - "Guard".Length);
-            var field = SerializedFields(owner.GetType(), false).FirstOrDefault(f => f.FieldType == typeof(Button)
-                && (f.Name == name || name.StartsWith("m", StringComparison.Ordinal) && f.Name == name.Substring(1)));
+            var name = guardName.EndsWith("Guard", StringComparison.Ordinal) ? guardName.Substring(0, guardName.Length - "Guard".Length) : guardName;
+            var bare = name.StartsWith("m", StringComparison.Ordinal) ? name.Substring(1) : name;
+            var buttons = SerializedFields(owner.GetType(), false).Where(f => f.FieldType == typeof(Button)).ToList();
+            var field = buttons.FirstOrDefault(f => f.Name == name || f.Name == bare || f.Name == "Btn" + bare)
+                        ?? (buttons.Count == 1 ? buttons[0] : null);
             if (field == null) return null;
             if (!(field.GetValue(owner) is Button button) || button == null)
             {
