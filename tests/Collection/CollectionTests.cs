@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using QFramework;
 using QFramework.Example;
 using Xunit;
@@ -17,20 +16,18 @@ namespace Tests.Collection
             using var run = ProgramRun.Start();
             run.SignInByPhone("13800138110");
             run.Server("POST", "/__test/grant?account=13800138110", new { itemId = "gift_postcard" });
-            var main = UIKit.GetPanel<UIMainNew>();
-            // As the Collection tab's click does.
-            main.RequestSwitchPanel(UIMainNewPanelType.Collection);
-            var page = main.CollectionPanel;
-            var items = (List<CollectionPreviewItem>)typeof(UIMainNew_CollectionPanel)
-                .GetField("mItems", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(page);
-            Assert.True(page.gameObject.activeInHierarchy);
+            var page = run.Tab(UIMainNewPanelType.Collection).CollectionPanel;
+            var items = page.Field<List<CollectionPreviewItem>>("mItems");
             Assert.True(run.RunUntil(() => items.Count == 3 && App.GetModel<CollectionRedDotModel>().GetUnreadCount("wallpaper") == 2), run.Log);
             // The two unlocked wallpapers (the locked ones are not owned), then the souvenir.
             Assert.Equal(new[] { "wp_morning_lake", "wp_starry_roof", "gift_postcard" }, items.Select(i => i.Id));
             Assert.Equal(new[] { true, true, false }, items.Select(i => i.IsWallpaper));
             Assert.All(items, i => Assert.NotNull(i.RedDotId));
 
-            page.OnWallpaperDetailShown(items[0]);
+            // The first card's click opens the wallpaper's detail, which counts as viewing it.
+            Assert.True(run.RunUntil(() => page.GetComponentsInChildren<UICollectionCard>().Length == 3), run.Log);
+            ProgramRun.Click(page.GetComponentsInChildren<UICollectionCard>().Single(c => c.Field<CollectionPreviewItem>("mItem") == items[0]).BtnCard);
+            Assert.Same(items[0], UIKit.GetPanel<UIWallpaperDetail>().Data.Item);
             Assert.True(run.RunUntil(() => App.GetModel<CollectionRedDotModel>().GetUnreadCount("wallpaper") == 1), run.Log);
             Assert.Null(items.First(i => i.Id == "wp_morning_lake").RedDotId);
             Assert.NotNull(items.First(i => i.Id == "wp_starry_roof").RedDotId);

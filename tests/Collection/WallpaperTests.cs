@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using QFramework;
+using QFramework.Example;
 using Xunit;
 
 namespace Tests.Collection
@@ -18,6 +19,27 @@ namespace Tests.Collection
             Assert.True(run.RunUntil(() => Library.HasOverviewData), run.Log);
         }
 
+        // The travel page's wallpaper list, opened by its button, with an item for each wallpaper.
+        static UIPanelWallpaper OpenList(ProgramRun run)
+        {
+            ProgramRun.Click(run.Tab(UIMainNewPanelType.Travel).TravelPanel.TravelFirstPanel.BtnWallpaper);
+            var list = UIKit.GetPanel<UIPanelWallpaper>();
+            Assert.True(run.RunUntil(() => list.WallpaperLoopView.content.GetComponentsInChildren<UIPanelWallpaper_ItemWallpaper>().Length == Library.Wallpapers.Count), run.Log);
+            return list;
+        }
+
+        static UIPanelWallpaper_ItemWallpaper Item(UIPanelWallpaper list, int index)
+            => list.WallpaperLoopView.content.GetComponentsInChildren<UIPanelWallpaper_ItemWallpaper>().Single(item => item.Field<int>("mItemIndex") == index);
+
+        // The item's download button, then its select button once the file is here.
+        static void DownloadAndSelect(ProgramRun run, UIPanelWallpaper list, int index)
+        {
+            ProgramRun.Click(Item(list, index).BtnDownload);
+            Assert.True(run.RunUntil(() => ProgramRun.App.GetSystem<WallpaperDownloadSystem>().IsDownloaded(Library.Wallpapers[index], out _), 15), run.Log);
+            ProgramRun.Click(Item(list, index).BtnWallpaper);
+            Assert.Equal(Library.Wallpapers[index].WallpaperId, Library.SelectedWallpaperId.Value);
+        }
+
         [Fact]
         public void LibraryLoadsAfterLoginAndRestoresTheSavedWallpaper()
         {
@@ -28,7 +50,7 @@ namespace Tests.Collection
                 // Unlocked first, no wallpaper on this device yet.
                 Assert.Equal(new[] { true, true, false, false }, Library.Wallpapers.Select(w => w.IsUnlocked));
                 Assert.Equal(string.Empty, Library.CurrentWallpaperId.Value);
-                ProgramRun.App.GetSystem<WallpaperLibrarySystem>().SelectWallpaper("wp_starry_roof");
+                DownloadAndSelect(run, OpenList(run), 1);
                 Assert.Equal("wp_starry_roof", Library.SelectedWallpaperId.Value);
                 // What a successful apply saves (the player process runs only on Windows).
                 ProgramRun.App.GetModel<WallpaperRuntimeModel>().SetCurrentWallpaper("wp_starry_roof");
@@ -55,18 +77,17 @@ namespace Tests.Collection
             ProgramRun.App.RegisterEvent<WallpaperDownloadStateChangedEvent>(e => states.Add(e.Status));
             Assert.Equal(WallpaperDownloadStatus.None, downloads.GetDownloadStatus(wallpaper));
 
+            ProgramRun.Click(Item(OpenList(run), 1).BtnDownload);
             string path = null, error = null;
-            downloads.EnqueueDownload(wallpaper, p => path = p, e => error = e);
-            Assert.True(run.RunUntil(() => path != null || error != null), run.Log);
+            Assert.True(run.RunUntil(() => downloads.IsDownloaded(wallpaper, out path), 15), run.Log);
 
-            Assert.Null(error);
             Assert.Equal(WallpaperDownloadStatus.Downloaded, downloads.GetDownloadStatus(wallpaper));
             Assert.Equal(new[] { WallpaperDownloadStatus.Queued, WallpaperDownloadStatus.Downloading }, states.Distinct().Take(2));
             Assert.Equal(WallpaperDownloadStatus.Downloaded, states.Last());
             // The cached file holds the bytes the server serves.
             Assert.Equal(wallpaper.MediaAsset.checksum, Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(path))).ToLowerInvariant());
 
-            // A locked wallpaper is refused and stays not downloaded.
+            // A locked wallpaper (whose button sends nothing) is refused and stays not downloaded.
             var locked = Library.Wallpapers.Last();
             downloads.EnqueueDownload(locked, _ => { }, e => error = e);
             Assert.Contains("未解锁", error);
@@ -82,10 +103,13 @@ namespace Tests.Collection
             var runtime = ProgramRun.App.GetModel<WallpaperRuntimeModel>();
             var storage = ProgramRun.App.GetUtility<ISettingStorage>();
 
-            // Apply downloads the file and hands it to WindowWallpaperService, which looks for the player
-            // (ObviTroServices/wallpaper-app/WallpaperApp*.exe, Windows only): none here, so it fails and saves nothing.
+            // The list's apply button hands the selected, downloaded file to WindowWallpaperService, which looks for the
+            // player (ObviTroServices/wallpaper-app/WallpaperApp*.exe, Windows only): none here, so it fails and saves nothing.
+            var list = OpenList(run);
+            DownloadAndSelect(run, list, 0);
             string error = null;
-            apply.ApplyWallpaperById("wp_morning_lake", () => error = "applied", e => error = e);
+            ProgramRun.App.RegisterEvent<WallpaperApplyFailedEvent>(e => error = e.ErrorMessage);
+            ProgramRun.Click(list.BtnSetWallpaper);
             Assert.True(run.RunUntil(() => error != null, 15), run.Log);
             Assert.Contains("WallpaperApp", error);
             Assert.True(ProgramRun.App.GetSystem<WallpaperDownloadSystem>().IsDownloaded(Library.Wallpapers[0], out _));
@@ -98,12 +122,11 @@ namespace Tests.Collection
             Assert.True(storage.Load("Setting_VideoWallpaperMuted", false));
             Assert.Equal(100, storage.Load("Setting_VideoWallpaperVolume", 0));
 
-            // Closing stops the player process and forgets the current wallpaper.
+            // The same button on the current wallpaper closes it: the player process stops and the current one is forgotten.
             runtime.SetCurrentWallpaper("wp_morning_lake");
-            bool closed = false;
-            ProgramRun.App.SendCommand(new CloseCurrentWallpaperCommand { OnSuccess = () => closed = true, OnError = e => error = e });
-            Assert.True(run.RunUntil(() => closed), error);
-            Assert.Equal(string.Empty, runtime.CurrentWallpaperId.Value);
+            Assert.True(run.RunUntil(() => !list.Field<ButtonClickGuard>("mApplyGuard").IsLocked, 2), run.Log);
+            ProgramRun.Click(list.BtnSetWallpaper);
+            Assert.True(run.RunUntil(() => runtime.CurrentWallpaperId.Value == string.Empty), run.Log);
             Assert.False(storage.HasKey("Setting_CurrentWallpaperId"));
         }
     }

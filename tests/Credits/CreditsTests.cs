@@ -1,6 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using QFramework;
+using QFramework.Example;
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
 
 namespace Tests.Credits
@@ -10,20 +15,40 @@ namespace Tests.Credits
         static CreditsSystem Credits => ProgramRun.App.GetSystem<CreditsSystem>();
         static CreditsModel Model => ProgramRun.App.GetModel<CreditsModel>();
 
-        // Signs in and loads the catalog, balance and membership as the recharge page does when it opens.
+        // Signs in and opens the Top Up tab, whose recharge page loads the catalog, balance and membership.
         static ProgramRun SignIn(string phone)
         {
             var run = ProgramRun.Start();
             run.SignInByPhone(phone);
-            // Observing after the chat socket is up, so the reads that its connection starts are not still on the way.
+            // Opening after the chat socket is up, so the reads that its connection starts are not still on the way.
             Assert.True(run.RunUntil(() => ProgramRun.App.GetSystem<AIChatSystem>().IsTextChatConnected, 15), run.Log);
-            Credits.Observe(true);
-            Credits.RefreshAll();
+            run.Tab(UIMainNewPanelType.Recharge);
             Assert.True(run.RunUntil(() => Model.Catalog != null && Model.Wallet != null && Model.Subscription != null), run.Log);
             return run;
         }
 
-        // Quote and order through CreditsSystem as the payment popup does; the order comes back unpaid.
+        static UIMainNew_RechargePanel Page => UIKit.GetPanel<UIMainNew>().Field<UIMainNew_RechargePanel>("mRechargePage");
+
+        // Buys on the recharge page: the product's tab, its card's buy button, then the method and Next on the payment
+        // popup; the order comes back unpaid.
+        static CreditsOrder Buy(ProgramRun run, string productId, string method)
+        {
+            var product = Model.Catalog.products.Single(p => p.productId == productId);
+            ProgramRun.Click(Page.Field<Button>(product.kind == "permanent_points" ? "mPointsTab" : product.isAnnual ? "mAnnualTab" : "mMonthlyTab"));
+            var cards = Page.Field<List<UIRechargeCard>>("mCards");
+            Assert.True(run.RunUntil(() => cards.Any(c => c.gameObject.activeSelf && c.ShowsProduct(productId))), run.Log);
+            ProgramRun.Click(cards.First(c => c.gameObject.activeSelf && c.ShowsProduct(productId)).Field<Button>("mBuyButton"));
+            var popup = UIKit.GetPanel<UIPopUpOfficialPayment>();
+            ProgramRun.Click(method == "alipay" ? popup.BtnAlipay : popup.BtnWechat);
+            ProgramRun.Click(popup.Field<Button>("mNextButton"));
+            CreditsOrder order = null;
+            Assert.True(run.RunUntil(() => (order = popup.Field<CreditsOrder>("mCreditsOrder")) != null), run.Log);
+            Assert.Equal("pending_payment", order.status);
+            return order;
+        }
+
+        // Quote and order through CreditsSystem as the payment popup does (for many orders, which the popup takes one
+        // at a time); the order comes back unpaid.
         static CreditsOrder Order(ProgramRun run, string productId, string method)
         {
             var product = Model.Catalog.products.Single(p => p.productId == productId);
@@ -61,15 +86,24 @@ namespace Tests.Credits
             Assert.All(Model.Catalog.products, p => Assert.True(CreditsPaymentPolicy.HasAvailableMethod(p)));
             Assert.Equal("100", CreditsDisplay.TotalPoints(Model.Wallet));
             Assert.Null(Model.Subscription.currentPeriod);
+            // The page shows the balance and the first tab's cards; the VIP button opens the membership view with its sources.
+            Assert.Contains("100", Page.Field<TMP_Text>("mNaturalEnergy").text);
+            Assert.Equal(new[] { "member_basic_month", "member_pro_month" }, Page.Field<List<UIRechargeCard>>("mCards")
+                .Where(c => c.gameObject.activeSelf).Select(c => Model.Catalog.products.Single(p => c.ShowsProduct(p.productId)).productId));
+            ProgramRun.Click(UIKit.GetPanel<UIMainNew>().BtnVip);
+            var membership = Page.Field<CreditsMembershipView>("mMembershipView");
+            Assert.True(run.RunUntil(() => membership.gameObject.activeInHierarchy), run.Log);
+            Assert.Contains("100", membership.Field<TMP_Text[]>("mSourceAmounts").Select(t => t.text));
         }
 
         [Fact]
         public void BoughtPointsArriveOnlyOnceTheOrderIsPaid()
         {
             using var run = SignIn("13800138102");
-            var order = Order(run, "points_500", "wechat_pay");
+            var order = Buy(run, "points_500", "wechat_pay");
             Assert.Equal("qr_code", order.action.type);
-            Assert.NotNull(PaymentQrCodeGenerator.CreateSprite(QFramework.Example.UIPopUpOfficialPayment.ResolveCreditsQrPayload(order.action)));
+            var popup = UIKit.GetPanel<UIPopUpOfficialPayment>();
+            Assert.True(popup.Field<Sprite>("mQrSprite") != null && popup.ImgQRCode.sprite == popup.Field<Sprite>("mQrSprite"));
 
             // The order is polled while unpaid and stays unpaid.
             int updates = 0;
@@ -80,18 +114,21 @@ namespace Tests.Credits
 
             Pay(run, order);
             Assert.True(run.RunUntil(() => Model.Orders[order.orderId].status == "completed" && CreditsDisplay.TotalPoints(Model.Wallet) == "600"), run.Log);
+            Assert.Contains("600", Page.Field<TMP_Text>("mNaturalEnergy").text);
         }
 
         [Fact]
         public void CancelledOrderEndsAndMayBeBoughtAgain()
         {
             using var run = SignIn("13800138103");
-            var order = Order(run, "points_500", "alipay");
-            CreditsOrder cancelled = null;
-            ProgramRun.App.SendCommand(new CancelCreditsOrderCommand(order.orderId, o => cancelled = o, null));
-            Assert.True(run.RunUntil(() => cancelled != null), run.Log);
-            Assert.Equal("cancelled", cancelled.status);
-            Assert.True(CreditsOrderState.CanRepurchase(cancelled));
+            var order = Buy(run, "points_500", "alipay");
+            // The popup (showing the browser link) is closed and the cancel confirmed.
+            var popup = UIKit.GetPanel<UIPopUpOfficialPayment>();
+            Assert.True(popup.Field<GameObject>("mBrowserPaymentView").activeSelf);
+            ProgramRun.Click(popup.BtnClose);
+            ProgramRun.Click(UIKit.GetPanel<UIPopUpConfirmCancel>().BtnConfirm);
+            Assert.True(run.RunUntil(() => Model.Orders[order.orderId].status == "cancelled" && UIKit.GetPanel<UIPopUpOfficialPayment>() == null), run.Log);
+            Assert.True(CreditsOrderState.CanRepurchase(Model.Orders[order.orderId]));
         }
 
         [Fact]
@@ -114,7 +151,7 @@ namespace Tests.Credits
         public void MembershipOrdersOneAtATimeAndNeverDowngrade()
         {
             using var run = SignIn("13800138105");
-            var pro = Order(run, "member_pro_month", "alipay");
+            var pro = Buy(run, "member_pro_month", "alipay");
             var inProgress = QuoteError(run, "member_basic_month");
             Assert.Equal("MEMBER_ORDER_IN_PROGRESS", inProgress.errorCode);
             Assert.Equal(pro.orderId, inProgress.activeOrderId);
@@ -168,7 +205,7 @@ namespace Tests.Credits
                 seq = 1, reason = "purchase",
                 monthlyCard = new { active = true, claimableToday = true, claimedToday = false, remainingDays = 30, planId = "card", displayName = "Card", dailyStamina = 20, dailyGold = 10 }
             });
-            Pay(run, Order(run, "member_basic_month", "wechat_pay"));
+            Pay(run, Buy(run, "member_basic_month", "wechat_pay"));
             Assert.True(run.RunUntil(() => wallet.GetAmount("gold") == 800 && energy.GetEnergyValue() == 45f && monthly.Active
                 && benefits.HasActiveBenefit("membership_basic")), run.Log);
         }

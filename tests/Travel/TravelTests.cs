@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using QFramework;
@@ -87,31 +88,61 @@ namespace Tests.Travel
             Assert.Equal(new[] { true, false }, list.Select(l => l.IsRead));
         }
 
-        [Fact] // job 69
+        [Fact] // job 69, through the footprint map's region list and city pages
         public void FootprintsShowTheVisitedRegionAndItsCity()
         {
             using var run = TravelRun.SignedIn();
-            var footprints = App.GetSystem<TravelFootprintSystem>();
-            var regions = run.Call<IReadOnlyList<TravelFootprintRegionSummaryDto>>((ok, fail) => footprints.LoadRegions(ok, fail));
-            var visited = Assert.Single(regions, r => r.IsVisited);
-            var region = run.Call<TravelFootprintRegionResponseData>((ok, fail) => footprints.LoadRegion(visited.RegionId, ok, fail));
-            var city = Assert.Single(region.Cities, c => c.IsVisited);
+            ProgramRun.Click(run.Tab(UIMainNewPanelType.Travel).TravelPanel.TravelFirstPanel.BtnFootprint);
+            var map = UIKit.GetPanel<UIPanelFootprint>();
+            var regions = map.Field<List<TravelFootprintRegionSummaryDto>>("mRegions");
+            Assert.True(run.RunUntil(() => map.CurrentCityCount > 0), run.Log);
+            var visited = regions.FindIndex(r => r.IsVisited);
+            Assert.Single(regions, r => r.IsVisited);
+            // The visited region's card, scrolled to, selects it; its cities are paged through, visited or not.
+            map.LeftLoopView.MovePanelToItemIndex(visited, 0);
+            ProgramRun.Click(map.LeftLoopView.GetShownItemByItemIndex(visited).GetComponent<UIPanelFootprint_ItemLab>().BtnWallpaper);
+            Assert.True(run.RunUntil(() => map.Field<TravelFootprintRegionResponseData>("mCurrentRegion")?.RegionId == regions[visited].RegionId), run.Log);
+            var cities = map.Field<TravelFootprintRegionResponseData>("mCurrentRegion").Cities;
+            var city = Assert.Single(cities, c => c.IsVisited);
+            while (map.CanShowNextCity) ProgramRun.Click(map.BtnNext);
+            Assert.Equal(cities.Count - 1, map.CurrentCityIndex);
+            while (map.CanShowPreviousCity && cities[map.CurrentCityIndex] != city) ProgramRun.Click(map.BtnPre);
+            Assert.True(cities[map.CurrentCityIndex] == city && map.gameObject.activeInHierarchy, run.Log);
+            Assert.True(map.TmpSealDate.transform.parent.gameObject.activeSelf);
             Assert.Equal(1, city.VisitedSpotCount);
             Assert.True(city.Spots[0].IsVisited && !city.Spots[1].IsVisited);
         }
 
-        [Fact] // job 70
+        [Fact] // job 70, through the handbook's month, place and bookmark buttons
         public void HandbookFiltersTipsByMonthAndPinsACity()
         {
             using var run = TravelRun.SignedIn();
-            var handbook = App.GetSystem<TravelArchiveSystem>();
-            var tips = run.Call<TravelTipsDto>((ok, fail) => handbook.LoadTips(4, null, null, ok, fail));
-            Assert.All(tips.Items, item => Assert.Contains(4, item.RecommendedMonths));
-            var city = tips.Items[^1].CityId;
-            Assert.True(run.Call<TravelTipsPinDto>((ok, fail) => handbook.SetCityPinned(city, true, ok, fail)).IsPinned);
-            tips = run.Call<TravelTipsDto>((ok, fail) => handbook.LoadTips(4, null, null, ok, fail));
-            Assert.True(tips.Items[0].CityId == city && tips.Items[0].IsPinned);
-            Assert.False(run.Call<TravelTipsPinDto>((ok, fail) => handbook.SetCityPinned(city, false, ok, fail)).IsPinned);
+            ProgramRun.Click(run.Tab(UIMainNewPanelType.Travel).TravelPanel.TravelFirstPanel.BtnHandbook);
+            var handbook = UIKit.GetPanel<UIPanelTravelHandbook>();
+            var places = handbook.Field<List<TravelHandbookPlaceData>>("mVisiblePlaces");
+            void Press(UnityEngine.UI.Button button)
+            {
+                ProgramRun.Click(button);
+                Assert.True(run.RunUntil(() => !handbook.Field<bool>("mArchiveLoading")), run.Log);
+            }
+            // The handbook lists the unlocked cities, each under its recommended months: the pet's first city.
+            var months = handbook.Field<UnityEngine.UI.Button[]>("mMonthButtons");
+            int month = Enumerable.Range(1, 12).First(m => { Press(months[m - 1]); return places.Count > 0; });
+            var city = Backend.Catalog.FindCity(Assert.Single(places).Id);
+            Assert.Contains(month, city.Months);
+            // The place: the city's country, then the city.
+            Press(handbook.Field<UnityEngine.UI.Button>("mLocationToggle"));
+            Press(handbook.Field<List<UnityEngine.UI.Button>>("mCountryItems")[Array.FindIndex(Backend.Catalog.Countries, c => c.Id == city.CountryId)]);
+            Press(handbook.Field<List<UnityEngine.UI.Button>>("mCityItems")[Array.FindIndex(Backend.Catalog.Countries.Single(c => c.Id == city.CountryId).Cities, c => c == city)]);
+            Assert.Equal(city.Id, Assert.Single(places).Id);
+            UnityEngine.UI.Button Bookmark() => handbook.Field<SuperScrollView.LoopListView2>("mPlaceList").GetShownItemByIndex(0)
+                .GetComponent<UIPanelTravelHandbookPlaceItem>().Field<UnityEngine.UI.Button>("mBookmarkButton");
+            ProgramRun.Click(Bookmark());
+            Assert.True(run.RunUntil(() => places[0].IsBookmarked), run.Log);
+            Press(months[month - 1]);
+            Assert.True(places[0].Id == city.Id && places[0].IsBookmarked);
+            ProgramRun.Click(Bookmark());
+            Assert.True(run.RunUntil(() => !places[0].IsBookmarked), run.Log);
         }
 
         [Fact] // job 71
