@@ -121,14 +121,6 @@ namespace Tests
         public static void Click(Component control)
             => ((UnityEngine.EventSystems.IPointerClickHandler)control).OnPointerClick(new UnityEngine.EventSystems.PointerEventData(null));
 
-        /// <summary>Clicks the main window's left tab of that page.</summary>
-        public void OpenTab(QFramework.Example.UIMainNewPanelType page)
-        {
-            var main = UIKit.GetPanel<QFramework.Example.UIMainNew>();
-            Click(main.GetComponentsInChildren<QFramework.Example.UIMainNew_ItemLeftTab>().Single(t => t.name == "ItemLeftTab_" + page).BtnTab);
-            Assert.True(RunUntil(() => main.CurrentPanel == page), Log);
-        }
-
         /// <summary>The login panel that AccountCheck opens.</summary>
         public QFramework.Example.UIPanelLaunchOfficial LoginPanel
         {

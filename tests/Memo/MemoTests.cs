@@ -35,7 +35,13 @@ namespace Tests.Memo
         static T Control<T>(Component row, string name) where T : Component =>
             row.GetComponentsInChildren<T>(true).First(c => c.name == name);
 
-        static MemoItem Row(UIMemoPanel page, string memoId) => page.GetComponentsInChildren<MemoItem>().Single(row => row.MemoId == memoId);
+        // The memo's row, the list scrolled to it.
+        static MemoItem Row(UIMemoPanel page, string memoId)
+        {
+            var list = page.UIMemoPanel_ListView;
+            list.GetLoopListView().MovePanelToItemIndex(list.Field<System.Collections.Generic.List<MemoItemData>>("mMemos").FindIndex(m => m.Id == memoId), 0);
+            return page.GetComponentsInChildren<MemoItem>().Single(row => row.MemoId == memoId);
+        }
 
         [Fact]
         public void MemosAreCreatedListedEditedCompletedAndDeleted()
@@ -62,7 +68,8 @@ namespace Tests.Memo
                 Content = "健身", RepeatType = MemoRepeatType.Weekly, Weekdays = todayBit | 1, StartTime = DateTime.Today.AddHours(7), RemindOffsetMinutes = 30
             });
             Assert.Equal((todayBit | 1, TimeSpan.FromHours(7), 30), (weekly.Weekdays, weekly.StartTimeOfDay.Value, weekly.RemindOffsetMinutes.Value));
-            int Shown(Button filter) { ProgramRun.Click(filter); run.RunUntil(() => false, 0.2); return page.GetComponentsInChildren<MemoItem>().Length; }
+            // The rows the list holds for the filter (the viewport shows as many of them as fit).
+            int Shown(Button filter) { ProgramRun.Click(filter); return filters.Field<System.Collections.IList>("mMemos").Count; }
             Assert.Equal((3, 2, 2), (Shown(filters.BtnAll), Shown(filters.BtnToday), Shown(filters.BtnWeek)));
             Shown(filters.BtnAll);
             // A repeating memo cannot be reminded a whole day or more ahead.
@@ -100,6 +107,7 @@ namespace Tests.Memo
         {
             using var run = ProgramRun.Start();
             run.SignInByPhone("13800000060");
+            Assert.True(run.RunUntil(() => ProgramRun.App.GetSystem<AIChatSystem>().IsTextChatConnected, 15), run.Log); // reminders come on the chat socket
             var card = UIMemoNotification.Default;
             var start = DateTime.Now.AddMinutes(1);
             Create(run, new MemoItemEditDraft { Content = "喝水", StartTime = start, RemindOffsetMinutes = 1 });

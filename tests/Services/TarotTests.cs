@@ -26,7 +26,7 @@ namespace Tests.Services
             var tarot = ProgramRun.App.GetModel<DesktopTarotLoginModel>();
 
             // The games page shows the farm and the tarot; the tarot card starts the sign-in.
-            run.OpenTab(UIMainNewPanelType.Games);
+            run.Tab(UIMainNewPanelType.Games);
             var cards = UIKit.GetPanel<UIMainNew>().GetComponentsInChildren<MiniGameCard>();
             Assert.Equal(new[] { "farm", "tarot" }, cards.Select(c => c.GameId));
             ProgramRun.Click(cards[1]);

@@ -10,7 +10,7 @@
 // - a reference to a uGUI component that the owner's own object carries is that component;
 // - serialized arrays and lists are never null (empty);
 // - a blank widget sits under a container of its own, so hiding `widget.transform.parent` hides that
-//   container, not the owner; there is no layout, so neither has a size;
+//   container, not the owner;
 // - an Image or other sprite holder, and a sprite reference, carries a blank sprite (missing art);
 // - a click guard sits on the button it guards: on the owner's button of the same name (BtnX for
 //   BtnXGuard or mXGuard), or the owner's only button, else on a blank button of its own.
@@ -176,8 +176,6 @@ namespace QFramework
             container.transform.SetParent(owner.transform, false);
             var child = new GameObject(name);
             child.transform.SetParent(container.transform, false);
-            // No layout: a blank widget has no size.
-            ((RectTransform)container.transform).sizeDelta = ((RectTransform)child.transform).sizeDelta = Vector2.zero;
             if (type == typeof(GameObject)) return child;
             if (typeof(Transform).IsAssignableFrom(type)) return child.transform;
             if (type.Name == "ButtonClickGuard" && !stub) child.AddComponent<Button>();
