@@ -173,12 +173,16 @@ namespace Tests.Credits
             using var a = new Registration(ProgramRun.App.RegisterEvent<CreditsBudgetNoticeEvent>(e => notice = e));
             using var b = new Registration(ProgramRun.App.RegisterEvent<CreditsBillingErrorEvent>(e => billing = e));
             using var c = new Registration(ProgramRun.App.RegisterEvent<CreditsUpdatedEvent>(e => { if (e.Resource == "credits") walletReads++; }));
+            run.Tab(QFramework.Example.UIMainNewPanelType.Chat);
             Push(run, phone, "billing.budget_notice", new { requestId = "req_1", noticeCode = "OUTPUT_BUDGET_REDUCED", message = "积分偏低", maxOutputTokens = 256 });
             Push(run, phone, "billing.error", new { errorCode = "POINTS_INSUFFICIENT" });
             // An insufficient-points error also makes CreditsSystem read the balance again.
             Assert.True(run.RunUntil(() => notice != null && billing != null && walletReads > 0), run.Log);
             Assert.Equal(("OUTPUT_BUDGET_REDUCED", "积分偏低", 256), (notice.Value.NoticeCode, notice.Value.Message, notice.Value.MaxOutputTokens));
             Assert.Equal("POINTS_INSUFFICIENT", billing.Value.ErrorCode);
+            // The chat page warns of it.
+            var hint = Tests.Chat.ChatRun.Page.GetComponentInChildren<QFramework.Example.ChatHintContent>();
+            Assert.Contains(hint.GetComponentsInChildren<TMPro.TMP_Text>(true), t => t.text == LanKit.GetLan("chat.insufficientPoints"));
         }
 
         [Fact]

@@ -27,17 +27,25 @@ namespace Tests.Travel
             using var run = TravelRun.SignedIn();
             var detail = run.Call<TravelDetailResponseData>((ok, fail) => App.GetSystem<TravelPageSystem>().LoadCurrentDetail(ok, fail));
             Assert.Equal(1, detail.TravelDetail.CurrentDay);
+            // The Travel tab's detail button opens the second page.
+            var travel = run.Tab(UIMainNewPanelType.Travel).TravelPanel;
+            ProgramRun.Click(travel.TravelFirstPanel.BtnDetail);
+            var page = travel.TravelSecondPanel;
+            Assert.True(run.RunUntil(() => page.gameObject.activeInHierarchy), run.Log);
             // The country's two stations and its three fallback songs.
-            Assert.Equal(5, App.GetSystem<RadioPlaybackSystem>().CountryStationCount);
-            // The second page's chat: normal mode, the normal conversation, then the text over the chat socket.
-            bool ready = false;
-            App.GetSystem<SkillChatSystem>().TryApplyChatMode(SkillChatMode.Normal, () => ready = true, null);
-            Assert.True(run.RunUntil(() => ready), run.Log);
-            App.GetModel<AITextChatStoreModel>().SetCurrentConversationKey("normal", ChatScope.Normal);
+            Assert.True(run.RunUntil(() => App.GetSystem<RadioPlaybackSystem>().CountryStationCount == 5), run.Log);
+            // The page's chat: the text typed and sent over the chat socket, in the normal conversation.
             var question = detail.TravelDetail.CityName + "好玩吗";
-            Assert.True(App.GetSystem<AIChatSystem>().SendTextChat(question, null));
+            Assert.True(run.RunUntil(() => page.BtnSend.interactable), run.Log);
+            page.InputChat.text = question;
+            ProgramRun.Click(page.BtnSend);
             Assert.True(run.RunUntil(() => App.GetModel<AITextChatStoreModel>().GetMessages("normal").Any(m =>
                 m.Role == ChatRole.Assistant && m.State == ChatMessageState.Completed && m.Text.Contains(question))), run.Log);
+            // Leaving the page logs nothing.
+            int mark = run.Log.Length;
+            ProgramRun.Click(page.BtnBack);
+            Assert.True(run.RunUntil(() => travel.TravelFirstPanel.gameObject.activeInHierarchy && !page.gameObject.activeSelf), run.Log);
+            Assert.DoesNotMatch("(?m)^(Exception|Error) ", run.Log.Substring(mark));
         }
 
         [Fact] // jobs 65-67 on a home day: the detail answers TRAVEL_NOT_ACTIVE and the country radio stays closed
