@@ -27,7 +27,16 @@ namespace Tests.Services
             Assert.True(run.RunUntil(() => ProgramRun.App.GetModel<LaunchModel>().CurrentState.Value == LaunchState.AccountCheck), run.Log);
             Assert.Equal(LanKit.GetLan("games.loginFirst", "请先登录，再启动农场。"), Send(true));
             run.SignInByPhone("13800640001");
-            Assert.Equal(LanKit.GetLan("games.farmMissing", "农场程序缺失，请修复或重新安装主游戏。"), Send(true));
+            // Signed in, the games page's farm card launches it and shows what came of it.
+            var page = run.Tab(UIMainNewPanelType.Games).GetComponentInChildren<MiniGameLibraryPage>();
+            bool Shows(string message)
+            {
+                var card = System.Array.Find(page.GetComponentsInChildren<MiniGameCard>(), c => c.GameId == "farm");
+                run.RunUntil(() => !card.GetComponentInChildren<ButtonClickGuard>().IsLocked, 2); // its click cooldown
+                ProgramRun.Click(card);
+                return run.RunUntil(() => page.Field<TMPro.TMP_Text>("mStatus").text == message, 3);
+            }
+            Assert.True(Shows(LanKit.GetLan("games.farmMissing", "农场程序缺失，请修复或重新安装主游戏。")), run.Log);
 
             StandIn.Place("ObviTroFarm", Path.Combine(run.Folder, "Games", "ObviTroFarm"), "ObviTroFarm.exe");
             if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
@@ -39,7 +48,7 @@ namespace Tests.Services
             }
             else
             {
-                Assert.Equal(LanKit.GetLan("games.startFailed", "农场启动失败，请稍后重试。"), Send(true));
+                Assert.True(Shows(LanKit.GetLan("games.startFailed", "农场启动失败，请稍后重试。")), run.Log);
                 Assert.Contains("stage=create-permit", run.Log);
                 Assert.False(games.IsRunning("farm"));
             }
