@@ -1,9 +1,7 @@
 using System;
 using System.Linq;
-using System.Reflection;
 using QFramework;
 using QFramework.Example;
-using SuperScrollView;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;

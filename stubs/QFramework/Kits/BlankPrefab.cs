@@ -16,7 +16,6 @@
 //   BtnXGuard or mXGuard), or the owner's only button, else on a blank button of its own.
 // Other references stay null.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
@@ -73,7 +72,7 @@ namespace QFramework
                     field.SetValue(owner, existing);
                     continue;
                 }
-                field.SetValue(owner, Blank(owner, Name(field), widgetType, stub, queue, depth + 1));
+                field.SetValue(owner, Blank(owner, Name(field), widgetType, queue, depth + 1));
             }
         }
 
@@ -154,15 +153,15 @@ namespace QFramework
             return parts.Contains(type);
         }
 
-        static object Blank(Component owner, string name, Type type, bool stub, Queue<(Component, int)> queue, int depth)
+        static object Blank(Component owner, string name, Type type, Queue<(Component, int)> queue, int depth)
         {
-            if (type.Name == "ButtonClickGuard" && !stub && PairedButton(owner, name, queue, depth) is Button button)
+            if (IsClickGuard(type) && PairedButton(owner, name, queue, depth) is Button button)
             {
                 var guard = button.gameObject.AddComponent(type);
                 queue.Enqueue((guard, depth));
                 return guard;
             }
-            var made = MakeBlank(owner, name, type, stub);
+            var made = MakeBlank(owner, name, type);
             // The new object's components, those that it requires among them, are filled in turn.
             if (made is Component component && !(made is Transform))
                 foreach (var part in component.gameObject.GetComponents<Component>())
@@ -170,7 +169,7 @@ namespace QFramework
             return made;
         }
 
-        static object MakeBlank(Component owner, string name, Type type, bool stub)
+        static object MakeBlank(Component owner, string name, Type type)
         {
             var container = new GameObject(name + " (container)");
             container.transform.SetParent(owner.transform, false);
@@ -178,9 +177,11 @@ namespace QFramework
             child.transform.SetParent(container.transform, false);
             if (type == typeof(GameObject)) return child;
             if (typeof(Transform).IsAssignableFrom(type)) return child.transform;
-            if (type.Name == "ButtonClickGuard" && !stub) child.AddComponent<Button>();
+            if (IsClickGuard(type)) child.AddComponent<Button>();
             return child.AddComponent(type);
         }
+
+        static bool IsClickGuard(Type type) => type.Name == "ButtonClickGuard";
 
         // The owner's button that a guard field names (X, or without its m, or BtnX, for mXGuard), else the owner's only
         // button; made first where it is still null.
@@ -194,7 +195,7 @@ namespace QFramework
             if (field == null) return null;
             if (!(field.GetValue(owner) is Button button) || button == null)
             {
-                button = (Button)Blank(owner, field.Name, typeof(Button), false, queue, depth);
+                button = (Button)Blank(owner, field.Name, typeof(Button), queue, depth);
                 field.SetValue(owner, button);
             }
             return button;
