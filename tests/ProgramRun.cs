@@ -102,6 +102,9 @@ namespace Tests
 
         public static IArchitecture App => GameApp.Interface;
 
+        /// <summary>The server stand-in's in-memory state.</summary>
+        public Backend.Store Store => (Backend.Store)mServer.Services.GetService(typeof(Backend.Store));
+
         /// <summary>Runs frames until the condition holds; false when the time ran out first.</summary>
         public bool RunUntil(Func<bool> condition, double seconds = 10) => condition() || EngineLoop.RunFor(seconds, condition);
 

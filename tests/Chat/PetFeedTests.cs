@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using QFramework;
 using QFramework.Example;
+using UnityEngine.EventSystems;
 using Xunit;
 using static Tests.Chat.ChatRun;
 
@@ -54,12 +55,17 @@ namespace Tests.Chat
             using var run = SignedIn(Phone);
             ProgramRun.App.SendCommand(new SettingCommandSetEnableInteractionSound { Value = false });
             var bubble = ProgramRun.App.GetModel<PetFloatingBubbleModel>();
-            ProgramRun.App.GetSystem<PetInteractionSystem>().HandleClick();
-            Assert.True(run.RunUntil(() => bubble.IsVisible, 5), run.Log);
-            Assert.False(string.IsNullOrWhiteSpace(bubble.CurrentText));
-            // Shown above the pet.
-            var view = UnityEngine.Object.FindObjectOfType<QFramework.Example.PetUIFloatingBubbleController>();
-            Assert.True(run.RunUntil(() => view.TmpText.text == bubble.CurrentText && view.TmpText.gameObject.activeInHierarchy, 5), run.Log);
+            var view = UnityEngine.Object.FindObjectOfType<PetUIFloatingBubbleController>();
+            var pet = ProgramRun.App.GetModel<PetAssetModel>().CurrentPetInstance;
+            var pointer = new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left };
+            ExecuteEvents.Execute(pet, pointer, ExecuteEvents.pointerDownHandler);
+            ExecuteEvents.Execute(pet, pointer, ExecuteEvents.pointerUpHandler);
+            ExecuteEvents.Execute(pet, pointer, ExecuteEvents.pointerClickHandler);
+            // Shown above the pet while the bubble is up: the line the stand-in chose for this first click.
+            Assert.True(run.RunUntil(() => bubble.IsVisible && view.ImgBg.gameObject.activeInHierarchy, 5), run.Log);
+            var account = run.Store.FindAccount(Phone);
+            Assert.Equal(Backend.Chat.BubbleLine(account, account.State.PetClicks), view.TmpText.text);
+            Assert.Equal(1, account.State.PetClicks);
         }
 
         [Fact]

@@ -3,7 +3,7 @@
 // audio clips get their real length from the WAV header or the MP3 frames (nothing is decoded
 // or played); a ".prefab" file gives an empty GameObject asset (no prefabs are written), or, where
 // the file holds JSON, a blank placeholder built from it: {"components": [{"type": full type name,
-// serialized field: value}], "children": [{"name", "components", "children"}], "blankWidgets": true
+// serialized field: value}], "children": [{"name", "localPosition": [x, y, z], "components", "children"}], "blankWidgets": true
 // to fill the rest as BlankPrefab fills UIKit's placeholders}, a field (or an array element) that
 // refers to an object giving its name: an object of the placeholder, nearest first, else an asset
 // found by the index, else a new blank child of that name (an ".asset" ScriptableObject holding
@@ -69,6 +69,7 @@ namespace QFramework
             {
                 var child = new GameObject((string)item["name"] ?? "GameObject");
                 child.transform.SetParent(go.transform, false);
+                if (item["localPosition"] is JArray p) child.transform.localPosition = new Vector3((float)p[0], (float)p[1], (float)p[2]);
                 Build(child, (JObject)item, built);
             }
         }
