@@ -296,6 +296,7 @@ namespace Backend
         void Answer(SocketConnection conn, string text, string sticker, string requestId, string skillId)
         {
             var user = conn.Account;
+            user.State.ChatSkillIds.Add(skillId);
             var memo = Memos.FromChat(mStore, user, text, requestId, skillId);
             string reply = Chat.Compose(user, text, sticker, memo);
             var segments = Chat.Split(reply);

@@ -264,6 +264,8 @@ namespace Backend
         public readonly string[] SkillSlots = new string[2];
         public readonly Dictionary<string, int> ShopPurchases = new Dictionary<string, int>();
         public readonly Dictionary<string, JObject> ShopRequests = new Dictionary<string, JObject>();
+        // The skill id of each chat message answered, in order (read by GET /__test/chat/skills).
+        public readonly List<string> ChatSkillIds = new List<string>();
     }
 
     public sealed class Store

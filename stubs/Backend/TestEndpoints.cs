@@ -1,6 +1,6 @@
 // Plain stand-in of the program's server: test-only endpoints under /__test (read verification codes, expire access
 // tokens, mark orders paid, deliver mail, grant items, push socket messages, drop sockets, trigger travel events, finish tarot logins,
-// take generated images off the media host).
+// take generated images off the media host, read the skill ids of the chat messages answered).
 // An account is named by ?account= with its uuid, e-mail or phone.
 using System;
 using System.Collections.Generic;
@@ -134,6 +134,9 @@ namespace Backend
 
             app.MapGet("/__test/sockets", (HttpContext ctx) => WithAccount(store, ctx, user =>
                 Reply.Ok(new JObject { ["count"] = store.Hub.Count(user) })));
+
+            app.MapGet("/__test/chat/skills", (HttpContext ctx) => WithAccount(store, ctx, user =>
+                Reply.Ok(new JObject { ["skillIds"] = new JArray(user.State.ChatSkillIds) })));
 
             app.MapPost("/__test/push", async (HttpContext ctx) =>
             {

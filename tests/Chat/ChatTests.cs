@@ -49,7 +49,8 @@ namespace Tests.Chat
                 ProgramRun.Click(tab);
                 Assert.True(run.RunUntil(() => skills.GetCurrentMode() == mode, 5), run.Log);
                 reply = Say(run, "明天上午九点开会");
-                Assert.Equal(ChatSkillDefine.GetSkillId(mode), reply.SkillId);
+                // The skill id that reached the server with this text.
+                Assert.Equal(ChatSkillDefine.GetSkillId(mode), (string)run.Server("GET", "/__test/chat/skills?account=" + Phone)["data"]["skillIds"].Last);
                 if (mode == SkillChatMode.Memo) Assert.Contains("备忘录", reply.Text);
             }
             Assert.DoesNotContain("备忘录", reply.Text);

@@ -21,8 +21,12 @@ namespace Tests.Chat
             using var run = SignedIn(Phone);
             var card = UnityEngine.Object.FindObjectOfType<UIMainNew_ChatPanel_CityWidget>();
             Assert.NotNull(card);
-            Assert.True(run.RunUntil(() => card.CurrentWeather != null, 10), run.Log);
-            Assert.Equal(card.CurrentWeather.weather, card.CurrentWeatherDefinition.Type);
+            Newtonsoft.Json.Linq.JObject served;
+            lock (run.Store.Gate) served = Backend.Game.Weather(run.Store.FindAccount(Phone), Backend.Time.Now);
+            // The card's labels: the served city, the served weather under its Chinese name, and its temperature.
+            Assert.True(run.RunUntil(() => card.TmpCity.text == (string)served["city"], 10), run.Log);
+            Assert.Equal(Backend.Catalog.WeatherNames[Array.IndexOf(Backend.Catalog.WeatherCodes, (string)served["weather"])][0], card.TmpWeather.text);
+            Assert.Equal(((double)served["temperatureC"]).ToString(System.Globalization.CultureInfo.InvariantCulture) + "℃", card.TmpTemper.text);
             Assert.NotNull(card.ImgWeatherIcon.sprite);
         }
 

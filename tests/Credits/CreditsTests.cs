@@ -169,15 +169,25 @@ namespace Tests.Credits
             using var run = SignIn(phone);
             CreditsBudgetNoticeEvent? notice = null;
             CreditsBillingErrorEvent? billing = null;
-            int walletReads = 0;
             using var a = new Registration(ProgramRun.App.RegisterEvent<CreditsBudgetNoticeEvent>(e => notice = e));
             using var b = new Registration(ProgramRun.App.RegisterEvent<CreditsBillingErrorEvent>(e => billing = e));
-            using var c = new Registration(ProgramRun.App.RegisterEvent<CreditsUpdatedEvent>(e => { if (e.Resource == "credits") walletReads++; }));
             run.Tab(QFramework.Example.UIMainNewPanelType.Chat);
+            // The Top Up page's own reads settle; then the balance changes on the server with nothing pushed, and is not seen.
+            run.RunUntil(() => false, 1);
+            decimal before = decimal.Parse(Model.Wallet.totalPoints, System.Globalization.CultureInfo.InvariantCulture);
+            var account = run.Store.FindAccount(phone);
+            lock (run.Store.Gate)
+            {
+                account.State.Credits.Add(new Backend.CreditsGroup { GroupId = "grp_test", SourceType = "recharge", Label = "test", Remaining = 40 });
+                account.State.CreditsVersion++;
+            }
+            run.RunUntil(() => false, 1);
+            Assert.Equal(before, decimal.Parse(Model.Wallet.totalPoints, System.Globalization.CultureInfo.InvariantCulture));
             Push(run, phone, "billing.budget_notice", new { requestId = "req_1", noticeCode = "OUTPUT_BUDGET_REDUCED", message = "积分偏低", maxOutputTokens = 256 });
             Push(run, phone, "billing.error", new { errorCode = "POINTS_INSUFFICIENT" });
             // An insufficient-points error also makes CreditsSystem read the balance again.
-            Assert.True(run.RunUntil(() => notice != null && billing != null && walletReads > 0), run.Log);
+            Assert.True(run.RunUntil(() => notice != null && billing != null
+                && decimal.Parse(Model.Wallet.totalPoints, System.Globalization.CultureInfo.InvariantCulture) == before + 40), run.Log);
             Assert.Equal(("OUTPUT_BUDGET_REDUCED", "积分偏低", 256), (notice.Value.NoticeCode, notice.Value.Message, notice.Value.MaxOutputTokens));
             Assert.Equal("POINTS_INSUFFICIENT", billing.Value.ErrorCode);
             // The chat page warns of it.

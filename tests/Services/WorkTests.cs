@@ -35,6 +35,7 @@ namespace Tests.Services
                 return task.Result;
             }
 
+            Assert.False(ClawPackageDeployment.HasInstalledPackage());
             Checksum("helper 0.9.0");
             Assert.Equal("checksum_mismatch", Prepare().Error);
             Assert.False(ClawPackageDeployment.HasInstalledPackage());
@@ -42,6 +43,7 @@ namespace Tests.Services
             Checksum("helper 1.0.0");
             var installed = Prepare();
             Assert.Null(installed.Error);
+            Assert.True(ClawPackageDeployment.HasInstalledPackage());
             Assert.Equal("helper 1.0.0", File.ReadAllText(Path.Combine(installed.PackageRoot, "zhaozhao-desktop.exe")));
             Assert.StartsWith(Path.Combine(run.Folder, "persistent"), installed.PackageRoot);
             Assert.Equal(installed.PackageRoot, Prepare().PackageRoot);

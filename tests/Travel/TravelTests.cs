@@ -15,10 +15,14 @@ namespace Tests.Travel
         public void HomePageTellsWhereThePetTravels()
         {
             using var run = TravelRun.SignedIn();
-            var home = run.Call<TravelHomeResponseData>((ok, fail) => App.GetSystem<TravelPageSystem>().LoadHome(ok, fail));
-            Assert.True(home.TravelCard.IsTraveling == true && home.TravelCard.CurrentDay == 1, run.Log);
-            Assert.Contains(home.TravelCard.CityName, home.HeroTitle);
-            Assert.Equal(new[] { "radio_song_1", "radio_song_2", "radio_song_3" }, home.ExclusiveRadio.ResourceIds);
+            var account = run.Store.FindAccount(TravelRun.Phone);
+            Backend.Travel.Snapshot trip;
+            lock (run.Store.Gate) trip = Backend.Travel.Evaluate(run.Store, account);
+            // The Travel tab's first panel shows the city, the day and the spot of the server's trip.
+            var first = run.Tab(UIMainNewPanelType.Travel).TravelPanel.TravelFirstPanel;
+            Assert.True(run.RunUntil(() => first.TmpAddress.text.Contains(Backend.Game.L(account, trip.City.NameId))), run.Log);
+            Assert.Equal((1, LanKit.Format("travel.days", 1, trip.TotalDays)), (trip.Day, first.TmpDate.text));
+            Assert.Contains(Backend.Game.L(account, trip.Spot.NameId), first.TmpBehavior.text);
         }
 
         [Fact] // job 66
