@@ -173,8 +173,9 @@ namespace Tests.Credits
             using var b = new Registration(ProgramRun.App.RegisterEvent<CreditsBillingErrorEvent>(e => billing = e));
             run.Tab(QFramework.Example.UIMainNewPanelType.Chat);
             // The Top Up page's own reads settle; then the balance changes on the server with nothing pushed, and is not seen.
+            decimal Balance() => decimal.Parse(Model.Wallet.totalPoints, System.Globalization.CultureInfo.InvariantCulture);
             run.RunUntil(() => false, 1);
-            decimal before = decimal.Parse(Model.Wallet.totalPoints, System.Globalization.CultureInfo.InvariantCulture);
+            decimal before = Balance();
             var account = run.Store.FindAccount(phone);
             lock (run.Store.Gate)
             {
@@ -182,12 +183,11 @@ namespace Tests.Credits
                 account.State.CreditsVersion++;
             }
             run.RunUntil(() => false, 1);
-            Assert.Equal(before, decimal.Parse(Model.Wallet.totalPoints, System.Globalization.CultureInfo.InvariantCulture));
+            Assert.Equal(before, Balance());
             Push(run, phone, "billing.budget_notice", new { requestId = "req_1", noticeCode = "OUTPUT_BUDGET_REDUCED", message = "积分偏低", maxOutputTokens = 256 });
             Push(run, phone, "billing.error", new { errorCode = "POINTS_INSUFFICIENT" });
             // An insufficient-points error also makes CreditsSystem read the balance again.
-            Assert.True(run.RunUntil(() => notice != null && billing != null
-                && decimal.Parse(Model.Wallet.totalPoints, System.Globalization.CultureInfo.InvariantCulture) == before + 40), run.Log);
+            Assert.True(run.RunUntil(() => notice != null && billing != null && Balance() == before + 40), run.Log);
             Assert.Equal(("OUTPUT_BUDGET_REDUCED", "积分偏低", 256), (notice.Value.NoticeCode, notice.Value.Message, notice.Value.MaxOutputTokens));
             Assert.Equal("POINTS_INSUFFICIENT", billing.Value.ErrorCode);
             // The chat page warns of it.
