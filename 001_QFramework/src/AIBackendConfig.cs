@@ -144,6 +144,18 @@ public class AIBackendConfigData
             && config.StaminaPaidSpendSwitchApiPath == defaults.StaminaPaidSpendSwitchApiPath
             && config.MonthlyCardClaimApiPath == defaults.MonthlyCardClaimApiPath
             && config.BatteryExchangeEnergyApiPath == defaults.BatteryExchangeEnergyApiPath
+            && config.WallpaperOverviewApiPath == defaults.WallpaperOverviewApiPath
+            && config.NotificationSummaryApiPath == defaults.NotificationSummaryApiPath
+            && config.NotificationReadApiPath == defaults.NotificationReadApiPath
+            && config.SkillListApiPath == defaults.SkillListApiPath
+            && config.SkillSlotSetApiPath == defaults.SkillSlotSetApiPath
+            && config.SkillActivateSessionApiPath == defaults.SkillActivateSessionApiPath
+            && config.SkillCancelSessionApiPath == defaults.SkillCancelSessionApiPath
+            && config.TravelMapOverviewApiPath == defaults.TravelMapOverviewApiPath
+            && config.TravelTipsApiPath == defaults.TravelTipsApiPath
+            && config.TravelTipsFavoriteApiPath == defaults.TravelTipsFavoriteApiPath
+            && config.TravelRewardNoticePullApiPath == defaults.TravelRewardNoticePullApiPath
+            && config.StaticImageResourcesApiPath == defaults.StaticImageResourcesApiPath
             && config.TravelHomeApiPath == defaults.TravelHomeApiPath
             && config.TravelDetailApiPath == defaults.TravelDetailApiPath
             && config.TravelLetterListApiPath == defaults.TravelLetterListApiPath
