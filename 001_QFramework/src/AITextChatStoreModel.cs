@@ -369,6 +369,16 @@ public class AITextChatStoreModel : AbstractModel
         if (msg == null && !hasRequestRoute && mPendingUserLocalIds.Count > 0)
         {
             pendingLocalId = mPendingUserLocalIds.Dequeue();
+            // A requestId routes this turn's replies from here on, so its queued scope and key are
+            // used up with it.
+            if (!string.IsNullOrEmpty(requestId) && mPendingAssistantScopes.Count > 0)
+            {
+                mPendingAssistantScopes.Dequeue();
+            }
+            if (!string.IsNullOrEmpty(requestId) && mPendingAssistantConversationKeys.Count > 0)
+            {
+                mPendingAssistantConversationKeys.Dequeue();
+            }
             msg = GetMessage(pendingLocalId);
         }
 
