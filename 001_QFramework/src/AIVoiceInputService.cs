@@ -94,7 +94,7 @@ public class AIVoiceInputService
         var currentDeviceName = snapshot.ActiveDeviceName ?? string.Empty;
         // Checks the device that is recording, not the one in the snapshot; if it has disappeared,
         // the recording is cancelled.
-        if (mIsRecording && !IsDeviceAvailable(mCurrentDevice))
+        if (mIsRecording && !mIsExternalRecording && !IsDeviceAvailable(mCurrentDevice))
         {
             CancelRecording();
             mCurrentDevice = currentDeviceName;
