@@ -485,6 +485,7 @@ public class AIWakeWordSystem : AbstractSystem
 
         if (!CanCaptureCommand(out blockedReason))
         {
+            StopListening();
             SetState(AIWakeWordState.Disabled, blockedReason);
             if (mWorkRequested)
             {
