@@ -118,8 +118,20 @@ public class BenefitRealtimeHandler : IRealtimeMessageHandler
         // Non-string tokens are turned into text, so a numeric seq such as 42 parses as "42".
         string value = token.Type == JTokenType.String
             ? token.Value<string>()
-            : token.ToString();
+            : token.Type == JTokenType.Date
+                ? FormatDateToken((JValue)token)
+                : token.ToString();
         return string.IsNullOrWhiteSpace(value) ? string.Empty : value.Trim();
+    }
+
+    private static string FormatDateToken(JValue token)
+    {
+        if (token.Value is DateTimeOffset offset)
+        {
+            return offset.ToString("o");
+        }
+
+        return token.Value is DateTime date ? date.ToString("o") : token.ToString();
     }
 
     private static long ResolveLong(JObject data, params string[] keys)
