@@ -306,6 +306,8 @@ public sealed class BusinessTextBindings
         }
         // Clears the computed mode so a target switched from BindComputed shows the plain line.
         entry.Compose = null;
+        if (entry.HideWhenEmpty)
+            entry.Target.gameObject.SetActive(true);
         entry.HideWhenEmpty = false;
         entry.Missing = missing;
         entry.EmptyTextId = emptyTextId;
