@@ -322,6 +322,12 @@ public class ButtonClickGuard : MonoBehaviour
             UnregisterFromGroup();
         }
 
+        if (button != null && button != targetButton)
+        {
+            UnregisterButtonClick();
+            SetVisualLocked(false);
+        }
+
         // A null button keeps the current target instead of clearing it.
         targetButton = button != null ? button : targetButton;
         mode = guardMode;
