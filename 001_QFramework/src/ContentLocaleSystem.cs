@@ -192,9 +192,9 @@ public sealed class ContentLocaleSystem : AbstractSystem
         {
             // 失效代次不再提交模型；未完成请求只解除调用方生命周期。
             active?.Completed?.Invoke(null);
-            // A stale loop leaves IsBusy to the new session, which already reset it, and does not
-            // restart.
-            if(IsCurrent(version,token))
+            // A loop made stale by a session change leaves IsBusy to the new session, which already
+            // reset it, and does not restart.
+            if(!disposed&&version==sessionVersion)
             {
                 model.IsBusy=false;this.SendEvent<ContentLocaleChangedEvent>();
                 // Work queued while the last request was awaited is handled by starting a fresh
