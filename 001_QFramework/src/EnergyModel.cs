@@ -132,7 +132,7 @@ public class EnergyModel : AbstractModel
     {
         UseBatteryEnergy.Value = useBatteryEnergy;
         // Passing the current LastSeq keeps the version unchanged for this local-only update.
-        SetEnergyRaw(TotalOwnedEnergyRaw, LastSeq, ServerTime, source);
+        SetEnergyRaw(EnergyRaw.Value, LastSeq, ServerTime, source);
     }
 
     public void SetUseBatteryEnergyRequesting(bool requesting)
