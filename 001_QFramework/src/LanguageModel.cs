@@ -57,6 +57,6 @@ public class LanguageFontGroup
         if (asset != null) return asset;
         // Falls back through the other weights of this language, Medium first, before using the
         // caller's fallback font.
-        return Medium ?? Normal ?? Light ?? Bold ?? fallback;
+        return Medium != null ? Medium : Normal != null ? Normal : Light != null ? Light : Bold != null ? Bold : fallback;
     }
 }
