@@ -99,7 +99,9 @@ public class EnergyRealtimeHandler : IRealtimeMessageHandler
         if (token == null)
             return string.Empty;
 
-        string value = token.Type == JTokenType.String ? token.Value<string>() : token.ToString();
+        string value = token.Type == JTokenType.String ? token.Value<string>()
+            : token.Type == JTokenType.Date ? ((JValue)token).ToString("o", System.Globalization.CultureInfo.InvariantCulture)
+            : token.ToString();
         return string.IsNullOrWhiteSpace(value) ? string.Empty : value.Trim();
     }
 

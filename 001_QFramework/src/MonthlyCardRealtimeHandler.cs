@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using Newtonsoft.Json.Linq;
 using QFramework;
 
@@ -115,7 +116,11 @@ public class MonthlyCardRealtimeHandler : IRealtimeMessageHandler
         }
 
         // Non-string tokens use their JSON text, so the number 42 comes back as "42".
-        var value = token.Type == JTokenType.String ? token.Value<string>() : token.ToString();
+        var value = token.Type == JTokenType.String
+            ? token.Value<string>()
+            : token.Type == JTokenType.Date
+                ? ((JValue)token).ToString("o", CultureInfo.InvariantCulture)
+                : token.ToString();
         return string.IsNullOrWhiteSpace(value) ? string.Empty : value.Trim();
     }
 

@@ -217,7 +217,9 @@ public class TravelEquipmentRealtimeHandler : IRealtimeMessageHandler
                 continue;
             }
 
-            var value = token.Type == JTokenType.String ? token.Value<string>() : token.ToString();
+            var value = token.Type == JTokenType.String ? token.Value<string>()
+                : token.Type == JTokenType.Date ? ((JValue)token).ToString("o", System.Globalization.CultureInfo.InvariantCulture)
+                : token.ToString();
             if (!string.IsNullOrWhiteSpace(value))
             {
                 return value.Trim();
