@@ -171,7 +171,7 @@ public sealed class ObviTroHostedDesktopClient : IDisposable
         AIRuntimeDriver.Instance.Run(Poll(process));
         JObject opened = null;
         yield return Send(process, "/v2/host/open", Operation(), (data, _) => opened = data);
-        complete(opened != null && Current(process)
+        complete(opened != null && (bool?)opened["opened"] == true && Current(process)
             ? ZhaozhaoDesktopOpenResult.Ok(ZhaozhaoDesktopAuthState.Authorizing)
             : Fail("host_open_failed"));
     }
