@@ -79,10 +79,15 @@ public sealed class OfficialWebHotUpdateManifest
         if (Version.TryParse(NormalizeVersion(currentVersion), out var current) &&
             Version.TryParse(NormalizeVersion(requiredVersion), out var required))
         {
-            return current < required;
+            return PadVersion(current) < PadVersion(required);
         }
 
         return string.CompareOrdinal(currentVersion.Trim(), requiredVersion.Trim()) < 0;
+    }
+
+    private static Version PadVersion(Version value)
+    {
+        return new Version(value.Major, value.Minor, Math.Max(value.Build, 0), Math.Max(value.Revision, 0));
     }
 
     private static string NormalizeVersion(string value)

@@ -65,7 +65,7 @@ namespace Tests.Services
         }
 
         // A patch whose file does not match its checksum is dropped and the launch goes on; a manifest asking for a newer
-        // client stops the launch.
+        // client stops the launch, one asking for this client's version written with four parts does not.
         [Fact]
         public void CodeHotUpdateDropsABadPatchAndStopsAnOutdatedClient()
         {
@@ -76,6 +76,7 @@ namespace Tests.Services
             Assert.Equal(LaunchState.Failed, RunToAccountCheckOrFailed(PatchedFolder(Sha(Dll), "9.0.0"), run =>
                 Assert.Equal("Current client version is lower than hot update manifest requirement.",
                     ProgramRun.App.GetModel<LaunchModel>().ErrorMessage.Value)));
+            Assert.Equal(LaunchState.AccountCheck, RunToAccountCheckOrFailed(PatchedFolder(new string('0', 64), Application.version + ".0"), _ => { }));
         }
 
         // Job 1: the hot-update entry, started as the bootstrap starts it (before any game scene), loads the sceneentry
