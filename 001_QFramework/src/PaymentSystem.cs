@@ -293,7 +293,14 @@ public class PaymentSystem : AbstractSystem
                 return;
             }
 
-            ApplyOrderFromBackend(response.data, "query_order");
+            if (IsDetachedPollingOrder(orderId))
+            {
+                ApplyDetachedOrderFromBackend(response.data);
+            }
+            else
+            {
+                ApplyOrderFromBackend(response.data, "query_order");
+            }
             onSuccess?.Invoke(response.data);
         }, onError);
     }
@@ -359,9 +366,10 @@ public class PaymentSystem : AbstractSystem
                 !string.Equals(currentOrder.orderId, orderId, StringComparison.OrdinalIgnoreCase) ||
                 !PaymentOrderStatusDefine.IsTerminal(currentOrder.status))
             {
-                // CreateLocalCancelledOrder writes into the captured current object when there is
-                // one, so that DTO is changed in place.
-                ApplyOrderFromBackend(CreateLocalCancelledOrder(orderId, current), "cancel_order");
+                // CreateLocalCancelledOrder writes into the captured current object when it is
+                // this order, so that DTO is changed in place.
+                ApplyOrderFromBackend(CreateLocalCancelledOrder(orderId,
+                    current != null && string.Equals(current.orderId, orderId, StringComparison.OrdinalIgnoreCase) ? current : null), "cancel_order");
             }
             else
             {
