@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Globalization;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using QFramework;
@@ -127,8 +128,9 @@ public class PetEmotionBubbleSocketHandler : IRealtimeMessageHandler
     private static float ResolveFloat(JObject data, params string[] keys)
     {
         var text = ResolveString(data, keys);
-        // Parses using the current culture's number format. Unparsable text yields 0.
-        return float.TryParse(text, out var value) ? value : 0f;
+        // Parses with the invariant number format first, then the current culture's. Unparsable text yields 0.
+        return float.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out var value)
+            || float.TryParse(text, out value) ? value : 0f;
     }
 
     private static string ToCompactJson(JObject data)
