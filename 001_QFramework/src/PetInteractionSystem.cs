@@ -234,6 +234,7 @@ public class PetInteractionSystem : AbstractSystem
                 // playback rejects the click.  Cancel the optimistic pause and
                 // leave the interaction unblocked so the carousel can continue.
                 mTravelCarousel.CancelClickPause("travel_click_play_failed");
+                ClearInteractionBlock("travel_click_play_failed");
                 ApplyRestore(policy);
             }
             return;
