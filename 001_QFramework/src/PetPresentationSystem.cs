@@ -78,7 +78,7 @@ public class PetPresentationSystem : AbstractSystem
 		}
 		// Returns false when the immediate tick left an error, for example a model load failure
 		// that is now in retry backoff.
-		state.DesiredCharacterId = characterId; state.IsActive = true; retryAt = 0; Tick(0f);
+		state.DesiredCharacterId = characterId; state.IsActive = true; retryAt = 0; state.LastError = null; Tick(0f);
 		return string.IsNullOrEmpty(state.LastError);
 	}
 
