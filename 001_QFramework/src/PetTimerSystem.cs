@@ -76,8 +76,9 @@ public class PetTimerSystem : AbstractSystem
             }
         }
 
-        foreach (var request in mExpiredRequests)
+        for (var i = 0; i < mExpiredRequests.Count; i++)
         {
+            var request = mExpiredRequests[i];
             // A callback fired earlier in this pass may have removed this timer or replaced it
             // under the same key; the reference check skips both cases.
             if (!mRequests.TryGetValue(request.FullKey, out var currentRequest) || currentRequest != request)
