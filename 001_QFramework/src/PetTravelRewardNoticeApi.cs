@@ -77,8 +77,8 @@ public class PetTravelRewardNoticeApi
 
         // Invalid JSON throws here and becomes the deserialization error message in the caller.
         var token = JObject.Parse(json);
-        // A body without a data object is read as the bare payload and wrapped with code 200.
-        if (!(token["data"] is JObject))
+        // A body without a data object or a code is read as the bare payload and wrapped with code 200.
+        if (!(token["data"] is JObject) && token["code"] == null)
         {
             return new PetTravelRewardPullResponse
             {
