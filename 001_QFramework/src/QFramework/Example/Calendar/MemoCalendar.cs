@@ -178,14 +178,19 @@ namespace QFramework.Example.Calendar
                 mSelectedDate = normalized;
             }
 
-            // Selecting a day in a neighbouring month moves the view there directly, without
-            // raising MonthChanged.
-            if (mCurrentMonth.Year != normalized.Year || mCurrentMonth.Month != normalized.Month)
+            // Selecting a day in a neighbouring month moves the view there directly and raises
+            // MonthChanged.
+            var monthChanged = mCurrentMonth.Year != normalized.Year || mCurrentMonth.Month != normalized.Month;
+            if (monthChanged)
             {
                 mCurrentMonth = new DateTime(normalized.Year, normalized.Month, 1);
             }
 
             Refresh();
+            if (monthChanged)
+            {
+                MonthChanged?.Invoke(mCurrentMonth);
+            }
             // DateSelected fires even when the same date is selected again.
             DateSelected?.Invoke(normalized);
         }
