@@ -482,9 +482,9 @@ namespace QFramework.Example
 			}
 
 			Vector3 viewportPosition = mainCamera.WorldToViewportPoint(petWorldPosition);
-			// Pets on the right half of the viewport (x >= 0.5) expand right, the same as the
+			// Pets on the right half of the viewport (x >= 0.5) expand left, the same as the
 			// Right edge giving false here.
-			expandRight = viewportPosition.x >= 0.5f;
+			expandRight = viewportPosition.x < 0.5f;
 			return false;
 		}
 
