@@ -333,7 +333,7 @@ namespace QFramework.Example
 			ChangeModeIcon(ImgCurIcon, mCurrentIconPrevious,
 				mode == SkillChatMode.Memo ? mMemoSelectedIcon : mSkillIcons[index], true);
 			ChangeModeColor(mCurrentSkillBackground, accent);
-			ChangeModeColor(BtnSend.targetGraphic, accent);
+			ChangeModeColor(mBtnSend.targetGraphic, accent);
 			ChangeModeColor(InputChat.textComponent, ink);
 
 			foreach (var background in mModeBackgrounds)
