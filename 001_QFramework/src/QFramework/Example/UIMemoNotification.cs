@@ -41,7 +41,7 @@ namespace QFramework.Example
                 // reach a notification that starts inactive.
                 if (mDefault == null)
                 {
-                    mDefault = FindObjectOfType<UIMemoNotification>();
+                    mDefault = FindObjectOfType<UIMemoNotification>(true);
                 }
 
                 return mDefault;
