@@ -765,11 +765,14 @@ namespace QFramework.Example
             // CompanionModeStateChangedEvent reports "dnd", mWaitingForAutoDndCompanionMode stays
             // true and the stop button is disabled. That keeps a stop from restoring the old mode
             // while the dnd switch is still in flight.
+            mWaitingForAutoDndCompanionMode = true;
             mAutoDndCompanionModeRequestSent = companionModeSystem.RequestSwitchMode("dnd", false);
-            mWaitingForAutoDndCompanionMode = mAutoDndCompanionModeRequestSent;
             if (mAutoDndCompanionModeRequestSent)
             {
-                StartAutoDndCompanionModeTimeout();
+                if (mWaitingForAutoDndCompanionMode)
+                {
+                    StartAutoDndCompanionModeTimeout();
+                }
             }
             else
             {
