@@ -10,6 +10,7 @@ public class SkillLibrarySystem : AbstractSystem
     private SkillLibraryModel mModel;
     private bool mIsRequesting;
     private bool mHasRequestedInCurrentSession;
+    private int mSessionVersion;
     private readonly System.Collections.Generic.HashSet<int> mPendingSlotChanges = new System.Collections.Generic.HashSet<int>();
 
     protected override void OnInit()
@@ -39,8 +40,9 @@ public class SkillLibrarySystem : AbstractSystem
 
     public void ResetSession()
     {
-        // Clears the in-flight guard even if a response is still pending; a late callback will
-        // still update the model.
+        // Clears the in-flight guard even if a response is still pending; a late callback from the
+        // previous session is ignored.
+        mSessionVersion++;
         mIsRequesting = false;
         mHasRequestedInCurrentSession = false;
         mPendingSlotChanges.Clear();
@@ -59,9 +61,13 @@ public class SkillLibrarySystem : AbstractSystem
         mModel.SetLoading(true);
 
         SkillApi api = CreateApiWithCurrentConfig();
+        int sessionVersion = mSessionVersion;
         api.GetSkills(AIRuntimeDriver.Instance,
             response =>
             {
+                if (sessionVersion != mSessionVersion)
+                    return;
+
                 // The guard and the loading flag are reset before the business-code check, so a
                 // rejected response still allows a new request.
                 mIsRequesting = false;
@@ -84,6 +90,9 @@ public class SkillLibrarySystem : AbstractSystem
             },
             error =>
             {
+                if (sessionVersion != mSessionVersion)
+                    return;
+
                 mIsRequesting = false;
                 mModel.SetLoading(false);
                 onError?.Invoke(error);
