@@ -54,7 +54,7 @@ internal sealed class SystemMicrophoneService : IDisposable
         while (version == mMonitorVersion && !AIRuntimeDriver.IsShuttingDown)
         {
             AIMicrophoneState snapshot = GetSnapshot();
-            if (!string.Equals(snapshot.ActiveDeviceName, mLastActiveDeviceName, StringComparison.Ordinal))
+            if (!string.Equals(snapshot.ActiveDeviceName ?? string.Empty, mLastActiveDeviceName, StringComparison.Ordinal))
             {
                 mLastActiveDeviceName = snapshot.ActiveDeviceName ?? string.Empty;
                 mOnSnapshotChanged?.Invoke(snapshot);
