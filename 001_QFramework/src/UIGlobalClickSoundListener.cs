@@ -50,10 +50,12 @@ public class UIGlobalClickSoundListener : MonoBehaviour
     private int mPointerDownId = -1;
     private Button mPointerDownButton;
     private bool mPointerDownButtonClickable;
+    private Button mLastPlayedButton;
+    private int mLastPlayedFrame = -1;
 
     /// <summary>
-    /// Native window clicks play immediately; Update covers raw pointer input separately, so both
-    /// paths can fire for one button.
+    /// Native window clicks play immediately; Update covers raw pointer input separately, and a
+    /// button reported by both paths in the same frame plays only once.
     /// </summary>
     private void OnEnable()
     {
@@ -188,6 +190,14 @@ public class UIGlobalClickSoundListener : MonoBehaviour
         {
             return;
         }
+
+        if (upButton == mLastPlayedButton && Time.frameCount == mLastPlayedFrame)
+        {
+            return;
+        }
+
+        mLastPlayedButton = upButton;
+        mLastPlayedFrame = Time.frameCount;
 
         if (!TryResolveSound(upButton, out UIAudioEvent sound, out float volume))
         {
