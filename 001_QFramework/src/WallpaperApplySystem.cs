@@ -78,6 +78,7 @@ public class WallpaperApplySystem : AbstractSystem
             return;
         }
 
+        mPendingApplyWallpaperId = string.Empty;
         // While the service is busy, the restore is queued and runs after the current request
         // completes.
         if (IsApplying())
@@ -255,6 +256,7 @@ public class WallpaperApplySystem : AbstractSystem
             mPendingRequest = new WallpaperApplySystem.PendingWallpaperRequest
             {
                 CommandData = commandData,
+                ApplyRevision = applyRevision,
                 OnSuccess = onSuccess,
                 OnError = onError,
                 RequestType = WallpaperApplySystem.PendingWallpaperRequestType.Apply
@@ -395,6 +397,12 @@ public class WallpaperApplySystem : AbstractSystem
             return;
         }
 
+        if (pendingRequest.ApplyRevision != mPendingApplyRevision ||
+            !string.Equals(mPendingApplyWallpaperId, pendingRequest.CommandData.WallpaperId, StringComparison.Ordinal))
+        {
+            return;
+        }
+
         // Queued apply requests restart from the download step, giving them a new revision.
         StartWallpaperRequest(pendingRequest.CommandData, pendingRequest.OnSuccess, pendingRequest.OnError);
     }
@@ -504,6 +512,7 @@ public class WallpaperApplySystem : AbstractSystem
     private sealed class PendingWallpaperRequest
     {
         public WallpaperApplyCommandData CommandData;
+        public int ApplyRevision;
         public Action OnSuccess;
         public Action<string> OnError;
         public WallpaperApplySystem.PendingWallpaperRequestType RequestType;
