@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Tests.Pet
 {
-    /// <summary>Jobs 41, 43, 44, 45: the pet after login, dragging it, its size and always-on-top.</summary>
+    /// <summary>The pet after login, dragging it, its size and always-on-top.</summary>
     public class PetTests
     {
         static PetAssetModel Asset => ProgramRun.App.GetModel<PetAssetModel>();

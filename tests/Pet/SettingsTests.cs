@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Tests.Pet
 {
-    /// <summary>Jobs 50, 51, 52: sound settings, the interface language and the F6 language test panel.</summary>
+    /// <summary>Sound settings, the interface language and the F6 language test panel.</summary>
     public class SettingsTests
     {
         static SettingModel Settings => ProgramRun.App.GetModel<SettingModel>();

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Tests.Pet
 {
-    /// <summary>Jobs 53, 54, 55, 57, 58: the main window and pet menu, window controls, quitting, hints, debug keys.</summary>
+    /// <summary>The main window and pet menu, window controls, quitting, hints, debug keys.</summary>
     public class WindowTests
     {
         // A left click on a widget, as the EventSystem delivers it (a handler's exception is logged).

@@ -8,7 +8,7 @@ namespace Tests.Services
 {
     public class FarmTests
     {
-        // Job 64: the farm needs a login and its program at <data>/../Games/ObviTroFarm/ObviTroFarm.exe. The launch permit is
+        // The farm needs a login and its program at <data>/../Games/ObviTroFarm/ObviTroFarm.exe. The launch permit is
         // a kernel32 event (CreateEventW), so the launcher starts the farm only on Windows; elsewhere the launch fails at
         // the permit and leaves nothing running.
         [Fact]

@@ -47,7 +47,7 @@ namespace Tests.Services
             finally { Directory.Delete(folder, true); }
         }
 
-        // Job 94: in CodeHotUpdatePrepare the patch of the packaged manifest is copied, verified, made current in the
+        // In CodeHotUpdatePrepare the patch of the packaged manifest is copied, verified, made current in the
         // cache and its HotUpdate assembly loaded; its entry finds the game scene already running and leaves it.
         [Fact]
         public void CodeHotUpdateCachesAndLoadsAVerifiedPatch()
@@ -79,7 +79,7 @@ namespace Tests.Services
             Assert.Equal(LaunchState.AccountCheck, RunToAccountCheckOrFailed(PatchedFolder(new string('0', 64), Application.version + ".0"), _ => { }));
         }
 
-        // Job 1: the hot-update entry, started as the bootstrap starts it (before any game scene), loads the sceneentry
+        // The hot-update entry, started as the bootstrap starts it (before any game scene), loads the sceneentry
         // bundle and the SceneEntry scene through ResKit; the scene's GameEntry starts the program.
         [Fact]
         public void HotUpdateEntryLoadsTheGameSceneFromItsBundle()

@@ -7,7 +7,7 @@ namespace Tests.Services
 {
     public class MemoryTests
     {
-        // Job 37: with the local service turned on in the data folder's config, the login starts it on a free port of
+        // With the local service turned on in the data folder's config, the login starts it on a free port of
         // 8765-8769 for the account's memory namespace and hands it the access token; logging out ends it.
         [Fact]
         public void LocalMemoryServiceRunsForTheSignedInAccountAndEndsOnLogout()
@@ -40,7 +40,7 @@ namespace Tests.Services
             finally { Directory.Delete(folder, true); }
         }
 
-        // Job 38: AIMemoryApi (no caller in the program) at the class, over the program's own backend channel.
+        // AIMemoryApi (no caller in the program) at the class, over the program's own backend channel.
         [Fact]
         public void CloudMemoriesAreSavedFoundListedAndDeleted()
         {

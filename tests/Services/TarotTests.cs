@@ -16,7 +16,7 @@ namespace Tests.Services
             return HttpUtility.ParseQueryString(new Uri(Application.LastOpenedUrl).Query)["launch_id"];
         }
 
-        // Job 63: the ticket is started with the server, its browser page opened, its status polled until the web sign-in
+        // The ticket is started with the server, its browser page opened, its status polled until the web sign-in
         // completes; a cancelled attempt stops polling, so a later completion of its ticket changes nothing.
         [Fact]
         public void TarotSignInOpensTheBrowserAndFollowsItsTicket()

@@ -12,7 +12,7 @@ namespace Tests.Services
 {
     public class WorkTests
     {
-        // Job 62: Work opens only on Windows (its helper is started through Win32 pipes); here Open says so. The helper
+        // Work opens only on Windows (its helper is started through Win32 pipes); here Open says so. The helper
         // package is installed into the data folder only when every file its checksum list names matches.
         [Fact]
         public void WorkPackageIsInstalledOnlyWhenEveryChecksumMatches()

@@ -11,7 +11,7 @@ namespace Tests.Travel
     {
         static IArchitecture App => ProgramRun.App;
 
-        [Fact] // job 65
+        [Fact]
         public void HomePageTellsWhereThePetTravels()
         {
             using var run = TravelRun.SignedIn();
@@ -25,7 +25,7 @@ namespace Tests.Travel
             Assert.Contains(Backend.Game.L(account, trip.Spot.NameId), first.TmpBehavior.text);
         }
 
-        [Fact] // job 66
+        [Fact]
         public void DetailPageSetsUpTheCountryRadioAndTheTripChatAnswers()
         {
             using var run = TravelRun.SignedIn();
@@ -52,7 +52,7 @@ namespace Tests.Travel
             Assert.DoesNotMatch("(?m)^(Exception|Error) ", run.Log.Substring(mark));
         }
 
-        [Fact] // jobs 65-67 on a home day: the detail answers TRAVEL_NOT_ACTIVE and the country radio stays closed
+        [Fact] // On a home day: the detail answers TRAVEL_NOT_ACTIVE and the country radio stays closed
         public void OnAHomeDayTheDetailAndTheCountryRadioAreClosed()
         {
             using var run = TravelRun.SignedIn();
@@ -69,7 +69,7 @@ namespace Tests.Travel
             Assert.Equal(RadioSourceType.Exclusive, radio.SelectedSource);
         }
 
-        [Fact] // job 67 (the exclusive station's fixed host is never selected here)
+        [Fact] // The exclusive station's fixed host is never selected here.
         public void CountryRadioFallsFromTheWindowsOnlyStreamsToTheTripMusic()
         {
             using var run = TravelRun.SignedIn();
@@ -85,7 +85,7 @@ namespace Tests.Travel
             Assert.False(App.GetModel<SettingModel>().RadioEnabled.Value);
         }
 
-        [Fact] // job 68
+        [Fact]
         public void LettersListTheDaysAwayAndReadingOneMarksIt()
         {
             using var run = TravelRun.SignedIn();
@@ -100,7 +100,7 @@ namespace Tests.Travel
             Assert.Equal(new[] { true, false }, list.Select(l => l.IsRead));
         }
 
-        [Fact] // job 69, through the footprint map's region list and city pages
+        [Fact] // Through the footprint map's region list and city pages
         public void FootprintsShowTheVisitedRegionAndItsCity()
         {
             using var run = TravelRun.SignedIn();
@@ -125,7 +125,7 @@ namespace Tests.Travel
             Assert.True(city.Spots[0].IsVisited && !city.Spots[1].IsVisited);
         }
 
-        [Fact] // job 70, through the handbook's month, place and bookmark buttons
+        [Fact] // Through the handbook's month, place and bookmark buttons
         public void HandbookFiltersTipsByMonthAndPinsACity()
         {
             using var run = TravelRun.SignedIn();
@@ -157,7 +157,7 @@ namespace Tests.Travel
             Assert.True(run.RunUntil(() => !places[0].IsBookmarked), run.Log);
         }
 
-        [Fact] // job 71
+        [Fact]
         public void AFinishedJourneyPullsItsRewardIntoThePopup()
         {
             using var run = TravelRun.SignedIn();
@@ -170,7 +170,7 @@ namespace Tests.Travel
             Assert.True(reward.rewardType == "item" && reward.amount == 1 && reward.title.Length > 0, run.Log);
         }
 
-        [Fact] // job 72, with the chosen option's item reaching the reward popup (job 71's asset.items_granted)
+        [Fact] // With the chosen option's item reaching the reward popup (asset.items_granted)
         public void TravelPhaseEventAndNoticeArriveOverTheSocketAndAnOptionIsChosen()
         {
             using var run = TravelRun.SignedIn();
@@ -189,7 +189,7 @@ namespace Tests.Travel
             Assert.Equal("food_rice_ball", Assert.Single(UIKit.GetPanel<UIPopUpObtainItem>().Data.Rewards).rewardId);
         }
 
-        [Fact] // job 73
+        [Fact]
         public void EquipAndUnequipATravelItemOverTheSocket()
         {
             using var run = TravelRun.SignedIn();
@@ -211,7 +211,7 @@ namespace Tests.Travel
             Assert.True(run.RunUntil(() => !slots.TryGetEquippedItemId("food_1", out _)), run.Log);
         }
 
-        [Fact] // job 74
+        [Fact]
         public void MapOverviewAndArchiveFollowTheJourney()
         {
             using var run = TravelRun.SignedIn();
