@@ -119,19 +119,9 @@ public class BenefitRealtimeHandler : IRealtimeMessageHandler
         string value = token.Type == JTokenType.String
             ? token.Value<string>()
             : token.Type == JTokenType.Date
-                ? FormatDateToken((JValue)token)
+                ? ((JValue)token).ToString("o", System.Globalization.CultureInfo.InvariantCulture)
                 : token.ToString();
         return string.IsNullOrWhiteSpace(value) ? string.Empty : value.Trim();
-    }
-
-    private static string FormatDateToken(JValue token)
-    {
-        if (token.Value is DateTimeOffset offset)
-        {
-            return offset.ToString("o");
-        }
-
-        return token.Value is DateTime date ? date.ToString("o") : token.ToString();
     }
 
     private static long ResolveLong(JObject data, params string[] keys)
