@@ -239,7 +239,7 @@ internal static class ZhaozhaoDesktopLogSanitizer
 {
     private const int MaxLogTextLength = 2048;
     private static readonly Regex NamedSecretPattern = new Regex(
-        "([\\\"']?(?:auth[_-]?token|access[_-]?token|refresh[_-]?token|authorization|jwt)[\\\"']?\\s*[:=]\\s*[\\\"']?)([^\\\"'\\s,}]+)",
+        "([\\\"']?(?:auth[_-]?token|access[_-]?token|refresh[_-]?token|authorization|jwt)[\\\"']?\\s*[:=]\\s*[\\\"']?(?:Bearer\\s+)?)([^\\\"'\\s,}]+)",
         RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
     private static readonly Regex BearerPattern = new Regex(
         "(\\bBearer\\s+)[A-Za-z0-9._~+/=-]+",
@@ -257,8 +257,9 @@ internal static class ZhaozhaoDesktopLogSanitizer
 
         // Newlines are flattened first so one log entry cannot be split into fake extra lines.
         var text = value.Replace('\r', ' ').Replace('\n', ' ');
-        // Keeps the key and separator in group 1 and masks only the value, so access_token=abc
-        // becomes access_token=[REDACTED]. It stops at quote, whitespace, comma or brace.
+        // Keeps the key, separator and any Bearer scheme word in group 1 and masks only the value,
+        // so access_token=abc becomes access_token=[REDACTED]. It stops at quote, whitespace, comma
+        // or brace.
         text = NamedSecretPattern.Replace(text, "$1[REDACTED]");
         text = BearerPattern.Replace(text, "$1[REDACTED]");
         // Catches bare JWTs that have no key or Bearer prefix. The order matters because earlier

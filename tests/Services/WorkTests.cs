@@ -55,6 +55,9 @@ namespace Tests.Services
                 Assert.True(run.RunUntil(() => result != null));
                 Assert.Equal(ZhaozhaoDesktopResultKind.TemporarilyUnavailable, result.Kind);
             }
+            // A failure's technical reason is logged with an opaque Bearer token masked, scheme word kept.
+            Assert.Equal("helper said Authorization: Bearer [REDACTED]",
+                ZhaozhaoDesktopOpenResult.Fail(ZhaozhaoDesktopResultKind.LoginFailed, "helper said Authorization: Bearer opaque-token-1").TechnicalReason);
         }
 
         // WindowsManagedProcess (the helpers' and the farm's process owner) starts a real child, reads its output without
