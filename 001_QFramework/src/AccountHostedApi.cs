@@ -12,7 +12,7 @@ public sealed class AccountHostedApi
     /// A 401 marks the pending entry as needing attention, and every other failure reports false.
     /// </summary>
     public void Revoke(AIRuntimeDriver runner, AccountPendingRevocation pending, Action<bool> completed)
-    { mChannel.Send(runner, new ChannelRequest { Path = RevokePath, Method = AIHttpMethod.Post, RequireAuth = false, SuppressBodyLogging = true, Body = Newtonsoft.Json.JsonConvert.SerializeObject(new { session_id = pending.Token, revoke_request_id = pending.RequestId }) },
+    { mChannel.Send(runner, new ChannelRequest { Path = RevokePath, Method = AIHttpMethod.Post, RequireAuth = false, SuppressBodyLogging = true, Body = Newtonsoft.Json.JsonConvert.SerializeObject(new { session_id = pending.SessionId, revocation_token = pending.Token, revoke_request_id = pending.RequestId }) },
         response => { try { var j = JObject.Parse(response.Text); completed((int?)j["code"] == 200 && (bool?)j["data"]?["revoked"] == true && (string)j["data"]?["session_id"] == pending.SessionId && (string)j["data"]?["revoke_request_id"] == pending.RequestId); } catch (Exception) { completed(false); } }, error => { if (error.StatusCode == 401) { pending.RequiresAttention = true; } completed(false); }); }
     public void RequestModelSession(AIRuntimeDriver runner, string model, Func<bool> cancelled, Action<JObject> success, Action<ChannelResponse> failure)
     { mChannel.Send(runner, new ChannelRequest { Path = ModelSessionPath, Method = AIHttpMethod.Post, RequireAuth = true, RetryAfterRefresh = true, SuppressBodyLogging = true, IsCancelled = cancelled, Body = Newtonsoft.Json.JsonConvert.SerializeObject(new { model, client_profile = "zhaozhao-desktop", capability_version = 1 }) },

@@ -263,11 +263,12 @@ namespace Backend
             app.MapPost("/auth/session/revoke", async (HttpContext ctx) =>
             {
                 var body = await Req.Body(ctx);
-                string token = Req.Str(body, "session_id");
+                string sessionId = Req.Str(body, "session_id");
+                string token = Req.Str(body, "revocation_token");
                 string requestId = Req.Str(body, "revoke_request_id");
                 lock (store.Gate)
                 {
-                    var session = token == null ? null : store.Sessions.Values.FirstOrDefault(s => s.RevocationToken == token);
+                    var session = token == null ? null : store.Sessions.Values.FirstOrDefault(s => s.Id == sessionId && s.RevocationToken == token);
                     if (session == null) return Reply.NotFound("会话不存在");
                     Revoke(store, session);
                     return Reply.Ok(new JObject { ["revoked"] = true, ["session_id"] = session.Id, ["revoke_request_id"] = requestId });

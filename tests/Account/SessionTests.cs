@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Linq;
 using QFramework;
@@ -71,6 +72,15 @@ namespace Tests.Account
             Assert.Equal(sessionId, pending.SessionId);
             Assert.True(run.RunUntil(() => pending.RequiresAttention), run.Log);
             Assert.Contains(pending.Token, File.ReadAllText(Path.Combine(UnityEngine.Application.persistentDataPath, "account-session.bin")));
+
+            // Pointed at the stand-in's https address, the loop sends it: the server ends that session and the entry is done.
+            using (new Tests.Pet.TrustedStandIn(run))
+            {
+                pending.Endpoint = new Uri((string)run.Server("GET", "/game/localization/manifest")["data"]["languagePacks"][0]["url"]).GetLeftPart(UriPartial.Authority) + "/";
+                pending.RequiresAttention = false;
+                Assert.True(run.RunUntil(() => Session.Revocations.Count == 0, 15), run.Log);
+            }
+            Assert.True(run.Store.Sessions.Values.Single(s => s.Id == sessionId).Revoked);
             run.SignInByPhone("13700137003");
         }
     }
