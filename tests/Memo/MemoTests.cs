@@ -98,6 +98,17 @@ namespace Tests.Memo
             list = Await<MemoListResponseData>(run, (ok, fail) => Memos.RefreshRemoteList(ok, fail));
             Assert.Equal(new[] { once.Id, weekly.Id }.OrderBy(x => x), list.memos.Select(m => m.memoId).OrderBy(x => x));
             Assert.Equal(new[] { once.Id, weekly.Id }.OrderBy(x => x), Memos.GetSnapshot().Select(m => m.Id).OrderBy(x => x));
+
+            // A time selector built into a page while it was hidden reports the time confirmed on its first opening.
+            var hidden = new GameObject("HiddenPage");
+            hidden.SetActive(false);
+            var selector = MemoTimeSelectorHost.Ensure(hidden.transform);
+            hidden.SetActive(true);
+            DateTime? picked = null;
+            selector.Show(DateTime.Today.AddHours(9), time => picked = time);
+            Assert.True(run.RunUntil(() => selector.GetComponent<CanvasGroup>().interactable), run.Log);
+            ProgramRun.Click(selector.BtnConfirm);
+            Assert.Equal(DateTime.Today.AddHours(9), picked);
         }
 
         [Fact]

@@ -116,8 +116,6 @@ namespace QFramework.Example
             bool timeOnly = false,
             bool allowClear = true)
         {
-            mOnSelected = onSelected;
-
             if (MemoCalendar != null)
                 MemoCalendar.gameObject.SetActive(!timeOnly);
             if (BtnClear != null)
@@ -133,6 +131,8 @@ namespace QFramework.Example
             SetVisibleAfterLayout(false);
             if (!gameObject.activeSelf)
                 gameObject.SetActive(true);
+            // Stored after activation, as a first activation runs Awake, which clears it.
+            mOnSelected = onSelected;
             SetTimeInputs(value.Hour, value.Minute);
             mCurrentTimeEditTarget = TimeEditTarget.Hour;
             MemoCalendar?.SelectDate(mSelectedDate);
