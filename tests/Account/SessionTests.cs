@@ -74,9 +74,9 @@ namespace Tests.Account
             Assert.Contains(pending.Token, File.ReadAllText(Path.Combine(UnityEngine.Application.persistentDataPath, "account-session.bin")));
 
             // Pointed at the stand-in's https address, the loop sends it: the server ends that session and the entry is done.
-            using (new Tests.Pet.TrustedStandIn(run))
+            using (var standIn = new Tests.Pet.TrustedStandIn(run))
             {
-                pending.Endpoint = new Uri((string)run.Server("GET", "/game/localization/manifest")["data"]["languagePacks"][0]["url"]).GetLeftPart(UriPartial.Authority) + "/";
+                pending.Endpoint = standIn.Https.GetLeftPart(UriPartial.Authority) + "/";
                 pending.RequiresAttention = false;
                 Assert.True(run.RunUntil(() => Session.Revocations.Count == 0, 15), run.Log);
             }

@@ -11,10 +11,12 @@ namespace Tests.Pet
     sealed class TrustedStandIn : IDisposable
     {
         readonly string mFile = Path.GetTempFileName();
+        /// <summary>The stand-in's https address (a language pack's URL).</summary>
+        public readonly Uri Https;
 
         public TrustedStandIn(ProgramRun run)
         {
-            var https = new Uri((string)run.Server("GET", "/game/localization/manifest")["data"]["languagePacks"][0]["url"]);
+            var https = Https = new Uri((string)run.Server("GET", "/game/localization/manifest")["data"]["languagePacks"][0]["url"]);
             using var tcp = new TcpClient(https.Host, https.Port);
             // Only reads the certificate the stand-in presents; the program's own checks are untouched.
             using var tls = new SslStream(tcp.GetStream(), false, (sender, certificate, chain, errors) => true);
